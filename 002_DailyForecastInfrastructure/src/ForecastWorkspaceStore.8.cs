@@ -1,0 +1,240 @@
+using System.Linq.Expressions;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using DailyForecast.Application;
+using DailyForecast.Domain;
+
+namespace DailyForecast.Infrastructure;
+
+public sealed partial class ForecastWorkspaceStore
+{
+    /// <summary>
+    /// Copies each linked-transfer payment in the source result into the chosen scenarios of every
+    /// other active profile, then recalculates and saves only the target scenarios that changed.
+    /// </summary>
+    public async Task PropagateLinkedTransfersAsync(
+        ForecastScenario sourceScenario,
+        ForecastResult sourceResult)
+    {
+        // Only distributions that point at a different profile qualify; a transfer linked back to
+        // this profile is dropped here.
+        var sourceEntries = sourceScenario.Components
+            .SelectMany(component => component.PaymentDistributions.Select(distribution => (component, distribution)))
+            .Where(entry =>
+                entry.distribution.Type == PaymentDistributionType.LinkedTransfer &&
+                entry.distribution.LinkedOrganisationId.HasValue &&
+                entry.distribution.LinkedOrganisationId != Organisation.Id)
+            .ToList();
+
+        // Ids are collected first and each profile is looked up again inside the loop, so a
+        // profile missing at lookup is skipped rather than failing.
+        var targetOrganisationIds = Organisations
+            .Where(candidate => candidate.IsActive)
+            .Select(candidate => candidate.Id)
+            .ToList();
+
+        var sourceTagPrefix = CrossProfileTagPrefix(Organisation.Id, sourceScenario.Id);
+
+        foreach (var targetOrganisationId in targetOrganisationIds)
+        {
+            var targetOrganisation = Organisations.FirstOrDefault(candidate => candidate.Id == targetOrganisationId);
+            if (targetOrganisation is null)
+            {
+                continue;
+            }
+
+            // Only unarchived plans count; a profile with none gets nothing copied and nothing
+            // cleared.
+            var targetPlans = (await planRepository.GetAsync(
+                    plan => plan.OrganisationId == targetOrganisationId && !plan.IsArchived))
+                .OrderBy(plan => plan.UpdatedAt)
+                .ToList();
+            if (targetPlans.Count == 0)
+            {
+                continue;
+            }
+
+            var targetPlanIds = targetPlans.Select(plan => plan.Id).ToHashSet();
+            var targetPlanById = targetPlans.ToDictionary(plan => plan.Id);
+
+            // Baseline scenarios sort first, then by oldest update, so any first-match lookup over
+            // this list prefers the baseline.
+            var targetScenarios = (await scenarioRepository.GetAsync(
+                    item => targetPlanIds.Contains(item.ForecastPlanId) && item.ArchivedAt == null))
+                .OrderByDescending(item => item.IsBaseline)
+                .ThenBy(item => item.UpdatedAt)
+                .ToList();
+            var changedScenarioIds = new HashSet<Guid>();
+
+            foreach (var targetScenario in targetScenarios)
+            {
+                // Clears every component tagged as coming from this profile, from any source
+                // scenario, before copying again, so each target scenario ends up holding only the
+                // transfers produced by this run.
+                if (targetScenario.Components.RemoveAll(component =>
+                        component.Tags.Any(tag => tag.StartsWith(CrossProfileTagPrefix(Organisation.Id), StringComparison.OrdinalIgnoreCase))) > 0)
+                {
+                    changedScenarioIds.Add(targetScenario.Id);
+                }
+            }
+
+            foreach (var entry in sourceEntries.Where(entry => entry.distribution.LinkedOrganisationId == targetOrganisationId))
+            {
+                // The default "Operating" account wins over the default "Current" account; if
+                // neither exists or the chosen one is inactive, this payment is not copied.
+                var targetAccount = targetOrganisation.Settings.CashAccounts.FirstOrDefault(account =>
+                        account.IsDefault && string.Equals(account.Type, "Operating", StringComparison.OrdinalIgnoreCase)) ??
+                    targetOrganisation.Settings.CashAccounts.FirstOrDefault(account =>
+                        account.IsDefault && string.Equals(account.Type, "Current", StringComparison.OrdinalIgnoreCase));
+                if (targetAccount is null || targetAccount.IsActive == false)
+                {
+                    continue;
+                }
+
+                // An explicit target scenario must be among the unarchived scenarios loaded above,
+                // otherwise the payment is skipped.
+                var targetScenario = entry.distribution.TargetScenarioId.HasValue
+                    ? targetScenarios.FirstOrDefault(item => item.Id == entry.distribution.TargetScenarioId.Value)
+                    : ResolveCrossProfileTargetScenario(sourceScenario, targetScenarios);
+                if (targetScenario is null)
+                {
+                    continue;
+                }
+
+                // With cascading on, clones of the chosen scenario get the same events as the
+                // chosen scenario itself.
+                var targetScenarios2 = entry.distribution.CascadeToTargetScenarioClones
+                    ? new[] { targetScenario }.Concat(CloneDescendantsOf(targetScenario, targetScenarios)).ToList()
+                    : new List<ForecastScenario> { targetScenario };
+
+                foreach (var destination in targetScenarios2)
+                {
+                    var sourceAccountName = ComponentAccountName(entry.component);
+                    var sourceEvents = sourceResult.Events
+                        .Where(sourceEvent => ScenarioResultExtensions.EventMatches(sourceEvent, entry.component.Id, sourceAccountName))
+                        .ToList();
+                    // A distribution with no matching events in the source result adds nothing and
+                    // leaves the scenario's changed flag as it was.
+                    if (sourceEvents.Count == 0)
+                    {
+                        continue;
+                    }
+
+                    // Replace any stale clone so the recipient saves see current data.
+                    if (destination.Components.RemoveAll(component =>
+                            ((component.Tags.Contains("cross-profile-transfer") &&
+                              component.Tags.Contains(CrossProfileSourceComponentTag(entry.component.Id)) &&
+                              component.Tags.Contains(CrossProfileSourceDistributionTag(entry.distribution.Id))))) > 0)
+                    {
+                        changedScenarioIds.Add(destination.Id);
+                    }
+
+                    foreach (var sourceEvent in sourceEvents)
+                    {
+                        // An event already present in the destination is not added twice, which
+                        // matters when cascaded scenarios overlap.
+                        if (destination.Components.Any(component => ComponentMatchesEvent(component, sourceEvent)))
+                        {
+                            continue;
+                        }
+
+                        // Payments that come to zero or less are dropped, so only positive
+                        // outflows are copied.
+                        var distributedAmount = DistributionAmount(entry.distribution, sourceEvent.Amount);
+                        if (distributedAmount <= decimal.Zero)
+                        {
+                            continue;
+                        }
+
+                        // The source tag prefix, the source component tag and the distribution tag
+                        // together identify this copy, so the removal steps above can find it on
+                        // the next run.
+                        destination.Components.Add(new OneOffEventComponent
+                        {
+                            Name = entry.component.Name,
+                            Description = $"{entry.component.Name} from {Organisation.Name}",
+                            Category = string.IsNullOrWhiteSpace(entry.component.Category) ? "Transfer" : entry.component.Category,
+                            StartDate = sourceEvent.Date,
+                            EventDate = sourceEvent.Date,
+                            Amount = distributedAmount,
+                            CashDirection = CashDirection.Outflow,
+                            AccountName = targetAccount.Name,
+                            Bucket = PaymentBucket.Personal,
+                            Tags =
+                            [
+                                sourceTagPrefix,
+                                "cross-profile-transfer",
+                                CrossProfileSourceComponentTag(entry.component.Id),
+                                CrossProfileSourceDistributionTag(entry.distribution.Id)
+                            ],
+                            Notes = $"Automatically generated from {Organisation.Name}."
+                        });
+
+                        // Personal money introduced into a business profile is owed
+                        // by the business via the Director Loan Account.
+                        if (Organisation.ProfileType == ProfileType.Personal &&
+                            targetOrganisation.ProfileType == ProfileType.Business &&
+                            targetOrganisation.Settings.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount)
+                        {
+                            // The first account of type "Director Loan" is used whatever its
+                            // default or active state; without one, only the outflow is recorded.
+                            var directorLoanAccount = targetOrganisation.Settings.CashAccounts
+                                .FirstOrDefault(account => string.Equals(account.Type, "Director Loan", StringComparison.OrdinalIgnoreCase));
+                            if (directorLoanAccount is not null)
+                            {
+                                // Matching inflow of the same amount, so the money put in shows as
+                                // owed by the business.
+                                destination.Components.Add(new OneOffEventComponent
+                                {
+                                    Name = $"{entry.component.Name} - Director Loan Account",
+                                    Description = $"{entry.component.Name} from {Organisation.Name} logged via Director Loan Account",
+                                    Category = "Dividend Declaration",
+                                    StartDate = sourceEvent.Date,
+                                    EventDate = sourceEvent.Date,
+                                    Amount = distributedAmount,
+                                    CashDirection = CashDirection.Inflow,
+                                    AccountName = directorLoanAccount.Name,
+                                    Bucket = PaymentBucket.Personal,
+                                    Tags =
+                                    [
+                                        sourceTagPrefix,
+                                        "cross-profile-transfer",
+                                        "director-loan-routing",
+                                        CrossProfileSourceComponentTag(entry.component.Id),
+                                        CrossProfileSourceDistributionTag(entry.distribution.Id)
+                                    ],
+                                    Notes = $"Automatically records money introduced by {Organisation.Name} as owed by the business."
+                                });
+                            }
+                        }
+
+                        // Marks the scenario as changed only after an event has been added.
+                        changedScenarioIds.Add(destination.Id);
+                    }
+                }
+            }
+
+            // Every target scenario changed in this profile is saved, including ones that only
+            // lost old copies.
+            foreach (var targetScenario in targetScenarios.Where(item => changedScenarioIds.Contains(item.Id)))
+            {
+                var targetPlan = targetPlanById[targetScenario.ForecastPlanId];
+                // The plan is set up for the target profile before calculation so the result
+                // reflects that profile's settings.
+                ConfigurePlanForOrganisation(targetPlan, targetOrganisation);
+                // The opening balance is reset from the profile's default account each time,
+                // falling back to zero when no default account exists.
+                targetScenario.OpeningBankBalance = targetOrganisation.Settings.CashAccounts
+                    .FirstOrDefault(account => account.IsDefault)?.OpeningBalance ?? decimal.Zero;
+
+                var targetResult = await calculationEngine.CalculateAsync(targetPlan, targetScenario);
+                targetScenario.RecalculationStatus = RecalculationStatus.Fresh;
+                targetScenario.LastCalculatedAt = targetResult.CalculatedAt;
+                // The scenario is saved before its result, and both carry the same calculation
+                // time.
+                await scenarioRepository.UpsertAsync(targetScenario);
+                await resultRepository.UpsertAsync(targetResult);
+            }
+        }
+    }
+}

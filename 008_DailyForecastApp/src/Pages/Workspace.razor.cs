@@ -1,0 +1,101 @@
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json.Serialization;
+using System.Xml.Linq;
+using DailyForecast.App.Forecasting;
+using DailyForecast.Domain.Actuals;
+using DailyForecast.Infrastructure.Actuals;
+using DailyForecast.Infrastructure.Forecasting;
+using DailyForecast.Infrastructure.Workspace;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.Configuration;
+using Microsoft.JSInterop;
+using Radzen;
+using Radzen.Blazor;
+
+namespace DailyForecast.App.Pages;
+
+[Route("/scenario")]
+[Route("/components")]
+[Route("/regular-payments")]
+[Route("/timeline")]
+[Route("/cash-flow")]
+[Route("/reports")]
+[Route("/audit-log")]
+[Route("/actuals")]
+[Route("/settings")]
+[Route("/accounts")]
+public partial class Workspace : ComponentBase, IDisposable
+{
+    private bool loaded;
+    private bool showCreateScenario;
+    private bool showAddComponent;
+    private bool showOccurrenceEditor;
+    private bool isSavingComponent;
+    private int cashFlowPage;
+    private int scenarioPage;
+    private int regularPaymentPage;
+    private int timelinePage;
+    private int auditPage;
+    private bool showLowBalanceMarkers;
+    private bool auditCrossProfileOnly;
+    /// <summary>
+    /// Null means no month is highlighted for low balances.
+    /// </summary>
+    private string? lowBalanceMonthKey;
+    private DateOnly reportStartDate;
+    private DateOnly reportEndDate;
+    private DateOnly cashFlowStartDate;
+    private DateOnly cashFlowEndDate;
+    private DateOnly auditStartDate;
+    private DateOnly auditEndDate;
+    private string? successMessage;
+    private const string DefaultDisplayDensity = "small";
+    private const string DefaultVisualTheme = "light";
+    /// <summary>
+    /// Each list pages independently with its own size and zero-based page index, so changing a
+    /// filter should reset only the matching page field.
+    /// </summary>
+    private const int CashFlowPageSize = 25;
+    private const int ScenarioPageSize = 10;
+    private const int RegularPaymentPageSize = 12;
+    private const int TimelinePageSize = 10;
+    private const int AuditPageSize = 50;
+    /// <summary>
+    /// Preset keys are compared as exact strings, so renaming one breaks any stored or bound
+    /// selection using the old value.
+    /// </summary>
+    private const string DatePresetThisMonth = "ThisMonth";
+    private const string DatePresetLastMonth = "LastMonth";
+    private const string DatePresetLastThreeMonths = "LastThreeMonths";
+    private const string DatePresetNextMonth = "NextMonth";
+    private const string DatePresetNextThreeMonths = "NextThreeMonths";
+    private const string DatePresetFullForecast = "FullForecast";
+    private const string DatePresetCustom = "Custom";
+    /// <summary>
+    /// XML Spreadsheet 2003 namespace; every element of the regular-payment export must be created
+    /// in it or spreadsheet applications will not read the file as a workbook.
+    /// </summary>
+    private static readonly XNamespace SpreadsheetNs =
+        "urn:schemas-microsoft-com:office:spreadsheet";
+    /// <summary>
+    /// Column order of the regular-payment export; each data row must supply its cells in this same
+    /// order and count, or values land under the wrong heading.
+    /// </summary>
+    private static readonly List<string> RegularPaymentXlsHeaders =
+    [
+        "Natural Key",
+        "Name",
+        "Kind",
+        "Direction",
+        "Amount",
+        "Frequency",
+        "Start Date",
+        "End Date",
+        "Fine Print",
+        "Description",
+        "Created By"
+    ];
+}
