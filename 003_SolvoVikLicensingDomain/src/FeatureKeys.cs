@@ -23,7 +23,7 @@ public static class FeatureKeys
     /// Drives feature definitions; every key used in DailyForecastSeedPlans needs an entry here
     /// with a matching value type.
     /// </summary>
-    public static IReadOnlyList<(string Key, string Name, string Description, FeatureValueType Type)> DailyForecastDefaults { get; } =
+    public static IReadOnlyList<(string Key, string Name, string Description, FeatureValueType ValueType)> DailyForecastDefaults { get; } =
     [
         (ForecastCompaniesMax, "Business profiles", "Maximum number of business profiles.", FeatureValueType.Integer),
         (ForecastPersonalCompaniesMax, "Personal profiles", "Maximum number of personal profiles.", FeatureValueType.Integer),

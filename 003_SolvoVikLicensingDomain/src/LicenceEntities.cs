@@ -1,5 +1,32 @@
 namespace SolvoVik.Licensing.Domain;
 
+/// <summary>Represents a licensed product, matched by its code.</summary>
+public sealed class Product : Document
+{
+    public string Code { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    public string Description { get; set; } = string.Empty;
+    public string? CurrentVersion { get; set; }
+    public string? MinimumSupportedVersion { get; set; }
+    public bool IsActive { get; set; } = true;
+}
+
+/// <summary>Represents the customer a licence is issued to.</summary>
+public sealed class Customer : Document
+{
+}
+
+/// <summary>Defines a feature key and its value type for a product.</summary>
+public sealed class FeatureDefinition : Document
+{
+    public Guid ProductId { get; set; }
+    public string? Key { get; set; }
+    public string? Name { get; set; }
+    public string Description { get; set; } = string.Empty;
+    public FeatureValueType ValueType { get; set; }
+    public bool IsActive { get; set; } = true;
+}
+
 /// <summary>Represents a saleable subscription or perpetual licencing plan.</summary>
 public sealed class LicencePlan : Document
 {

@@ -87,7 +87,7 @@ public sealed class LicensingService
         await _trials.UpsertAsync(trial, cancellationToken);
         // The trial is upserted first so that a new trial has an Id to link to the event.
         if (affiliate is not null)
-            await RecordAffiliateEventAsync(affiliate, product, AffiliateEventType.TrialCheckIn, trialCheckInId: trial.Id, machineSignature: request.MachineSignature, ipAddress: ipAddress, cancellationToken: cancellationToken);
+            await RecordAffiliateEventAsync(affiliate, product, AffiliateEventType.TrialStarted, trialCheckInId: trial.Id, machineSignature: request.MachineSignature, ipAddress: ipAddress, cancellationToken: cancellationToken);
 
         var existingActivation = await _activations.FirstOrDefaultAsync(
             item => item.ProductId == product.Id && item.MachineSignature == request.MachineSignature && !item.IsRevoked && item.DeletedAt == null,
@@ -136,7 +136,7 @@ public sealed class LicensingService
 
         var defaultFeatures = defaultPlan?.Features ?? new();
         var defaultMachineActivationLimit = Math.Max(1, defaultPlan?.MachineActivationLimit ?? 1);
-        var defaultEntitlement = CreateEntitlement(product, null, defaultPlan, LicenceValidationStatus.Trial, request.MachineSignature, request.AppVersion, defaultFeatures, machineActivationLimit: defaultMachineActivationLimit);
+        var defaultEntitlement = CreateEntitlement(product, null, defaultPlan, LicenceValidationStatus.TrialValid, request.MachineSignature, request.AppVersion, defaultFeatures, machineActivationLimit: defaultMachineActivationLimit);
 
         return new TrialCheckInResponse
         {
@@ -183,11 +183,11 @@ public sealed class LicensingService
     {
         var product = await GetActiveProductAsync(productCode, cancellationToken);
         if (product is null)
-            return Invalid(LicenceValidationStatus.ProductNotFound, "The product is not active or was not found.");
+            return Invalid(LicenceValidationStatus.ProductInactive, "The product is not active or was not found.");
 
         var licence = await _licences.FirstOrDefaultAsync(item => item.ProductId == product.Id && item.LicenceKey == licenceKey && item.DeletedAt == null, cancellationToken);
         if (licence is null)
-            return Invalid(LicenceValidationStatus.NotFound, "The licence key was not found.");
+            return Invalid(LicenceValidationStatus.LicenceNotFound, "The licence key was not found.");
 
         var status = GetLicenceStatus(product, licence, appVersion);
         if (status != LicenceValidationStatus.Valid)
@@ -214,12 +214,12 @@ public sealed class LicensingService
                 cancellationToken);
 
             // Validation without activation never creates an activation, so a machine that has not
-            // been activated gets MachineLimitReached even when seats are free. The count here
+            // been activated gets MachineLimitExceeded even when seats are free. The count here
             // excludes revoked activations, so a revoked machine frees a seat. A revoked machine
             // is still caught earlier by its own row. Example: limit 3 with 3 active rows means a
             // fourth machine is refused.
             if (!activate || activeMachineActivations >= machineActivationLimit)
-                return Invalid(LicenceValidationStatus.MachineLimitReached, "Machine activation limit exceeded.");
+                return Invalid(LicenceValidationStatus.MachineLimitExceeded, "Machine activation limit exceeded.");
 
             activation = new MachineActivation
             {
@@ -252,7 +252,7 @@ public sealed class LicensingService
 
         var affiliate = await FindAffiliateAsync(affiliateTrackingCode, cancellationToken);
         if (affiliate is not null)
-            await RecordAffiliateEventAsync(affiliate, product, AffiliateEventType.LicenceValidation, customer?.Id, licence.Id, machineSignature: machineSignature, ipAddress: ipAddress, cancellationToken: cancellationToken);
+            await RecordAffiliateEventAsync(affiliate, product, AffiliateEventType.LicenceActivated, customer?.Id, licence.Id, machineSignature: machineSignature, ipAddress: ipAddress, cancellationToken: cancellationToken);
 
         var features = MergeFeatures(plan?.Features ?? new(), licence.FeatureOverrides);
         var entitlement = CreateEntitlement(product, licence, plan, LicenceValidationStatus.Valid, machineSignature, appVersion, features, customer?.Id, ToIntCount(activeMachineActivationCount), machineActivationLimit);
@@ -323,7 +323,7 @@ public sealed class LicensingService
             CustomerId = customerId ?? licence?.CustomerId,
             LicenceId = licence?.Id,
             ProductCode = product.Code,
-            LicenceModel = (licence?.LicenceModel ?? plan?.LicenceModel ?? LicenceModel.Licensed).ToString(),
+            LicenceModel = (licence?.LicenceModel ?? plan?.LicenceModel ?? LicenceModel.Perpetual).ToString(),
             PlanName = plan?.Name,
             Status = status,
             IssuedAtUtc = licence?.IssuedAtUtc ?? now,
@@ -354,7 +354,7 @@ public sealed class LicensingService
 
     private static LicenceValidationStatus GetLicenceStatus(Product product, Licence licence, string appVersion)
     {
-        if (!product.IsActive) return LicenceValidationStatus.ProductNotFound;
+        if (!product.IsActive) return LicenceValidationStatus.ProductInactive;
         // The checks run in a fixed order: revoked, then suspended, then expired, then version. A
         // licence that is both revoked and expired reports Revoked. A timestamp alone is enough to
         // count as revoked or suspended, even when Status says otherwise.

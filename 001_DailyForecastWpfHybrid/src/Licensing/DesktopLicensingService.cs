@@ -173,7 +173,7 @@ internal sealed class DesktopLicensingService
 
     // A trial is either the trial licence model or the Free plan.
     private static bool IsTrialEntitlement(LicenceEntitlementDto entitlement) =>
-        entitlement.LicenceModel.Equals(nameof(LicenceModel.Trial), StringComparison.OrdinalIgnoreCase) ||
+        entitlement.LicenceModel.Equals(nameof(LicenceModel.FreeTrial), StringComparison.OrdinalIgnoreCase) ||
         (entitlement.PlanName?.Equals("Free", StringComparison.OrdinalIgnoreCase) ?? false);
 
     private async Task<DesktopLicenceState?> TryLoadVerifiedCacheAsync(CancellationToken cancellationToken)
@@ -215,7 +215,7 @@ internal sealed class DesktopLicensingService
             Entitlement = new LicenceEntitlementDto
             {
                 ProductCode = options.ProductCode,
-                LicenceModel = nameof(LicenceModel.Trial),
+                LicenceModel = nameof(LicenceModel.FreeTrial),
                 PlanName = "Local development",
                 Status = LicenceValidationStatus.Valid,
                 IssuedAtUtc = DateTime.UtcNow,

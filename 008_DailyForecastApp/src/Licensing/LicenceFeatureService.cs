@@ -17,7 +17,7 @@ public sealed class LicenceFeatureService : ILicenceFeatureService
     }
 
     public bool HasEntitlement => _entitlement is not null;
-    public bool IsTrial => _entitlement?.LicenceModel.Equals(LicenceModel.Trial.ToString(), StringComparison.OrdinalIgnoreCase) == true ||
+    public bool IsTrial => _entitlement?.LicenceModel.Equals(LicenceModel.FreeTrial.ToString(), StringComparison.OrdinalIgnoreCase) == true ||
         PlanName.Equals("Free", StringComparison.OrdinalIgnoreCase);
     public bool IsRestricted => _entitlement is not null &&
         _entitlement.Status is >= LicenceValidationStatus.Expired and <= LicenceValidationStatus.Revoked ||
