@@ -21,7 +21,7 @@ public sealed partial class ForecastWorkspaceStore
     /// changes, then recalculates the scenario. The signature is taken before any edit so clones
     /// can still be matched against the old values when they are updated.
     /// </summary>
-    public async Task UpdateComponentAsync(Guid scenarioId, Guid componentId, ForecastComponentType type, string name, decimal amount, DateOnly startDate, DateOnly? endDate, Frequency frequency, string category, CashDirection oneOffDirection, int paymentTermsDays, string accountName = "", decimal startingBalance = 0, PaymentBucket bucket = PaymentBucket.CurrentBank, bool reserveVatToPot = false, bool reserveTaxToPot = false, string repaymentAccountName = "", bool stopWhenRepaymentAccountCleared = false, List<PaymentDistribution>? distributions = null, bool updateClonedScenarios = false)
+    public async Task UpdateComponentAsync(Guid scenarioId, Guid componentId, ForecastComponentType type, string name, decimal amount, DateOnly startDate, DateOnly? endDate, Frequency frequency, string category, CashDirection oneOffDirection, int paymentTermsDays, string accountName = "", decimal startingBalance = 0, PaymentBucket bucket = PaymentBucket.Business, bool reserveVatToPot = false, bool reserveTaxToPot = false, string repaymentAccountName = "", bool stopWhenRepaymentAccountCleared = false, List<PaymentDistribution>? distributions = null, bool updateClonedScenarios = false)
     {
         var scenario = Scenarios.First(s => s.Id == scenarioId);
         SetActiveScenario(scenario.Id);
@@ -66,7 +66,7 @@ public sealed partial class ForecastWorkspaceStore
         component.ReserveTaxToPot = reserveTaxToPot;
         // A revenue one-off never has a repayment account. For all other components the name is
         // cleaned against the component's own account name.
-        component.RepaymentAccountName = component is OneOffEventComponent oneOffEvent && oneOffEvent.CashDirection == CashDirection.Revenue ? string.Empty : CleanRepaymentAccountName(repaymentAccountName, accountName);
+        component.RepaymentAccountName = component is OneOffEventComponent oneOffEvent && oneOffEvent.CashDirection == CashDirection.In ? string.Empty : CleanRepaymentAccountName(repaymentAccountName, accountName);
         // The stop flag is only kept when a repayment account is set. Without an account it would
         // have nothing to watch.
         component.StopWhenRepaymentAccountCleared = !string.IsNullOrWhiteSpace(component.RepaymentAccountName) && stopWhenRepaymentAccountCleared;
@@ -105,7 +105,7 @@ public sealed partial class ForecastWorkspaceStore
                 oneOff.CashDirection = oneOffDirection;
                 // The repayment fields are worked out again from the new direction. The check
                 // above tested the direction the event had before this edit.
-                oneOff.RepaymentAccountName = oneOffDirection == CashDirection.Expense ? CleanRepaymentAccountName(repaymentAccountName, accountName) : string.Empty;
+                oneOff.RepaymentAccountName = oneOffDirection == CashDirection.Out ? CleanRepaymentAccountName(repaymentAccountName, accountName) : string.Empty;
                 oneOff.StopWhenRepaymentAccountCleared = !string.IsNullOrWhiteSpace(oneOff.RepaymentAccountName) && stopWhenRepaymentAccountCleared;
                 break;
         }
@@ -136,7 +136,7 @@ public sealed partial class ForecastWorkspaceStore
             StartDate = date,
             EventDate = date,
             Amount = Math.Abs(amount),
-            CashDirection = CashDirection.Expense,
+            CashDirection = CashDirection.Out,
             AccountName = cleanFrom,
             Notes = notes.Trim(),
             Tags = ["transfer", $"transfer:{transferId}"],
@@ -149,7 +149,7 @@ public sealed partial class ForecastWorkspaceStore
             StartDate = date,
             EventDate = date,
             Amount = Math.Abs(amount),
-            CashDirection = CashDirection.Revenue,
+            CashDirection = CashDirection.In,
             AccountName = cleanTo,
             Notes = notes.Trim(),
             Tags = ["transfer", $"transfer:{transferId}"],
@@ -258,7 +258,7 @@ public sealed partial class ForecastWorkspaceStore
         Organisation.Settings.AllowedTransferTargetProfileIds = SanitiseTransferTargetProfileIds(allowedTransferTargetProfileIds ?? Organisation.Settings.AllowedTransferTargetProfileIds);
         // Routing through the director loan account is only possible for limited companies. For
         // any other profile it is forced to false.
-        Organisation.Settings.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount = Organisation.ProfileType == ProfileType.LimitedCompany && (alwaysRouteCrossProfileTransfersViaDirectorLoanAccount ?? Organisation.Settings.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount);
+        Organisation.Settings.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount = Organisation.ProfileType == ProfileType.Business && (alwaysRouteCrossProfileTransfersViaDirectorLoanAccount ?? Organisation.Settings.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount);
         Plan.CurrencyCode = Organisation.CurrencyCode;
         Plan.ProfileType = Organisation.ProfileType;
         Plan.DefaultVatRate = Organisation.Settings.DefaultVatRate;
@@ -282,8 +282,8 @@ public sealed partial class ForecastWorkspaceStore
             scenario.EndDate = forecastEndDate;
             scenario.OpeningBankBalance = Plan.OpeningBankBalance;
         }
-        await eb.UpsertAsync(Organisation);
-        await ec.UpsertAsync(Plan);
+        await _organisations.UpsertAsync(Organisation);
+        await _plans.UpsertAsync(Plan);
         await RecalculateAllAsync();
     }
 
@@ -319,8 +319,8 @@ public sealed partial class ForecastWorkspaceStore
         DeduplicatePlans(); Plan = plan;
         Scenarios.Clear(); Results.Clear();
         ScenarioCounts[plan.Id] = 1;
-        await ec.UpsertAsync(plan);
-        await eb.UpsertAsync(Organisation);
+        await _plans.UpsertAsync(plan);
+        await _organisations.UpsertAsync(Organisation);
         var baseline = new ForecastScenario
         {
             OrganisationId = Organisation.Id,
@@ -334,9 +334,9 @@ public sealed partial class ForecastWorkspaceStore
         };
         Scenarios.Add(baseline);
         SetActiveScenario(baseline.Id);
-        await ed.UpsertAsync(baseline);
+        await _scenarios.UpsertAsync(baseline);
         Results[baseline.Id] = await CalculateAsync(plan, baseline);
-        await ee.UpsertAsync(Results[baseline.Id]);
+        await _results.UpsertAsync(Results[baseline.Id]);
         return plan;
     }
 
@@ -348,7 +348,7 @@ public sealed partial class ForecastWorkspaceStore
         // For other plans, the non-archived scenarios are loaded from the store.
         var sourceScenarios = sourcePlanId == Plan.Id
             ? DistinctById(Scenarios)
-            : DistinctById(await ed.GetAsync(scenario => scenario.ForecastPlanId == sourcePlanId && scenario.ArchivedAt == null));
+            : DistinctById(await _scenarios.GetAsync(scenario => scenario.ForecastPlanId == sourcePlanId && scenario.ArchivedAt == null));
         // If the source plan has no scenarios, a baseline is made up so the clone always has at
         // least one. It is only used for cloning and is not saved under the source plan.
         if (sourceScenarios.Count == 0)
@@ -379,7 +379,7 @@ public sealed partial class ForecastWorkspaceStore
         };
         Plans.Add(clonedPlan);
         DeduplicatePlans();
-        await ec.UpsertAsync(clonedPlan);
+        await _plans.UpsertAsync(clonedPlan);
 
         // Each cloned scenario is calculated and marked current before it is saved. The clone is
         // not made the active plan, and its scenarios are not added to memory.
@@ -387,10 +387,10 @@ public sealed partial class ForecastWorkspaceStore
         {
             var clonedScenario = CloneScenarioForPlan(scenario, clonedPlan);
             var clonedResult = await CalculateAsync(clonedPlan, clonedScenario);
-            clonedScenario.RecalculationStatus = RecalculationStatus.Current;
+            clonedScenario.RecalculationStatus = RecalculationStatus.Clean;
             clonedScenario.LastCalculatedAt = clonedResult.CalculatedAt;
-            await ed.UpsertAsync(clonedScenario);
-            await ee.UpsertAsync(clonedResult);
+            await _scenarios.UpsertAsync(clonedScenario);
+            await _results.UpsertAsync(clonedResult);
         }
         ScenarioCounts[clonedPlan.Id] = sourceScenarios.Count;
         return clonedPlan;
@@ -413,7 +413,7 @@ public sealed partial class ForecastWorkspaceStore
             foreach (var scenario in Scenarios) { scenario.StartDate = startDate; scenario.EndDate = endDate; scenario.OpeningBankBalance = openingBankBalance; }
             await RecalculateAllAsync();
         }
-        await eb.UpsertAsync(Organisation);
-        await ec.UpsertAsync(plan);
+        await _organisations.UpsertAsync(Organisation);
+        await _plans.UpsertAsync(plan);
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class ForecastWorkspaceStore
 				AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount = Organisation.Settings.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount
 			};
 			Plans.Add(replacement);
-			await ec.UpsertAsync(replacement);
+			await _plans.UpsertAsync(replacement);
 		}
 		DeduplicatePlans();
 		ForecastPlan plan = Plans.FirstOrDefault((ForecastPlan p) => p.Id == planId);
@@ -50,17 +50,17 @@ public sealed partial class ForecastWorkspaceStore
 		// failure midway leaves orphaned scenarios or results rather than a plan whose children
 		// are gone.
 		Plans.Remove(plan);
-		await ec.DeleteAsync(planId);
+		await _plans.DeleteAsync(planId);
 		ScenarioCounts.Remove(planId);
-		List<ForecastScenario> scenarios = await ed.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == planId);
+		List<ForecastScenario> scenarios = await _scenarios.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == planId);
 		foreach (ForecastScenario scenario2 in scenarios)
 		{
-			await ed.DeleteAsync(scenario2.Id);
+			await _scenarios.DeleteAsync(scenario2.Id);
 		}
-		List<ForecastResult> results = await ee.GetAsync((ForecastResult result) => result.ForecastPlanId == planId);
+		List<ForecastResult> results = await _results.GetAsync((ForecastResult result) => result.ForecastPlanId == planId);
 		foreach (ForecastResult result2 in results)
 		{
-			await ee.DeleteAsync(result2.Id);
+			await _results.DeleteAsync(result2.Id);
 		}
 		if (Plan.Id == planId)
 		{
@@ -71,11 +71,11 @@ public sealed partial class ForecastWorkspaceStore
 			Results.Clear();
 			// Archived scenarios are skipped, and DistinctById drops repeated ids before they
 			// reach Scenarios.
-			List<ForecastScenario> planScenarios = DistinctById(await ed.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == Plan.Id && scenario.ArchivedAt == null));
+			List<ForecastScenario> planScenarios = DistinctById(await _scenarios.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == Plan.Id && scenario.ArchivedAt == null));
 			if (planScenarios.Count > 0)
 			{
 				Scenarios.AddRange(planScenarios);
-				foreach (ForecastResult planResult in await ee.GetAsync((ForecastResult result) => result.ForecastPlanId == Plan.Id))
+				foreach (ForecastResult planResult in await _results.GetAsync((ForecastResult result) => result.ForecastPlanId == Plan.Id))
 				{
 					Results[planResult.ScenarioId] = planResult;
 				}
@@ -102,11 +102,11 @@ public sealed partial class ForecastWorkspaceStore
 			// The baseline becomes active before it is stored and calculated, so the selection
 			// does not depend on those calls succeeding.
 			SetActiveScenario(baseline.Id);
-			await ed.UpsertAsync(baseline);
+			await _scenarios.UpsertAsync(baseline);
 			Dictionary<Guid, ForecastResult> results2 = Results;
 			Guid id = baseline.Id;
 			results2[id] = await CalculateAsync(Plan, baseline);
-			await ee.UpsertAsync(Results[baseline.Id]);
+			await _results.UpsertAsync(Results[baseline.Id]);
 		}
 	}
 
@@ -127,7 +127,7 @@ public sealed partial class ForecastWorkspaceStore
 		Plan.CashAccounts = Organisation.Settings.CashAccounts;
 		Scenarios.Clear();
 		Results.Clear();
-		Scenarios.AddRange(DistinctById(await ed.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == Plan.Id && scenario.ArchivedAt == null)));
+		Scenarios.AddRange(DistinctById(await _scenarios.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == Plan.Id && scenario.ArchivedAt == null)));
 		// The count is taken after archived and duplicate scenarios are filtered out, and is set
 		// again below if a baseline has to be added.
 		ScenarioCounts[Plan.Id] = Scenarios.Count;
@@ -146,12 +146,12 @@ public sealed partial class ForecastWorkspaceStore
 				OpeningBankBalance = MainBankOpeningBalance()
 			};
 			// The instance returned by the upsert is kept rather than the local object.
-			Scenarios.Add(await ed.UpsertAsync(baseline));
+			Scenarios.Add(await _scenarios.UpsertAsync(baseline));
 			ScenarioCounts[Plan.Id] = Scenarios.Count;
 		}
 		// Results are keyed by scenario id, so when several stored results share a scenario, the
 		// last one read wins.
-		foreach (ForecastResult result in await ee.GetAsync((ForecastResult result) => result.ForecastPlanId == Plan.Id))
+		foreach (ForecastResult result in await _results.GetAsync((ForecastResult result) => result.ForecastPlanId == Plan.Id))
 		{
 			Results[result.ScenarioId] = result;
 		}
@@ -159,7 +159,7 @@ public sealed partial class ForecastWorkspaceStore
 		EnsureActiveScenario();
 	}
 
-	public async Task CreateOrganisationAsync(string name, string currencyCode, string countryCode, ProfileType profileType = ProfileType.Commercial)
+	public async Task CreateOrganisationAsync(string name, string currencyCode, string countryCode, ProfileType profileType = ProfileType.Business)
 	{
 		Organisation organisation = new Organisation
 		{
@@ -171,7 +171,7 @@ public sealed partial class ForecastWorkspaceStore
 		};
 		// Codes are trimmed and upper-cased with the invariant culture, so " gbp " is stored as
 		// "GBP".
-		Organisations.Add(await eb.UpsertAsync(organisation));
+		Organisations.Add(await _organisations.UpsertAsync(organisation));
 		await SetActiveOrganisationAsync(organisation.Id);
 	}
 
@@ -183,7 +183,7 @@ public sealed partial class ForecastWorkspaceStore
 		organisation.Name = name.Trim();
 		organisation.CurrencyCode = currencyCode.Trim().ToUpperInvariant();
 		organisation.CountryCode = countryCode.Trim().ToUpperInvariant();
-		await eb.UpsertAsync(organisation);
+		await _organisations.UpsertAsync(organisation);
 		if (Organisation.Id == organisationId)
 		{
 			Organisation = organisation;
@@ -198,25 +198,25 @@ public sealed partial class ForecastWorkspaceStore
 			return;
 		}
 		Organisations.RemoveAll((Organisation item) => item.Id == organisationId);
-		await eb.DeleteAsync(organisationId);
+		await _organisations.DeleteAsync(organisationId);
 		// Plans are looked up in storage, not in memory, so archived plans of the organisation are
 		// removed too.
-		List<ForecastPlan> plans = await ec.GetAsync((ForecastPlan plan) => plan.OrganisationId == organisationId);
+		List<ForecastPlan> plans = await _plans.GetAsync((ForecastPlan plan) => plan.OrganisationId == organisationId);
 		using (List<ForecastPlan>.Enumerator enumerator = plans.GetEnumerator())
 		{
 			while (enumerator.MoveNext())
 			{
 				ForecastPlan plan2 = enumerator.Current;
-				await ec.DeleteAsync(plan2.Id);
-				List<ForecastScenario> scenarios = await ed.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == plan2.Id);
+				await _plans.DeleteAsync(plan2.Id);
+				List<ForecastScenario> scenarios = await _scenarios.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == plan2.Id);
 				foreach (ForecastScenario scenario2 in scenarios)
 				{
-					await ed.DeleteAsync(scenario2.Id);
+					await _scenarios.DeleteAsync(scenario2.Id);
 				}
-				List<ForecastResult> results = await ee.GetAsync((ForecastResult result) => result.ForecastPlanId == plan2.Id);
+				List<ForecastResult> results = await _results.GetAsync((ForecastResult result) => result.ForecastPlanId == plan2.Id);
 				foreach (ForecastResult result2 in results)
 				{
-					await ee.DeleteAsync(result2.Id);
+					await _results.DeleteAsync(result2.Id);
 				}
 			}
 		}
@@ -235,7 +235,7 @@ public sealed partial class ForecastWorkspaceStore
 		EnsureOrganisationDefaults();
 		await RefreshAuditEntriesAsync();
 		Plans.Clear();
-		Plans.AddRange(DistinctById(await ec.GetAsync((ForecastPlan plan) => plan.OrganisationId == Organisation.Id && !plan.IsArchived)));
+		Plans.AddRange(DistinctById(await _plans.GetAsync((ForecastPlan plan) => plan.OrganisationId == Organisation.Id && !plan.IsArchived)));
 		DeduplicatePlans();
 		await RefreshScenarioCountsAsync();
 		// An organisation with no live plans gets a new one-year plan starting today, with a zero
@@ -268,14 +268,14 @@ public sealed partial class ForecastWorkspaceStore
 		RemoveDuplicateOneOffComponents(scenario);
 		// Status stays Pending if CalculateAsync throws, which marks the scenario as not
 		// calculated.
-		scenario.RecalculationStatus = RecalculationStatus.Pending;
+		scenario.RecalculationStatus = RecalculationStatus.Dirty;
 		Dictionary<Guid, ForecastResult> results = Results;
 		Guid id = scenario.Id;
 		results[id] = await CalculateAsync(Plan, scenario);
-		scenario.RecalculationStatus = RecalculationStatus.Current;
+		scenario.RecalculationStatus = RecalculationStatus.Clean;
 		scenario.LastCalculatedAt = Results[scenario.Id].CalculatedAt;
-		await ed.UpsertAsync(scenario);
-		await ee.UpsertAsync(Results[scenario.Id]);
+		await _scenarios.UpsertAsync(scenario);
+		await _results.UpsertAsync(Results[scenario.Id]);
 		// Transfers are synchronised only after both the scenario and its result are stored.
 		await SynchroniseCrossProfileTransfersAsync(scenario, Results[scenario.Id]);
 	}
@@ -284,16 +284,16 @@ public sealed partial class ForecastWorkspaceStore
 	{
 		AuditEntries.Clear();
 		// With no audit store, auditing is silently off and the list stays empty.
-		if (ef == null)
+		if (_auditEntries == null)
 		{
 			return;
 		}
-		AuditEntries.AddRange(await ef.GetAsync((AuditEntry entry) => entry.OrganisationId == Organisation.Id && entry.ArchivedAt == null));
+		AuditEntries.AddRange(await _auditEntries.GetAsync((AuditEntry entry) => entry.OrganisationId == Organisation.Id && entry.ArchivedAt == null));
 	}
 
 	private async Task AppendAuditEntryAsync(ForecastScenario scenario, ForecastComponent component, string action, string note)
 	{
-		if (ef == null)
+		if (_auditEntries == null)
 		{
 			return;
 		}
@@ -317,7 +317,7 @@ public sealed partial class ForecastWorkspaceStore
 			Note = note,
 			IsCrossProfile = IsCrossProfileComponent(component)
 		};
-		AuditEntries.Add(await ef.UpsertAsync(entry));
+		AuditEntries.Add(await _auditEntries.UpsertAsync(entry));
 	}
 
 	private static void RemoveDuplicateOneOffComponents(ForecastScenario scenario)
@@ -408,7 +408,7 @@ public sealed partial class ForecastWorkspaceStore
 		{
 			RevenueStreamComponent => amount, 
 			FundingComponent => amount, 
-			OneOffEventComponent oneOff => (oneOff.CashDirection != CashDirection.Income) ? (-amount) : amount, 
+			OneOffEventComponent oneOff => (oneOff.CashDirection != CashDirection.In) ? (-amount) : amount, 
 			_ => -amount, 
 		};
 	}
@@ -419,13 +419,13 @@ public sealed partial class ForecastWorkspaceStore
 		{
 			RevenueStreamComponent => ForecastEventType.Income, 
 			ExpenseStreamComponent => ForecastEventType.Expense, 
-			OneOffEventComponent oneOff => (oneOff.CashDirection != CashDirection.Income) ? ForecastEventType.Expense : ForecastEventType.Income, 
+			OneOffEventComponent oneOff => (oneOff.CashDirection != CashDirection.In) ? ForecastEventType.Expense : ForecastEventType.Income, 
 			FundingComponent => ForecastEventType.Funding, 
 			AssetPurchaseComponent => ForecastEventType.AssetPurchase, 
-			LoanComponent => ForecastEventType.Loan, 
-			TaxLiabilityComponent => ForecastEventType.TaxLiability, 
+			LoanComponent => ForecastEventType.LoanRepayment, 
+			TaxLiabilityComponent => ForecastEventType.Tax, 
 			StaffCostComponent => ForecastEventType.Expense, 
-			_ => ForecastEventType.Other, 
+			_ => ForecastEventType.Expense, 
 		};
 	}
 
@@ -438,6 +438,6 @@ public sealed partial class ForecastWorkspaceStore
 
 	private static bool HasExternalDistribution(ForecastComponent component)
 	{
-		return component.Distributions.Any((PaymentDistribution distribution) => distribution.DistributionType == DistributionType.ExternalOutflow || distribution.TargetOrganisationId.HasValue);
+		return component.Distributions.Any((PaymentDistribution distribution) => distribution.TargetOrganisationId.HasValue);
 	}
 }

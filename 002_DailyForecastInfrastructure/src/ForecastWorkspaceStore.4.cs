@@ -231,7 +231,7 @@ public sealed partial class ForecastWorkspaceStore
                 ReserveVat = source.Assumptions.ReserveVat,
                 ReserveCorporationTax = source.Assumptions.ReserveCorporationTax
             },
-            RecalculationStatus = RecalculationStatus.NeedsRecalculation
+            RecalculationStatus = RecalculationStatus.Dirty
         };
     }
 
@@ -265,7 +265,7 @@ public sealed partial class ForecastWorkspaceStore
         }
 
         // Archived scenarios are excluded from the counts.
-        IReadOnlyList<ForecastScenario> counted = await ed.GetAsync(scenario => scenario.OrganisationId == Organisation.Id && scenario.ArchivedAt == null);
+        IReadOnlyList<ForecastScenario> counted = await _scenarios.GetAsync(scenario => scenario.OrganisationId == Organisation.Id && scenario.ArchivedAt == null);
         foreach (IGrouping<Guid, ForecastScenario> group in counted.Where(scenario => planIds.Contains(scenario.ForecastPlanId)).GroupBy(scenario => scenario.ForecastPlanId))
         {
             // Duplicate stored documents with the same id are counted once.
@@ -291,7 +291,7 @@ public sealed partial class ForecastWorkspaceStore
         }
 
         ForecastScenario baseline = CreateBaselineScenario("Base Forecast", "Baseline scenario.");
-        Scenarios.Add(await ed.UpsertAsync(baseline));
+        Scenarios.Add(await _scenarios.UpsertAsync(baseline));
         ScenarioCounts[Plan.Id] = Scenarios.Count;
         await RecalculateScenarioAsync(baseline);
         EnsureActiveScenario();
@@ -302,7 +302,7 @@ public sealed partial class ForecastWorkspaceStore
         // The organisation's current settings are copied onto the plan before every calculation,
         // so settings changes take effect without editing the plan.
         ConfigurePlanForOrganisation(plan, Organisation);
-        return ea.CalculateAsync(plan, scenario);
+        return _engine.CalculateAsync(plan, scenario);
     }
 
     private static void ConfigurePlanForOrganisation(ForecastPlan plan, Organisation organisation)
@@ -454,7 +454,7 @@ public sealed partial class ForecastWorkspaceStore
 
         // These fixed values replace whatever a non-business profile had stored.
         Organisation.Settings.VatRegistered = false;
-        Organisation.Settings.VatScheme = VatScheme.NotRegistered;
+        Organisation.Settings.VatScheme = VatScheme.None;
         Organisation.Settings.DefaultVatRate = 0m;
         Organisation.Settings.CorporationTaxRate = 0m;
         Organisation.Settings.VatQuarterStartMonth = 1;
@@ -473,14 +473,14 @@ public sealed partial class ForecastWorkspaceStore
         if (profileType == ProfileType.Personal)
         {
             settings.VatRegistered = false;
-            settings.VatScheme = VatScheme.NotRegistered;
+            settings.VatScheme = VatScheme.None;
             settings.DefaultVatRate = 0m;
             settings.CorporationTaxRate = 0m;
             settings.Categories = PersonalDefaultCategories();
             settings.CashAccounts = new List<CashAccount>
             {
-                new() { Name = "Main Current Account", AccountType = CashAccountType.Current, ShowOnDashboard = true, ChartColor = "#696cff" },
-                new() { Name = "Savings Pot", AccountType = CashAccountType.Savings, ShowOnDashboard = true, ChartColor = "#ff9f43" },
+                new() { Name = "Main Current Account", AccountType = CashAccountType.BankAccount, ShowOnDashboard = true, ChartColor = "#696cff" },
+                new() { Name = "Savings Pot", AccountType = CashAccountType.SavingsPot, ShowOnDashboard = true, ChartColor = "#ff9f43" },
                 new() { Name = "Credit Card", AccountType = CashAccountType.CreditCard, ShowOnDashboard = true, ChartColor = "#ff6384" },
                 new() { Name = "Pension", AccountType = CashAccountType.Pension, ChartColor = "#71dd37" }
             };

@@ -10,7 +10,7 @@ public sealed partial class ForecastWorkspaceStore
     /// It returns null only when the list is empty.
     /// </summary>
     private CashAccount? MainBankAccount() =>
-        Organisation.Settings.CashAccounts.FirstOrDefault(account => account.AccountType == CashAccountType.MainOperating)
+        Organisation.Settings.CashAccounts.FirstOrDefault(account => account.AccountType == CashAccountType.BankAccount)
         ?? Organisation.Settings.CashAccounts.FirstOrDefault(account => account.Name.Equals("Main Current Account", StringComparison.OrdinalIgnoreCase))
         ?? Organisation.Settings.CashAccounts.FirstOrDefault();
 
@@ -27,11 +27,11 @@ public sealed partial class ForecastWorkspaceStore
             Organisation.Settings.CashAccounts.Add(new CashAccount
             {
                 Name = "Main Current Account",
-                AccountType = CashAccountType.MainOperating,
+                AccountType = CashAccountType.BankAccount,
                 OpeningBalance = openingBankBalance,
                 IsActive = true,
                 ShowOnDashboard = true,
-                ChartColor = DefaultChartColor(CashAccountType.MainOperating, "Main Current Account")
+                ChartColor = DefaultChartColor(CashAccountType.BankAccount, "Main Current Account")
             });
             return;
         }
@@ -39,7 +39,7 @@ public sealed partial class ForecastWorkspaceStore
         // An existing account found by name or position is promoted to MainOperating and
         // reactivated. This keeps the MainOperating lookup hitting the same account next time.
         mainBank.OpeningBalance = openingBankBalance;
-        mainBank.AccountType = CashAccountType.MainOperating;
+        mainBank.AccountType = CashAccountType.BankAccount;
         mainBank.IsActive = true;
     }
 
@@ -90,8 +90,8 @@ public sealed partial class ForecastWorkspaceStore
             _ => new OneOffEventComponent
             {
                 EventDate = startDate,
-                RepaymentAccountName = oneOffDirection == CashDirection.Outflow ? CleanRepaymentAccountName(repaymentAccountName, accountName) : string.Empty,
-                StopWhenRepaymentAccountCleared = oneOffDirection == CashDirection.Outflow && !string.IsNullOrWhiteSpace(CleanRepaymentAccountName(repaymentAccountName, accountName)) && stopWhenRepaymentAccountCleared,
+                RepaymentAccountName = oneOffDirection == CashDirection.Out ? CleanRepaymentAccountName(repaymentAccountName, accountName) : string.Empty,
+                StopWhenRepaymentAccountCleared = oneOffDirection == CashDirection.Out && !string.IsNullOrWhiteSpace(CleanRepaymentAccountName(repaymentAccountName, accountName)) && stopWhenRepaymentAccountCleared,
                 Amount = Math.Abs(amount),
                 CashDirection = oneOffDirection,
                 AccountName = CleanAccountName(accountName),
@@ -198,8 +198,8 @@ public sealed partial class ForecastWorkspaceStore
     };
 
     private static CashDirection DirectionForType(ForecastComponentType type) => type == ForecastComponentType.RevenueStream
-        ? CashDirection.Inflow
-        : CashDirection.Outflow;
+        ? CashDirection.In
+        : CashDirection.Out;
 
     private static decimal ComponentRawAmount(ForecastComponent component) => component switch
     {
@@ -220,7 +220,7 @@ public sealed partial class ForecastWorkspaceStore
         ExpenseStreamComponent expense => expense.Frequency,
         StaffCostComponent staff => staff.PaymentFrequency,
         LoanComponent loan => loan.RepaymentFrequency,
-        _ => Frequency.None
+        _ => Frequency.OneOff
     };
 
     private static int ComponentPaymentTerms(ForecastComponent component) => component switch
@@ -261,10 +261,10 @@ public sealed partial class ForecastWorkspaceStore
                     AccountType = NormaliseCashAccountType(account, profileType),
                     OpeningBalance = account.OpeningBalance,
                     IsActive = account.IsActive,
-                    ShowOnDashboard = account.ShowOnDashboard || account.AccountType is CashAccountType.TaxReserve or CashAccountType.CorporationTax ||
+                    ShowOnDashboard = account.ShowOnDashboard || account.AccountType is CashAccountType.VatPot or CashAccountType.CorporationTaxPot ||
                         account.Name.Equals("VAT Pot", StringComparison.OrdinalIgnoreCase) ||
                         account.Name.Equals("Corporation Tax Pot", StringComparison.OrdinalIgnoreCase) ||
-                        NormaliseCashAccountType(account, profileType) == CashAccountType.DirectorLoan,
+                        NormaliseCashAccountType(account, profileType) == CashAccountType.DirectorLoanAccount,
                     ChartColor = NormaliseChartColor(account.ChartColor, NormaliseCashAccountType(account, profileType), account.Name)
                 };
             })
@@ -276,16 +276,16 @@ public sealed partial class ForecastWorkspaceStore
         // fallback.
         if (sanitised.Count == 0)
         {
-            sanitised.Add(new CashAccount { Name = "Main Current Account", AccountType = CashAccountType.MainOperating, IsActive = true, ChartColor = DefaultChartColor(CashAccountType.MainOperating, "Main Current Account") });
+            sanitised.Add(new CashAccount { Name = "Main Current Account", AccountType = CashAccountType.BankAccount, IsActive = true, ChartColor = DefaultChartColor(CashAccountType.BankAccount, "Main Current Account") });
         }
 
         // Personal profiles return early, so they get a savings pot but never VAT, corporation tax
         // or director loan pots.
         if (profileType == ProfileType.Personal)
         {
-            if (!sanitised.Any(account => account.AccountType == CashAccountType.Savings))
+            if (!sanitised.Any(account => account.AccountType == CashAccountType.SavingsPot))
             {
-                sanitised.Add(new CashAccount { Name = "Savings Pot", AccountType = CashAccountType.Savings, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.Savings, "Savings Pot") });
+                sanitised.Add(new CashAccount { Name = "Savings Pot", AccountType = CashAccountType.SavingsPot, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.SavingsPot, "Savings Pot") });
             }
 
             return sanitised;
@@ -293,17 +293,17 @@ public sealed partial class ForecastWorkspaceStore
 
         if (!sanitised.Any(account => account.Name.Equals("VAT Pot", StringComparison.OrdinalIgnoreCase)))
         {
-            sanitised.Add(new CashAccount { Name = "VAT Pot", AccountType = CashAccountType.TaxReserve, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.TaxReserve, "VAT Pot") });
+            sanitised.Add(new CashAccount { Name = "VAT Pot", AccountType = CashAccountType.VatPot, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.VatPot, "VAT Pot") });
         }
         if (!sanitised.Any(account => account.Name.Equals("Corporation Tax Pot", StringComparison.OrdinalIgnoreCase)))
         {
-            sanitised.Add(new CashAccount { Name = "Corporation Tax Pot", AccountType = CashAccountType.CorporationTax, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.CorporationTax, "Corporation Tax Pot") });
+            sanitised.Add(new CashAccount { Name = "Corporation Tax Pot", AccountType = CashAccountType.CorporationTaxPot, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.CorporationTaxPot, "Corporation Tax Pot") });
         }
         // Any account already typed DirectorLoan counts, so a differently named director loan
         // account stops the default one from being added.
-        if (!sanitised.Any(account => account.AccountType == CashAccountType.DirectorLoan || account.Name.Equals("Director Loan Account", StringComparison.OrdinalIgnoreCase)))
+        if (!sanitised.Any(account => account.AccountType == CashAccountType.DirectorLoanAccount || account.Name.Equals("Director Loan Account", StringComparison.OrdinalIgnoreCase)))
         {
-            sanitised.Add(new CashAccount { Name = "Director Loan Account", AccountType = CashAccountType.DirectorLoan, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.DirectorLoan, "Director Loan Account") });
+            sanitised.Add(new CashAccount { Name = "Director Loan Account", AccountType = CashAccountType.DirectorLoanAccount, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.DirectorLoanAccount, "Director Loan Account") });
         }
 
         return sanitised;
@@ -329,13 +329,11 @@ public sealed partial class ForecastWorkspaceStore
     {
         return accountType switch
         {
-            CashAccountType.MainOperating => "#696cff",
-            CashAccountType.TaxReserve => "#ab65ff",
-            CashAccountType.CorporationTax => "#ff6384",
-            CashAccountType.DirectorLoan => "#71dd37",
-            CashAccountType.Savings => "#ff9f43",
-            CashAccountType.Expenses => "#ff6384",
-            CashAccountType.Income => "#71dd37",
+            CashAccountType.BankAccount => "#696cff",
+            CashAccountType.VatPot => "#ab65ff",
+            CashAccountType.CorporationTaxPot => "#ff6384",
+            CashAccountType.DirectorLoanAccount => "#71dd37",
+            CashAccountType.SavingsPot => "#ff9f43",
             CashAccountType.Investment => "#03c3ec",
             _ when name.Contains("loan", StringComparison.OrdinalIgnoreCase) => "#ffcf5c",
             _ => "#03c3ec"
@@ -347,21 +345,21 @@ public sealed partial class ForecastWorkspaceStore
         // A personal profile never keeps a business-only type; such accounts become Custom.
         if (profileType == ProfileType.Personal && IsBusinessOnlyAccountType(account.AccountType))
         {
-            return CashAccountType.Custom;
+            return CashAccountType.OtherPot;
         }
 
-        if (account.AccountType != CashAccountType.DirectorLoan)
+        if (account.AccountType != CashAccountType.DirectorLoanAccount)
         {
             return account.AccountType;
         }
 
         // The DirectorLoan type is kept only when the name also looks like a director loan.
         // Otherwise it is downgraded to Custom.
-        return IsDirectorLoanAccountName(account.Name) ? CashAccountType.DirectorLoan : CashAccountType.Custom;
+        return IsDirectorLoanAccountName(account.Name) ? CashAccountType.DirectorLoanAccount : CashAccountType.OtherPot;
     }
 
     private static bool IsBusinessOnlyAccountType(CashAccountType accountType) =>
-        accountType is CashAccountType.TaxReserve or CashAccountType.CorporationTax or CashAccountType.DirectorLoan;
+        accountType is CashAccountType.VatPot or CashAccountType.CorporationTaxPot or CashAccountType.DirectorLoanAccount;
 
     private static bool IsBusinessOnlyAccount(CashAccount account) =>
         IsBusinessOnlyAccountType(account.AccountType) ||

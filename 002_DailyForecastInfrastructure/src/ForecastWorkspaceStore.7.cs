@@ -23,7 +23,7 @@ public sealed partial class ForecastWorkspaceStore
         {
             // The current plan sorts first when it belongs to this organisation; otherwise the
             // oldest unarchived plan becomes the visible one.
-            var targetPlans = (await ec.GetAsync(plan => plan.OrganisationId == target.Id && !plan.IsArchived)).OrderByDescending(plan => plan.Id == Plan.Id).ThenBy(plan => plan.CreatedAt).ToList();
+            var targetPlans = (await _plans.GetAsync(plan => plan.OrganisationId == target.Id && !plan.IsArchived)).OrderByDescending(plan => plan.Id == Plan.Id).ThenBy(plan => plan.CreatedAt).ToList();
             var visibleTargetPlan = targetPlans.FirstOrDefault();
 
             if (visibleTargetPlan is null)
@@ -35,11 +35,11 @@ public sealed partial class ForecastWorkspaceStore
             foreach (var targetPlan in targetPlans.Where(plan => plan.Id == visibleTargetPlan.Id))
             {
                 // Baseline scenarios come first, then oldest.
-                foreach (var targetScenario in (await ed.GetAsync(scenario => scenario.ForecastPlanId == targetPlan.Id && scenario.ArchivedAt == null)).OrderByDescending(scenario => scenario.IsBaseline).ThenBy(scenario => scenario.CreatedAt).ThenBy(scenario => scenario.Name).ToList())
+                foreach (var targetScenario in (await _scenarios.GetAsync(scenario => scenario.ForecastPlanId == targetPlan.Id && scenario.ArchivedAt == null)).OrderByDescending(scenario => scenario.IsBaseline).ThenBy(scenario => scenario.CreatedAt).ThenBy(scenario => scenario.Name).ToList())
                 {
                     // Accounts of type Account come before other types, each group ordered by
                     // name.
-                    targets.AddRange(target.Settings.CashAccounts.Where(account => account.IsActive).OrderByDescending(account => account.AccountType == CashAccountType.Account).ThenBy(account => account.Name).Select(account => new CrossProfileTransferTarget(target.Id, target.Name, targetPlan.Id, targetPlan.Name, targetScenario.Id, targetScenario.Name, account.Id, account.Name, targetScenario.IsBaseline)));
+                    targets.AddRange(target.Settings.CashAccounts.Where(account => account.IsActive).OrderByDescending(account => account.AccountType == CashAccountType.BankAccount).ThenBy(account => account.Name).Select(account => new CrossProfileTransferTarget(target.Id, target.Name, targetPlan.Id, targetPlan.Name, targetScenario.Id, targetScenario.Name, account.Id, account.Name, targetScenario.IsBaseline)));
                 }
             }
         }

@@ -45,7 +45,7 @@ public sealed partial class ForecastWorkspaceStore
 
             // Only unarchived plans count; a profile with none gets nothing copied and nothing
             // cleared.
-            var targetPlans = (await planRepository.GetAsync(
+            var targetPlans = (await _plans.GetAsync(
                     plan => plan.OrganisationId == targetOrganisationId && !plan.IsArchived))
                 .OrderBy(plan => plan.UpdatedAt)
                 .ToList();
@@ -59,7 +59,7 @@ public sealed partial class ForecastWorkspaceStore
 
             // Baseline scenarios sort first, then by oldest update, so any first-match lookup over
             // this list prefers the baseline.
-            var targetScenarios = (await scenarioRepository.GetAsync(
+            var targetScenarios = (await _scenarios.GetAsync(
                     item => targetPlanIds.Contains(item.ForecastPlanId) && item.ArchivedAt == null))
                 .OrderByDescending(item => item.IsBaseline)
                 .ThenBy(item => item.UpdatedAt)
@@ -157,7 +157,7 @@ public sealed partial class ForecastWorkspaceStore
                             StartDate = sourceEvent.Date,
                             EventDate = sourceEvent.Date,
                             Amount = distributedAmount,
-                            CashDirection = CashDirection.Outflow,
+                            CashDirection = CashDirection.Out,
                             AccountName = targetAccount.Name,
                             Bucket = PaymentBucket.Personal,
                             Tags =
@@ -192,7 +192,7 @@ public sealed partial class ForecastWorkspaceStore
                                     StartDate = sourceEvent.Date,
                                     EventDate = sourceEvent.Date,
                                     Amount = distributedAmount,
-                                    CashDirection = CashDirection.Inflow,
+                                    CashDirection = CashDirection.In,
                                     AccountName = directorLoanAccount.Name,
                                     Bucket = PaymentBucket.Personal,
                                     Tags =
@@ -227,13 +227,13 @@ public sealed partial class ForecastWorkspaceStore
                 targetScenario.OpeningBankBalance = targetOrganisation.Settings.CashAccounts
                     .FirstOrDefault(account => account.IsDefault)?.OpeningBalance ?? decimal.Zero;
 
-                var targetResult = await calculationEngine.CalculateAsync(targetPlan, targetScenario);
-                targetScenario.RecalculationStatus = RecalculationStatus.Fresh;
+                var targetResult = await _engine.CalculateAsync(targetPlan, targetScenario);
+                targetScenario.RecalculationStatus = RecalculationStatus.Clean;
                 targetScenario.LastCalculatedAt = targetResult.CalculatedAt;
                 // The scenario is saved before its result, and both carry the same calculation
                 // time.
-                await scenarioRepository.UpsertAsync(targetScenario);
-                await resultRepository.UpsertAsync(targetResult);
+                await _scenarios.UpsertAsync(targetScenario);
+                await _results.UpsertAsync(targetResult);
             }
         }
     }

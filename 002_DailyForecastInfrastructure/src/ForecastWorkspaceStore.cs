@@ -65,67 +65,6 @@ public sealed partial class ForecastWorkspaceStore
     /// </summary>
     public int ScenarioCountForPlan(Guid planId) => Plan?.Id == planId ? Scenarios.Count : ScenarioCounts.GetValueOrDefault(planId);
 
-    public async Task<List<CrossProfileTransferTarget>> GetCrossProfileTransferTargetsAsync(Guid sourceOrganisationId)
-    {
-        var orgs = await _organisations.GetAsync(_ => true);
-        var sourceOrg = orgs.FirstOrDefault(o => o.Id == sourceOrganisationId);
-        // Null when the source organisation is unknown or has no settings; both that and the None
-        // provider type return an empty list before any target is built.
-        var providerType = sourceOrg?.Settings?.CrossProfileDepartmentProvider.Type;
-        if (!providerType.HasValue || providerType.Value == CrossProfileDepartmentProviderType.None)
-            return new List<CrossProfileTransferTarget>();
-
-        var bizOrgs = orgs.Where(o => o.ProfileType == ProfileType.Business).ToList();
-        var stOrg = orgs.FirstOrDefault(o => o.ProfileType == ProfileType.SoleTrader);
-
-        var targets = new List<CrossProfileTransferTarget>();
-
-        void Add(CrossProfileDepartmentProviderType type, string profileName, Organisation? org, string businessIdentifier, string emailAddress, string notificationEmailTemplate, string notificationAppPushTemplate, string department)
-        {
-            if (org is null) return;
-            targets.Add(new()
-            {
-                ProviderType = type,
-                ProfileName = profileName,
-                OrganisationId = org.Id,
-                BusinessIdentifier = businessIdentifier,
-                EmailAddress = emailAddress,
-                NotificationEmailTemplate = notificationEmailTemplate,
-                NotificationAppPushTemplate = notificationAppPushTemplate,
-                Department = department
-            });
-        }
-
-        // The sole-trader profile is skipped when it is the source, so an organisation is never
-        // offered itself as a transfer target; one target is added per department.
-        if (stOrg is not null && sourceOrganisationId != stOrg.Id)
-        {
-            var deptNames = stOrg.Settings?.Departments ?? new List<string>(0);
-            foreach (var dept in deptNames)
-            {
-                // Falls back to the organisation name when no business identifier is set, so the
-                // receiving name is never blank.
-                var receivingName = !string.IsNullOrWhiteSpace(stOrg.Settings?.BusinessIdentifier) ? stOrg.Settings.BusinessIdentifier : stOrg.Name;
-                Add(CrossProfileDepartmentProviderType.SoleTrader, "Sole Trader", stOrg, receivingName, stOrg.PrimaryContact?.Email ?? "", "{0} has received a transfer from {1} with these details: {2}", "FORECAST_TRANSFER|{0}|{1}|{2}", dept);
-            }
-        }
-
-        foreach (var bizOrg in bizOrgs)
-        {
-            var deptNames = bizOrg.Settings?.Departments ?? new List<string>(0);
-            foreach (var dept in deptNames)
-            {
-                // Same self-exclusion as for the sole trader, applied per business organisation; a
-                // business with no departments yields no targets.
-                if (sourceOrganisationId == bizOrg.Id) continue;
-                var receivingName = !string.IsNullOrWhiteSpace(bizOrg.Settings?.BusinessIdentifier) ? bizOrg.Settings.BusinessIdentifier : bizOrg.Name;
-                Add(CrossProfileDepartmentProviderType.Business, "Business", bizOrg, receivingName, bizOrg.PrimaryContact?.Email ?? "", "{0} has received a transfer from {1} with these details: {2}", "FORECAST_TRANSFER|{0}|{1}|{2}", dept);
-            }
-        }
-
-        return targets;
-    }
-
     public void SetActiveScenario(Guid scenarioId)
     {
         if (Scenarios.Any(scenario => scenario.Id == scenarioId))
@@ -239,7 +178,7 @@ public sealed partial class ForecastWorkspaceStore
         Scenarios.Add(clone);
         ScenarioCounts[Plan.Id] = Scenarios.Count;
         Results[clone.Id] = await CalculateAsync(Plan, clone);
-        clone.RecalculationStatus = RecalculationStatus.Completed;
+        clone.RecalculationStatus = RecalculationStatus.Clean;
         clone.LastCalculatedAt = Results[clone.Id].CalculatedAt;
         await _scenarios.UpsertAsync(clone);
         await _results.UpsertAsync(Results[clone.Id]);
@@ -268,14 +207,14 @@ public sealed partial class ForecastWorkspaceStore
                 StartDate = Plan.StartDate,
                 EndDate = Plan.EndDate,
                 OpeningBankBalance = Plan.OpeningBankBalance,
-                RecalculationStatus = RecalculationStatus.Draft
+                RecalculationStatus = RecalculationStatus.Dirty
             };
             Scenarios.Add(scenario);
             ScenarioCounts[Plan.Id] = Scenarios.Count;
         }
         // Marked Completed before the calculation runs; the result's CalculatedAt then becomes
         // LastCalculatedAt.
-        scenario.RecalculationStatus = RecalculationStatus.Completed;
+        scenario.RecalculationStatus = RecalculationStatus.Clean;
         Results[scenario.Id] = await CalculateAsync(Plan, scenario);
         scenario.LastCalculatedAt = Results[scenario.Id].CalculatedAt;
         await _scenarios.UpsertAsync(scenario);
@@ -342,7 +281,7 @@ public sealed partial class ForecastWorkspaceStore
         {
             Name = description.Trim(),
             Description = description.Trim(),
-            Category = string.IsNullOrWhiteSpace(category) ? direction == CashDirection.Inflow ? "Sales" : "Expenses" : category.Trim(),
+            Category = string.IsNullOrWhiteSpace(category) ? direction == CashDirection.In ? "Sales" : "Expenses" : category.Trim(),
             StartDate = date,
             EventDate = date,
             Amount = Math.Abs(amount),
@@ -354,7 +293,7 @@ public sealed partial class ForecastWorkspaceStore
             Notes = notes.Trim(),
             Tags = new() { "ledger" }
         });
-        scenario.RecalculationStatus = RecalculationStatus.Draft;
+        scenario.RecalculationStatus = RecalculationStatus.Dirty;
         await RecalculateScenarioAsync(scenario);
     }
 
@@ -367,7 +306,7 @@ public sealed partial class ForecastWorkspaceStore
         var entry = scenario.Components.OfType<OneOffEventComponent>().First(c => c.Id == entryId);
         entry.Name = description.Trim();
         entry.Description = description.Trim();
-        entry.Category = string.IsNullOrWhiteSpace(category) ? direction == CashDirection.Inflow ? "Sales" : "Expenses" : category.Trim();
+        entry.Category = string.IsNullOrWhiteSpace(category) ? direction == CashDirection.In ? "Sales" : "Expenses" : category.Trim();
         entry.StartDate = date;
         entry.EventDate = date;
         entry.Amount = Math.Abs(amount);
@@ -382,7 +321,7 @@ public sealed partial class ForecastWorkspaceStore
 
     public async Task DeleteLedgerEntryAsync(Guid scenarioId, Guid entryId) => await DeleteComponentAsync(scenarioId, entryId, updateChildren: false);
 
-    public async Task AddComponentAsync(Guid scenarioId, ForecastComponentType type, string name, decimal amount, DateOnly startDate, DateOnly? endDate, Frequency frequency, string category, CashDirection oneOffDirection, int paymentTermsDays, string accountName = "", decimal startingBalance = 0, PaymentBucket bucket = PaymentBucket.Working, bool reserveVatToPot = false, bool reserveTaxToPot = false, string repaymentAccountName = "", bool stopWhenRepaymentAccountCleared = false, List<PaymentDistribution>? distributions = null, bool updateClonedScenarios = false)
+    public async Task AddComponentAsync(Guid scenarioId, ForecastComponentType type, string name, decimal amount, DateOnly startDate, DateOnly? endDate, Frequency frequency, string category, CashDirection oneOffDirection, int paymentTermsDays, string accountName = "", decimal startingBalance = 0, PaymentBucket bucket = PaymentBucket.Business, bool reserveVatToPot = false, bool reserveTaxToPot = false, string repaymentAccountName = "", bool stopWhenRepaymentAccountCleared = false, List<PaymentDistribution>? distributions = null, bool updateClonedScenarios = false)
     {
         var scenario = Scenarios.First(s => s.Id == scenarioId);
         SetActiveScenario(scenario.Id);

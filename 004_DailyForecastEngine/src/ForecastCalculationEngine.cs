@@ -1,5 +1,4 @@
 using DailyForecast.Domain;
-using DailyForecast.Engine.Contracts;
 
 namespace DailyForecast.Engine;
 
@@ -127,7 +126,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             component.Id,
             component.StartDate,
             component.StartingBalance,
-            ForecastEventType.Opening,
+            ForecastEventType.StartingBalance,
             "Starting balance",
             $"{component.Name} starting balance",
             "Starting balance",
@@ -168,7 +167,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
                     component.Id,
                     paymentDate,
                     amount,
-                    ForecastEventType.Revenue,
+                    ForecastEventType.Income,
                     component.Category,
                     component.Name,
                     "Revenue stream",
@@ -350,14 +349,14 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             component,
             paymentDate,
             -Math.Abs(component.PurchaseAmount),
-            ForecastEventType.Asset,
+            ForecastEventType.AssetPurchase,
             "Assets",
             component.Name,
             accountName: component.AccountName);
     }
 
     /// <summary>
-    /// Builds one VAT payment per quarter in which output VAT exceeds input VAT. Sole traders, and
+    /// Builds one VAT payment per quarter in which output VAT exceeds input VAT. Personal profiles, and
     /// plans with no VAT rate, produce none.
     /// </summary>
     private static IEnumerable<ForecastEvent> GenerateVatEvents(
@@ -367,14 +366,14 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         DateOnly rangeStart,
         DateOnly rangeEnd)
     {
-        if (plan.ProfileType == ProfileType.SoleTrader || plan.DefaultVatRate <= 0)
+        if (plan.ProfileType == ProfileType.Personal || plan.DefaultVatRate <= 0)
         {
             return [];
         }
 
         var generated = new List<ForecastEvent>();
         foreach (var quarter in events
-                     .Where(e => e.Type is ForecastEventType.Revenue or ForecastEventType.Expense or ForecastEventType.Asset)
+                     .Where(e => e.Type is ForecastEventType.Income or ForecastEventType.Expense or ForecastEventType.AssetPurchase)
                      .ToList()
                      .GroupBy(e => VatQuarterKey(e.Date, plan.VatQuarterStartMonth)))
         {
@@ -426,7 +425,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         DateOnly rangeStart,
         DateOnly rangeEnd)
     {
-        if (plan.ProfileType == ProfileType.SoleTrader || plan.CorporationTaxRate <= 0)
+        if (plan.ProfileType == ProfileType.Personal || plan.CorporationTaxRate <= 0)
         {
             return [];
         }
@@ -435,12 +434,12 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         foreach (var group in events.GroupBy(e => e.Date.Year))
         {
             var revenue = group
-                .Where(e => e.Bucket == PaymentBucket.Business && e.Type == ForecastEventType.Revenue)
+                .Where(e => e.Bucket == PaymentBucket.Business && e.Type == ForecastEventType.Income)
                 .Sum(e => e.Amount);
             // Loan repayments count as deductible here, and drawings and dividends are excluded.
             var deductible = group
                 .Where(e => e.Bucket == PaymentBucket.Business)
-                .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.Asset or ForecastEventType.LoanRepayment)
+                .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.AssetPurchase or ForecastEventType.LoanRepayment)
                 .Where(e => !IsNonCorporationTaxDeductibleCategory(e.Category))
                 .Sum(e => Math.Abs(e.Amount));
             var profit = revenue - deductible;
@@ -546,8 +545,8 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
                     Year = group.Key.Year,
                     Month = group.Key.Month,
                     OpeningBalance = group.First().OpeningBalance,
-                    Income = monthEvents.Where(e => e.Amount > 0 && e.Type is not ForecastEventType.Transfer and not ForecastEventType.Opening).Sum(e => e.Amount),
-                    Expenses = Math.Abs(monthEvents.Where(e => e.Amount < 0 && !e.IsTaxEvent && e.Type is not ForecastEventType.Transfer and not ForecastEventType.Opening).Sum(e => e.Amount)),
+                    Income = monthEvents.Where(e => e.Amount > 0 && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance).Sum(e => e.Amount),
+                    Expenses = Math.Abs(monthEvents.Where(e => e.Amount < 0 && !e.IsTaxEvent && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance).Sum(e => e.Amount)),
                     TaxPayments = Math.Abs(monthEvents.Where(e => e.IsTaxEvent).Sum(e => e.Amount)),
                     ClosingBalance = group.Last().ClosingBalance
                 };
@@ -590,14 +589,14 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             LowestBalance = lowest?.ClosingBalance ?? scenario.OpeningBankBalance,
             FirstOverdraftDate = firstOverdraft?.Date,
             CashRunwayDays = firstOverdraft is null ? null : firstOverdraft.Date.DayNumber - scenario.StartDate.DayNumber,
-            TotalRevenue = events.Where(e => e.Amount > 0 && e.Type == ForecastEventType.Revenue).Sum(e => e.Amount),
-            TotalExpenses = Math.Abs(events.Where(e => e.Amount < 0 && !e.IsTaxEvent && e.Type is not ForecastEventType.Transfer and not ForecastEventType.Opening).Sum(e => e.Amount)),
+            TotalRevenue = events.Where(e => e.Amount > 0 && e.Type == ForecastEventType.Income).Sum(e => e.Amount),
+            TotalExpenses = Math.Abs(events.Where(e => e.Amount < 0 && !e.IsTaxEvent && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance).Sum(e => e.Amount)),
             TotalTaxPayments = Math.Abs(events.Where(e => e.IsTaxEvent).Sum(e => e.Amount)),
-            TotalVatCollected = events.Where(e => e.Type == ForecastEventType.Revenue).Sum(e => e.VatAmount > 0 ? e.VatAmount : Math.Round(e.Amount * plan.DefaultVatRate / (100 + plan.DefaultVatRate), 2)),
+            TotalVatCollected = events.Where(e => e.Type == ForecastEventType.Income).Sum(e => e.VatAmount > 0 ? e.VatAmount : Math.Round(e.Amount * plan.DefaultVatRate / (100 + plan.DefaultVatRate), 2)),
             VatReserve = events.Where(e => e.Type == ForecastEventType.Transfer && e.Amount > 0 && e.AccountName.Equals("VAT Pot", StringComparison.OrdinalIgnoreCase)).Sum(e => e.Amount),
             CorporationTaxReserve = events.Where(e => e.Type == ForecastEventType.Transfer && e.Amount > 0 && e.AccountName.Equals("Corporation Tax Pot", StringComparison.OrdinalIgnoreCase)).Sum(e => e.Amount),
-            BusinessMovement = events.Where(e => e.Bucket == PaymentBucket.Business && e.Type is not ForecastEventType.Transfer and not ForecastEventType.Opening).Sum(e => e.Amount),
-            PersonalMovement = events.Where(e => e.Bucket == PaymentBucket.Personal && e.Type is not ForecastEventType.Transfer and not ForecastEventType.Opening).Sum(e => e.Amount),
+            BusinessMovement = events.Where(e => e.Bucket == PaymentBucket.Business && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance).Sum(e => e.Amount),
+            PersonalMovement = events.Where(e => e.Bucket == PaymentBucket.Personal && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance).Sum(e => e.Amount),
             Confidence = "Medium"
         };
 
@@ -618,7 +617,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         {
             alerts.Add(new ForecastAlert
             {
-                AlertType = ForecastAlertType.NegativeCash,
+                AlertType = ForecastAlertType.OverdraftRisk,
                 Severity = AlertSeverity.Critical,
                 Date = overdraftDate,
                 Title = "Balance goes below zero",
@@ -638,7 +637,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         {
             alerts.Add(new ForecastAlert
             {
-                AlertType = ForecastAlertType.LowCash,
+                AlertType = ForecastAlertType.LowCashReserve,
                 Severity = AlertSeverity.Warning,
                 Date = lowDay.Date,
                 Title = "Low cash reserve",
@@ -651,7 +650,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         // payments, so the alert list stays bounded.
         alerts.AddRange(events.Where(e => e.IsTaxEvent).Take(8).Select(e => new ForecastAlert
         {
-            AlertType = ForecastAlertType.TaxPaymentDue,
+            AlertType = ForecastAlertType.TaxDue,
             Severity = AlertSeverity.Warning,
             Date = e.Date,
             Title = e.Description,
@@ -661,11 +660,11 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         }));
 
         alerts.AddRange(events
-            .Where(e => e.Amount < -5000 && e.Type is not ForecastEventType.Transfer and not ForecastEventType.Opening)
+            .Where(e => e.Amount < -5000 && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance)
             .Take(8)
             .Select(e => new ForecastAlert
             {
-                AlertType = ForecastAlertType.LargePayment,
+                AlertType = ForecastAlertType.LargePaymentDue,
                 Severity = AlertSeverity.Warning,
                 Date = e.Date,
                 Title = "Large payment due",
@@ -721,14 +720,14 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         var movement = Signed(net, component.CashDirection);
         // The bucket's net excludes VAT. Example: a VAT-inclusive £120 at 20% gives VAT of £20 and
         // a net of £100.
-        var bucketMovement = component.CashDirection == CashDirection.CashIn ? net - vat : -(net - vat);
+        var bucketMovement = component.CashDirection == CashDirection.In ? net - vat : -(net - vat);
 
         yield return Event(
             scenario.Id,
             component.Id,
             effectiveDate,
             movement,
-            component.Tags.Contains("transfer") ? ForecastEventType.Transfer : component.CashDirection == CashDirection.CashIn ? ForecastEventType.Revenue : ForecastEventType.Expense,
+            component.Tags.Contains("transfer") ? ForecastEventType.Transfer : component.CashDirection == CashDirection.In ? ForecastEventType.Income : ForecastEventType.Expense,
             component.Category,
             $"{component.Name} ({component.AccountName})",
             component.ComponentType.ToString(),
@@ -748,7 +747,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         ForecastComponent component,
         IReadOnlyCollection<ForecastEvent> componentEvents)
     {
-        if (plan.ProfileType == ProfileType.SoleTrader)
+        if (plan.ProfileType == ProfileType.Personal)
         {
             return componentEvents;
         }
@@ -802,10 +801,10 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             yield break;
         }
 
-        foreach (var sourceEvent in componentEvents.Where(e => e.IsCashEvent && e.Type is not ForecastEventType.Transfer and not ForecastEventType.Opening && e.Amount != 0))
+        foreach (var sourceEvent in componentEvents.Where(e => e.IsCashEvent && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance && e.Amount != 0))
         {
             if (sourceEvent.Amount > 0
-                && plan.ProfileType == ProfileType.LimitedCompany
+                && plan.ProfileType == ProfileType.Business
                 && component.ReserveVatToPot
                 && plan.DefaultVatRate > 0)
             {
@@ -819,7 +818,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             }
 
             if (sourceEvent.Amount > 0
-                && plan.ProfileType == ProfileType.LimitedCompany
+                && plan.ProfileType == ProfileType.Business
                 && component.ReserveTaxToPot
                 && plan.CorporationTaxRate > 0)
             {
@@ -1047,7 +1046,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         }
 
         var directorLoanAccount = DirectorLoanAccountName(plan);
-        if (plan.ProfileType == ProfileType.LimitedCompany
+        if (plan.ProfileType == ProfileType.Business
             && plan.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount
             && !IsDirectorDrawingsCategory(component.Category)
             && !string.IsNullOrWhiteSpace(directorLoanAccount))
@@ -1191,12 +1190,12 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             Frequency.Weekly => date.AddDays(7),
             Frequency.Monthly => date.AddMonths(1),
             Frequency.Quarterly => date.AddMonths(3),
-            Frequency.Annual => date.AddYears(1),
-            Frequency.TwoYearly => date.AddYears(2),
-            Frequency.ThreeYearly => date.AddYears(3),
-            Frequency.FourYearly => date.AddYears(4),
-            Frequency.FiveYearly => date.AddYears(5),
-            Frequency.TenYearly => date.AddYears(10),
+            Frequency.Annually => date.AddYears(1),
+            Frequency.BiAnnually => date.AddYears(2),
+            Frequency.EveryThreeYears => date.AddYears(3),
+            Frequency.EveryFourYears => date.AddYears(4),
+            Frequency.EveryFiveYears => date.AddYears(5),
+            Frequency.EveryTenYears => date.AddYears(10),
             _ => date.AddMonths(1)
         };
 
@@ -1252,7 +1251,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
 
     private static decimal Signed(decimal amount, CashDirection direction)
     {
-        return direction == CashDirection.CashIn ? Math.Abs(amount) : -Math.Abs(amount);
+        return direction == CashDirection.In ? Math.Abs(amount) : -Math.Abs(amount);
     }
 
     /// <summary>

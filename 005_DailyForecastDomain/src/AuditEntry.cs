@@ -29,4 +29,5 @@ public sealed class AuditEntry : Document
     public bool IsCrossProfile { get; set; }
     public string Category { get; set; } = string.Empty;
     public string Note { get; set; } = string.Empty;
+    public DateTime? ArchivedAt { get; set; }
 }

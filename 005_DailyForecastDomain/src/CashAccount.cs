@@ -30,6 +30,20 @@ namespace DailyForecast.Domain
         public List<CashAccount> CashAccounts { get; set; } = new();
     }
 
+    /// <summary>
+    /// A bank account or pot that forecast events are posted to by name.
+    /// </summary>
+    public sealed class CashAccount
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public string Name { get; set; } = string.Empty;
+        public CashAccountType AccountType { get; set; }
+        public decimal OpeningBalance { get; set; }
+        public bool IsActive { get; set; } = true;
+        public bool ShowOnDashboard { get; set; }
+        public string ChartColor { get; set; } = string.Empty;
+    }
+
     public enum CashAccountType
     {
         BankAccount,

@@ -21,6 +21,36 @@ namespace DailyForecast.Domain
         public ForecastKpis Kpis { get; set; } = new();
     }
 
+    public sealed class DailyCashPosition
+    {
+        public DateOnly Date { get; set; }
+        public decimal OpeningBalance { get; set; }
+        public decimal CashIn { get; set; }
+        public decimal CashOut { get; set; }
+        public decimal ClosingBalance { get; set; }
+        public bool IsOverdrawn => ClosingBalance < 0;
+    }
+
+    public sealed class MonthlyForecastSummary
+    {
+        public int Year { get; set; }
+        public int Month { get; set; }
+        public decimal OpeningBalance { get; set; }
+        public decimal Income { get; set; }
+        public decimal Expenses { get; set; }
+        public decimal TaxPayments { get; set; }
+        public decimal ClosingBalance { get; set; }
+    }
+
+    public sealed class AnnualForecastSummary
+    {
+        public int Year { get; set; }
+        public decimal Income { get; set; }
+        public decimal Expenses { get; set; }
+        public decimal TaxPayments { get; set; }
+        public decimal ClosingBalance { get; set; }
+    }
+
     public sealed class ForecastEvent
     {
         public Guid Id { get; set; } = Guid.NewGuid();

@@ -16,7 +16,7 @@ public sealed class ForecastCalculationService
     }
 
     /// <summary>
-    /// Marks the scenario Running before the engine call and sets Complete or Failed afterwards;
+    /// Marks the scenario Calculating before the engine call and sets Clean or Failed afterwards;
     /// the scenario itself is never saved here, so these status changes persist only if the caller
     /// saves the scenario.
     /// </summary>
@@ -24,9 +24,9 @@ public sealed class ForecastCalculationService
     {
         try
         {
-            scenario.RecalculationStatus = RecalculationStatus.Running;
+            scenario.RecalculationStatus = RecalculationStatus.Calculating;
             var result = await _engine.CalculateAsync(plan, scenario, cancellationToken);
-            scenario.RecalculationStatus = RecalculationStatus.Complete;
+            scenario.RecalculationStatus = RecalculationStatus.Clean;
             scenario.LastCalculatedAt = result.CalculatedAt;
             await _results.UpsertAsync(result, cancellationToken);
             return OperationResult<ForecastResult>.Ok(result);

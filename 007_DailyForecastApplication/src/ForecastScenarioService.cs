@@ -13,21 +13,21 @@ public sealed class ForecastScenarioService
         => _scenarios.GetAsync(scenario => scenario.ForecastPlanId == planId && scenario.ArchivedAt == null, cancellationToken);
 
     /// <summary>
-    /// Any successful save resets the status to Required, so a stored result is treated as stale
+    /// Any successful save resets the status to Dirty, so a stored result is treated as stale
     /// after an edit, even an unchanged one.
     /// </summary>
     public async Task<OperationResult<ForecastScenario>> SaveAsync(ForecastScenario scenario, CancellationToken cancellationToken = default)
     {
         var errors = ValidateScenario(scenario);
         if (errors.Count > 0) return OperationResult<ForecastScenario>.Fail("Scenario validation failed.", errors);
-        scenario.RecalculationStatus = RecalculationStatus.Required;
+        scenario.RecalculationStatus = RecalculationStatus.Dirty;
         var saved = await _scenarios.UpsertAsync(scenario, cancellationToken);
         return OperationResult<ForecastScenario>.Ok(saved);
     }
 
     /// <summary>
     /// Builds a new scenario without copying Id, lock state, archive date or last calculation time;
-    /// it starts unlocked with status Required. No validation runs, so an empty name or a source
+    /// it starts unlocked with status Dirty. No validation runs, so an empty name or a source
     /// with bad dates is saved as given.
     /// </summary>
     public async Task<ForecastScenario> CloneAsync(ForecastScenario source, string name, CancellationToken cancellationToken = default)
@@ -49,7 +49,7 @@ public sealed class ForecastScenarioService
                 ReserveVat = source.Assumptions.ReserveVat,
                 ReserveCorporationTax = source.Assumptions.ReserveCorporationTax
             },
-            RecalculationStatus = RecalculationStatus.Required
+            RecalculationStatus = RecalculationStatus.Dirty
         };
         return await _scenarios.UpsertAsync(clone, cancellationToken);
     }

@@ -64,7 +64,7 @@ public partial class Index
 
     private int MajorPaymentCount => Result.Events.Count(e =>
         e.Amount < -5000m &&
-        e.Type is not (ForecastEventType.InternalMove or ForecastEventType.TaxTransfer));
+        e.Type is not ForecastEventType.Transfer);
 
     /// <summary>
     /// Sorted ascending, so the four largest outflows come first.
@@ -74,8 +74,8 @@ public partial class Index
         .OrderBy(e => e.Amount)
         .Take(4);
 
-    private decimal VatPotBalance => AccountBalance(CashAccountType.VatSavings, "VAT Pot");
-    private decimal CorporationTaxPotBalance => AccountBalance(CashAccountType.CorporationTaxSavings, "Corporation Tax Pot");
+    private decimal VatPotBalance => AccountBalance(CashAccountType.VatPot, "VAT Pot");
+    private decimal CorporationTaxPotBalance => AccountBalance(CashAccountType.CorporationTaxPot, "Corporation Tax Pot");
     private List<AccountDashboardRow> DashboardAccounts => Store.Organisation.Settings.CashAccounts
         .Where(account => account.IsActive && account.ShowOnDashboard)
         .Select(account => new AccountDashboardRow(
@@ -193,7 +193,7 @@ public partial class Index
     {
         await ShowKpiBreakdown(TaxPotLabel,
             $"This is the {TaxPotLabel} balance at the end of the selected scenario: opening {TaxPotLabel} balance plus {TaxName} reserve transfers in, minus any automatic {TaxName} payments routed out of the {TaxPotLabel}.",
-            AccountBreakdownRows(CashAccountType.VatSavings, "VAT Pot"));
+            AccountBreakdownRows(CashAccountType.VatPot, "VAT Pot"));
     }
 
     private async Task ShowVatCollectedBreakdown()
@@ -214,7 +214,7 @@ public partial class Index
     {
         await ShowKpiBreakdown("Corporation tax pot",
             "This is the corporation tax pot balance at the end of the selected scenario: opening pot balance plus tax reserve transfers in.",
-            AccountBreakdownRows(CashAccountType.CorporationTaxSavings, "Corporation Tax Pot"));
+            AccountBreakdownRows(CashAccountType.CorporationTaxPot, "Corporation Tax Pot"));
     }
 
     private async Task ShowKpiBreakdown(string title, string description, IReadOnlyList<KpiBreakdownRow> rows)
@@ -291,15 +291,15 @@ public partial class Index
 
     private string AccountTypeLabel(CashAccountType accountType) => accountType switch
     {
-        CashAccountType.CurrentAccount => "Bank account",
-        CashAccountType.VatSavings => TaxPotLabel,
-        CashAccountType.CorporationTaxSavings => "Corporation tax pot",
-        CashAccountType.SavingsAccount => "Savings pot",
+        CashAccountType.BankAccount => "Bank account",
+        CashAccountType.VatPot => TaxPotLabel,
+        CashAccountType.CorporationTaxPot => "Corporation tax pot",
+        CashAccountType.SavingsPot => "Savings pot",
         CashAccountType.DirectorLoanAccount => "Director loan account",
         CashAccountType.CreditCard => "Credit card",
         CashAccountType.Pension => "Pension",
         CashAccountType.Investment => "Investment",
-        CashAccountType.Other => "Other Account/Pot",
+        CashAccountType.OtherPot => "Other Account/Pot",
         _ => accountType.ToString(),
     };
 

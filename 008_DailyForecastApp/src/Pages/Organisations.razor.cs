@@ -241,7 +241,7 @@ public partial class Organisations : ComponentBase
 
     private void AddAccountDraft()
     {
-        settingsDraft.CashAccounts.Add(new CashAccountDraft { Name = "New Pot", AccountType = CashAccountType.Other, IsActive = true, ShowOnDashboard = true, ChartColor = "#03c3ec" });
+        settingsDraft.CashAccounts.Add(new CashAccountDraft { Name = "New Pot", AccountType = CashAccountType.OtherPot, IsActive = true, ShowOnDashboard = true, ChartColor = "#03c3ec" });
     }
 
     private void RemoveAccountDraft(CashAccountDraft account)

@@ -242,7 +242,7 @@ public partial class Workspace : ComponentBase, IDisposable
             .ThenByDescending(target => target.AccountName.Contains("Current", StringComparison.OrdinalIgnoreCase))
             .ThenBy(target => target.AccountName);
 
-    private bool IsBusinessProfile => Store.Organisation.ProfileType == ProfileType.MultiPerson;
+    private bool IsBusinessProfile => Store.Organisation.ProfileType == ProfileType.Business;
 
     private string SelectedLowBalanceMonthKey
     {
@@ -466,7 +466,7 @@ public partial class Workspace : ComponentBase, IDisposable
     /// other active account is used, and finally the draft's own account.
     /// </summary>
     private string DefaultPaymentAccountName =>
-        ActiveAccounts.FirstOrDefault(account => account.AccountType == CashAccountType.CurrentAccount && !account.Name.Equals(componentDraft.AccountName, StringComparison.OrdinalIgnoreCase))?.Name ??
+        ActiveAccounts.FirstOrDefault(account => account.AccountType == CashAccountType.BankAccount && !account.Name.Equals(componentDraft.AccountName, StringComparison.OrdinalIgnoreCase))?.Name ??
         ActiveAccounts.FirstOrDefault(account => !account.Name.Equals(componentDraft.AccountName, StringComparison.OrdinalIgnoreCase))?.Name ??
         componentDraft.AccountName;
 

@@ -61,7 +61,7 @@ public partial class Workspace : IDisposable
         {
             // An account typed as DirectorLoan wins. The name match is used only when no account
             // has that type.
-            var account = ActiveAccounts.FirstOrDefault(s => s.AccountType == CashAccountType.DirectorLoan)
+            var account = ActiveAccounts.FirstOrDefault(s => s.AccountType == CashAccountType.DirectorLoanAccount)
                           ?? ActiveAccounts.FirstOrDefault(@as => @as.Name.Equals("Director Loan Account", StringComparison.OrdinalIgnoreCase));
 
             if (account is null)
@@ -111,7 +111,7 @@ public partial class Workspace : IDisposable
         ReportRangeEvents
             .Where(e => e.IsCashEvent)
             .Where(e => e.ComponentId != Guid.Empty)
-            .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.UnexpectedExpense or ForecastEventType.DebtRepayment or ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
+            .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
             .GroupBy(e => new
             {
                 Year = e.Date.Year,
@@ -142,7 +142,7 @@ public partial class Workspace : IDisposable
         ReportRangeEvents
             .Where(e => e.IsCashEvent)
             .Where(e => e.ComponentId != Guid.Empty)
-            .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.UnexpectedExpense or ForecastEventType.DebtRepayment or ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
+            .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
             .Where(e => e.Date.Year == row.Year && e.Date.Month == row.Month)
             .Where(e => CategoryLabel(e.Category).Equals(row.Category, StringComparison.OrdinalIgnoreCase))
             .OrderBy(e => e.Date)
@@ -166,7 +166,7 @@ public partial class Workspace : IDisposable
             .Where(e => e.IsCashEvent)
             .Where(e => IsDebtRepaymentCategory(e.Category))
             .Where(e => e.Amount < 0)
-            .Where(e => e.Type is ForecastEventType.DebtRepayment or ForecastEventType.LoanRepayment or ForecastEventType.TransferOut)
+            .Where(e => e.Type is ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
             .Where(e => DebtRepaymentMatchesPaymentTypeFilter(e.ComponentId))
             .OrderBy(e => e.Date)
             .ThenBy(e => e.Description)
@@ -202,7 +202,7 @@ public partial class Workspace : IDisposable
         Result.Events
             .Where(e => e.IsCashEvent)
             .Where(e => e.ComponentId != Guid.Empty)
-            .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.UnexpectedExpense or ForecastEventType.DebtRepayment or ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
+            .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
             .OrderBy(e => e.Date)
             .ThenBy(e => e.Description)
             .Select(e => new CashScheduleItem

@@ -386,7 +386,7 @@ public partial class Workspace : ComponentBase, IDisposable
         var notes = new List<string>();
         if (forecastEvent.IsTaxEvent)
             notes.Add("Tax movement");
-        if (forecastEvent.Type == ForecastEventType.OpeningBalance)
+        if (forecastEvent.Type == ForecastEventType.StartingBalance)
             notes.Add("Opening account/pot balance");
         if (forecastEvent.Type == ForecastEventType.Transfer)
             notes.Add("Account/pot transfer or split");
@@ -525,7 +525,7 @@ public partial class Workspace : ComponentBase, IDisposable
 
         componentDraft = new ComponentDraft
         {
-            Type = ForecastComponentType.RegularInflow,
+            Type = ForecastComponentType.RevenueStream,
             Name = string.Empty,
             Amount = 0m,
             StartingBalance = 0m,
@@ -534,7 +534,7 @@ public partial class Workspace : ComponentBase, IDisposable
             Frequency = Frequency.Monthly,
             Category = Store.Organisation.Settings.Categories.FirstOrDefault() ?? "Sales",
             AccountName = ActiveAccounts.FirstOrDefault()?.Name ?? "Main Current Account",
-            Bucket = PaymentBucket.Revenue,
+            Bucket = PaymentBucket.Business,
             OneOffDirection = CashDirection.Out,
             UpdateClonedScenarios = hasCloneDescendants
         };

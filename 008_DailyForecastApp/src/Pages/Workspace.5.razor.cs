@@ -44,11 +44,11 @@ public partial class Workspace : ComponentBase, IDisposable
 
             // Every payment saved from this form goes to the operating bucket, whatever bucket the
             // draft was loaded with.
-            componentDraft.Bucket = PaymentBucket.Operating;
+            componentDraft.Bucket = PaymentBucket.Business;
             // A one-off has no running balance, and its distributions are kept only when the
             // distribution editor is shown, so hidden rows from an earlier type choice are not
             // saved.
-            if (componentDraft.Type == ForecastComponentType.OneOff)
+            if (componentDraft.Type == ForecastComponentType.OneOffEvent)
             {
                 componentDraft.StartingBalance = 0;
                 if (!ShowDistributionEditor)
@@ -58,7 +58,7 @@ public partial class Workspace : ComponentBase, IDisposable
             }
             // Payment terms and pot reservations are cleared for anything but income, so switching
             // type in the form cannot leave stale values behind.
-            if (componentDraft.Type != ForecastComponentType.Income)
+            if (componentDraft.Type != ForecastComponentType.RevenueStream)
             {
                 componentDraft.PaymentTermsDays = 0;
                 componentDraft.ReserveVatToPot = false;
@@ -110,8 +110,8 @@ public partial class Workspace : ComponentBase, IDisposable
                     componentDraft.Name,
                     componentDraft.Amount,
                     componentDraft.StartDate,
-                    componentDraft.Type == ForecastComponentType.OneOff ? null : componentDraft.EndDate,
-                    componentDraft.Type == ForecastComponentType.OneOff ? Frequency.Weekly : componentDraft.Frequency,
+                    componentDraft.Type == ForecastComponentType.OneOffEvent ? null : componentDraft.EndDate,
+                    componentDraft.Type == ForecastComponentType.OneOffEvent ? Frequency.Weekly : componentDraft.Frequency,
                     componentDraft.Category,
                     componentDraft.OneOffDirection,
                     componentDraft.PaymentTermsDays,
@@ -133,8 +133,8 @@ public partial class Workspace : ComponentBase, IDisposable
                     componentDraft.Name,
                     componentDraft.Amount,
                     componentDraft.StartDate,
-                    componentDraft.Type == ForecastComponentType.OneOff ? null : componentDraft.EndDate,
-                    componentDraft.Type == ForecastComponentType.OneOff ? Frequency.Weekly : componentDraft.Frequency,
+                    componentDraft.Type == ForecastComponentType.OneOffEvent ? null : componentDraft.EndDate,
+                    componentDraft.Type == ForecastComponentType.OneOffEvent ? Frequency.Weekly : componentDraft.Frequency,
                     componentDraft.Category,
                     componentDraft.OneOffDirection,
                     componentDraft.PaymentTermsDays,
@@ -277,7 +277,7 @@ public partial class Workspace : ComponentBase, IDisposable
     {
         return ActiveAccounts
                    .FirstOrDefault(account =>
-                       account.AccountType == CashAccountType.Current &&
+                       account.AccountType == CashAccountType.BankAccount &&
                        !account.Name.Equals(accountName, StringComparison.OrdinalIgnoreCase))
                    ?.Name ??
                ActiveAccounts
@@ -369,7 +369,7 @@ public partial class Workspace : ComponentBase, IDisposable
         // Only income, expense and VAT payment events that come from a component still in the
         // selected scenario can be adjusted; generated rows have an empty ComponentId.
         return row.ComponentId != Guid.Empty &&
-               row.EventType is ForecastEventType.Income or ForecastEventType.Expense or ForecastEventType.VatPayment &&
+               row.EventType is ForecastEventType.Income or ForecastEventType.Expense or ForecastEventType.Tax &&
                SelectedScenario.Components.Any(component => component.Id == row.ComponentId);
     }
 
@@ -479,7 +479,7 @@ public partial class Workspace : ComponentBase, IDisposable
     private bool CanAdjustScheduleItem(CashScheduleItem item)
     {
         return item.ComponentId != Guid.Empty &&
-               item.EventType is ForecastEventType.Income or ForecastEventType.Expense or ForecastEventType.VatPayment &&
+               item.EventType is ForecastEventType.Income or ForecastEventType.Expense or ForecastEventType.Tax &&
                SelectedScenario.Components.Any(component => component.Id == item.ComponentId);
     }
 
@@ -619,7 +619,7 @@ public partial class Workspace : ComponentBase, IDisposable
         // unknown provider gets the SQLite default.
         return provider switch
         {
-            DatabaseProvider.Sqlite => "Data Source=%LOCALAPPDATA%\\DailyForecast\\dailyForecast.db",
+            DatabaseProvider.SQLite => "Data Source=%LOCALAPPDATA%\\DailyForecast\\dailyForecast.db",
             DatabaseProvider.SqlServer => "Server=localhost;Database=dailyForecast;Trusted_Connection=True;TrustServerCertificate=True;",
             DatabaseProvider.MongoDb => "mongodb://localhost:27017",
             _ => "Data Source=%LOCALAPPDATA%\\DailyForecast\\dailyForecast.db"

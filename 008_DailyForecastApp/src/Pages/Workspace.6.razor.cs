@@ -22,7 +22,7 @@ public partial class Workspace : ComponentBase, IDisposable
     private string DebtRepaymentTargetAccount(ForecastEvent repaymentEvent)
         => Result.Events
             .Where(e => e.ComponentId == repaymentEvent.ComponentId && e.Date == repaymentEvent.Date)
-            .Where(e => e.Type == ForecastEventType.DebtBalanceChange && e.Amount > 0)
+            .Where(e => e.Type == ForecastEventType.Transfer && e.Amount > 0)
             .Where(e => !e.AccountName.Equals(repaymentEvent.AccountName, StringComparison.OrdinalIgnoreCase))
             .Select(e => e.AccountName)
             .FirstOrDefault()
@@ -62,15 +62,15 @@ public partial class Workspace : ComponentBase, IDisposable
 
     private string AccountTypeLabel(CashAccountType accountType) => accountType switch
     {
-        CashAccountType.Bank => "Bank account",
-        CashAccountType.Tax => TaxPotLabel,
-        CashAccountType.CorporationTax => "Corporation tax pot",
-        CashAccountType.Savings => "Savings pot",
-        CashAccountType.DirectorLoan => "Director loan account",
+        CashAccountType.BankAccount => "Bank account",
+        CashAccountType.VatPot => TaxPotLabel,
+        CashAccountType.CorporationTaxPot => "Corporation tax pot",
+        CashAccountType.SavingsPot => "Savings pot",
+        CashAccountType.DirectorLoanAccount => "Director loan account",
         CashAccountType.CreditCard => "Credit card",
         CashAccountType.Pension => "Pension",
         CashAccountType.Investment => "Investment",
-        CashAccountType.Other => "Other Account/Pot",
+        CashAccountType.OtherPot => "Other Account/Pot",
         _ => accountType.ToString()
     };
 
@@ -83,9 +83,9 @@ public partial class Workspace : ComponentBase, IDisposable
     /// These account types are skipped first when choosing a default local split target.
     /// </summary>
     private static bool IsBusinessOnlyAccountType(CashAccountType accountType) =>
-        accountType == CashAccountType.Tax ||
-        accountType == CashAccountType.CorporationTax ||
-        accountType == CashAccountType.DirectorLoan;
+        accountType == CashAccountType.VatPot ||
+        accountType == CashAccountType.CorporationTaxPot ||
+        accountType == CashAccountType.DirectorLoanAccount;
 
     /// <summary>
     /// Category names are compared case-insensitively against fixed names, so renaming these
@@ -146,7 +146,7 @@ public partial class Workspace : ComponentBase, IDisposable
         settingsDraft.CashAccounts.Add(new CashAccountDraft
         {
             Name = "New Pot",
-            AccountType = CashAccountType.Other,
+            AccountType = CashAccountType.OtherPot,
             IsActive = true,
             ShowOnDashboard = true,
             ChartColor = "#03c3ec"

@@ -84,7 +84,7 @@ public partial class Workspace : IDisposable
                     row.Amount,
                     row.StartDate,
                     row.Type == ForecastComponentType.OneOffEvent ? null : row.EndDate,
-                    row.Type == ForecastComponentType.OneOffEvent ? Frequency.OneTimeThenStop : row.Frequency,
+                    row.Type == ForecastComponentType.OneOffEvent ? Frequency.OneOff : row.Frequency,
                     row.Category,
                     row.OneOffDirection,
                     row.PaymentTermsDays,
@@ -140,19 +140,19 @@ public partial class Workspace : IDisposable
 
         return new RegularPaymentImportRow
         {
-            Type = ParseEnum(Value("Type"), ForecastComponentType.RegularExpense),
+            Type = ParseEnum(Value("Type"), ForecastComponentType.ExpenseStream),
             Name = Value("Name"),
             Amount = ParseDecimal(Value("Amount")),
             StartingBalance = ParseDecimal(Value("StartingBalance")),
             Category = Value("Category"),
             AccountOrPot = Value("AccountOrPot"),
             PaymentSourceAccount = Value("PaymentSourceAccount"),
-            Bucket = ParseEnum(Value("Bucket"), PaymentBucket.Operating),
+            Bucket = ParseEnum(Value("Bucket"), PaymentBucket.Business),
             StartDate = ParseDate(Value("StartDate")),
             EndDate = ParseOptionalDate(Value("EndDate")),
             Frequency = ParseEnum(Value("Frequency"), Frequency.Monthly),
             PaymentTermsDays = ParseInt(Value("PaymentTermsDays")),
-            OneOffDirection = ParseEnum(Value("OneOffDirection"), CashDirection.CashOut),
+            OneOffDirection = ParseEnum(Value("OneOffDirection"), CashDirection.Out),
             ReserveVatToPot = ParseBool(Value("ReserveVatToPot")),
             ReserveTaxToPot = ParseBool(Value("ReserveTaxToPot")),
             StopWhenRepaid = ParseBool(Value("StopWhenRepaid")),
@@ -193,7 +193,7 @@ public partial class Workspace : IDisposable
         component.StartDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
         component.EndDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? string.Empty,
         ComponentRawFrequency(component).ToString(), ComponentPaymentTerms(component).ToString(CultureInfo.InvariantCulture),
-        component is OneOffEventComponent oneOff ? oneOff.CashDirection.ToString() : CashDirection.CashOut.ToString(),
+        component is OneOffEventComponent oneOff ? oneOff.CashDirection.ToString() : CashDirection.Out.ToString(),
         component.ReserveVatToPot.ToString(), component.ReserveTaxToPot.ToString(), component.StopWhenRepaymentAccountCleared.ToString(),
         FormatDistributions(component.Distributions)
     };

@@ -91,7 +91,7 @@ public partial class Workspace : IDisposable
         {
             RevenueStreamComponent => "money-in-card",
             FundingComponent => "money-in-card",
-            OneOffEventComponent { CashDirection: CashDirection.Inflow } => "money-in-card",
+            OneOffEventComponent { CashDirection: CashDirection.In } => "money-in-card",
             _ => "money-out-card"
         };
 
@@ -104,7 +104,7 @@ public partial class Workspace : IDisposable
         {
             RevenueStreamComponent => 0,
             FundingComponent => 0,
-            OneOffEventComponent { CashDirection: CashDirection.Inflow } => 0,
+            OneOffEventComponent { CashDirection: CashDirection.In } => 0,
             _ => 1
         };
 
@@ -128,7 +128,7 @@ public partial class Workspace : IDisposable
             RevenueStreamComponent c => $"+{Money(c.Amount)}",
             ExpenseStreamComponent c => $"-{Money(c.Amount)}",
             StaffCostComponent c => $"-{Money((c.GrossSalary + c.EmployerNi + c.PensionContribution) / RegularPaymentPageSize)} monthly",
-            OneOffEventComponent c => $"{(c.CashDirection == CashDirection.Inflow ? "+" : "-")}{Money(c.Amount)}",
+            OneOffEventComponent c => $"{(c.CashDirection == CashDirection.In ? "+" : "-")}{Money(c.Amount)}",
             AssetPurchaseComponent c => $"-{Money(c.PurchaseAmount)}",
             FundingComponent c => $"+{Money(c.Amount)}",
             TaxLiabilityComponent c => $"-{Money(c.Amount)}",
@@ -263,13 +263,13 @@ public partial class Workspace : IDisposable
     private static string ComponentTypeClass(ForecastComponent component)
         => component.ComponentType switch
         {
-            ForecastComponentType.Income => "type-income",
-            ForecastComponentType.Expense => "type-expense",
+            ForecastComponentType.RevenueStream => "type-income",
+            ForecastComponentType.ExpenseStream => "type-expense",
             _ => "type-neutral"
         };
 
     private static CashDirection DirectionForType(ForecastComponentType type)
-        => type == ForecastComponentType.Income ? CashDirection.Inflow : CashDirection.Outflow;
+        => type == ForecastComponentType.RevenueStream ? CashDirection.In : CashDirection.Out;
 
     /// <summary>
     /// Scans every event on each call, so the cost grows with components times events for each

@@ -163,11 +163,11 @@ public partial class Workspace : IDisposable
             {
                 var previousType = type;
                 type = value;
-                if (type == ForecastComponentType.Transaction)
+                if (type == ForecastComponentType.OneOffEvent)
                 {
-                    Frequency = Frequency.None;
+                    Frequency = Frequency.OneOff;
                 }
-                else if (previousType == ForecastComponentType.Transaction && Frequency == Frequency.None)
+                else if (previousType == ForecastComponentType.OneOffEvent && Frequency == Frequency.OneOff)
                 {
                     Frequency = Frequency.Monthly;
                 }
@@ -214,7 +214,7 @@ public partial class Workspace : IDisposable
         /// Each new draft gets its own id, so rows can be told apart before they are saved.
         /// </summary>
         public Guid Id { get; set; } = Guid.NewGuid();
-        public DistributionType DistributionType { get; set; } = DistributionType.CashAccount;
+        public DistributionType DistributionType { get; set; } = DistributionType.Percentage;
         public string Name { get; set; } = string.Empty;
         public string AccountName { get; set; } = string.Empty;
         public decimal Value { get; set; }
@@ -233,7 +233,7 @@ public partial class Workspace : IDisposable
         public string PaymentSourceAccount { get; set; } = string.Empty;
         public Frequency Frequency { get; set; } = Frequency.Monthly;
         public PaymentBucket Bucket { get; set; }
-        public CashDirection OneOffDirection { get; set; } = CashDirection.Inflow;
+        public CashDirection OneOffDirection { get; set; } = CashDirection.In;
         public DateOnly StartDate { get; set; }
         public DateOnly? EndDate { get; set; }
         public int PaymentTermsDays { get; set; }
