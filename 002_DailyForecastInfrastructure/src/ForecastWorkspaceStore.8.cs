@@ -9,27 +9,29 @@ namespace DailyForecast.Infrastructure;
 public sealed partial class ForecastWorkspaceStore
 {
     /// <summary>
-    /// Copies each linked-transfer payment in the source result into the chosen scenarios of every
-    /// other active profile, then recalculates and saves only the target scenarios that changed.
+    /// Copies each cross-profile distribution payment in the source result into the chosen scenarios
+    /// of every other allowed profile, then recalculates and saves only the target scenarios that
+    /// changed.
     /// </summary>
-    public async Task PropagateLinkedTransfersAsync(
+    public async Task SynchroniseCrossProfileTransfersAsync(
         ForecastScenario sourceScenario,
         ForecastResult sourceResult)
     {
-        // Only distributions that point at a different profile qualify; a transfer linked back to
-        // this profile is dropped here.
+        // Only distributions that point at a different, allowed profile qualify; a transfer linked
+        // back to this profile is dropped here.
         var sourceEntries = sourceScenario.Components
-            .SelectMany(component => component.PaymentDistributions.Select(distribution => (component, distribution)))
+            .Where(component => component.Enabled)
+            .SelectMany(component => component.Distributions.Select(distribution => (component, distribution)))
             .Where(entry =>
-                entry.distribution.Type == PaymentDistributionType.LinkedTransfer &&
-                entry.distribution.LinkedOrganisationId.HasValue &&
-                entry.distribution.LinkedOrganisationId != Organisation.Id)
+                entry.distribution.TargetOrganisationId.HasValue &&
+                entry.distribution.TargetOrganisationId != Organisation.Id &&
+                IsCrossProfileTransferAllowed(Organisation.Id, entry.distribution.TargetOrganisationId.Value))
             .ToList();
 
         // Ids are collected first and each profile is looked up again inside the loop, so a
         // profile missing at lookup is skipped rather than failing.
         var targetOrganisationIds = Organisations
-            .Where(candidate => candidate.IsActive)
+            .Where(candidate => candidate.Id != Organisation.Id)
             .Select(candidate => candidate.Id)
             .ToList();
 
@@ -68,24 +70,25 @@ public sealed partial class ForecastWorkspaceStore
 
             foreach (var targetScenario in targetScenarios)
             {
-                // Clears every component tagged as coming from this profile, from any source
+                // Clears every generated component tagged as coming from this profile, from any source
                 // scenario, before copying again, so each target scenario ends up holding only the
                 // transfers produced by this run.
                 if (targetScenario.Components.RemoveAll(component =>
-                        component.Tags.Any(tag => tag.StartsWith(CrossProfileTagPrefix(Organisation.Id), StringComparison.OrdinalIgnoreCase))) > 0)
+                        IsGeneratedCrossProfileTransfer(component) &&
+                        component.Tags.Any(tag => tag.StartsWith($"cross-profile:{Organisation.Id:N}:", StringComparison.OrdinalIgnoreCase))) > 0)
                 {
                     changedScenarioIds.Add(targetScenario.Id);
                 }
             }
 
-            foreach (var entry in sourceEntries.Where(entry => entry.distribution.LinkedOrganisationId == targetOrganisationId))
+            foreach (var entry in sourceEntries.Where(entry => entry.distribution.TargetOrganisationId == targetOrganisationId))
             {
-                // The default "Operating" account wins over the default "Current" account; if
-                // neither exists or the chosen one is inactive, this payment is not copied.
+                // The distribution's target account is found by id, then by name; if neither exists
+                // or the chosen one is inactive, this payment is not copied.
                 var targetAccount = targetOrganisation.Settings.CashAccounts.FirstOrDefault(account =>
-                        account.IsDefault && string.Equals(account.Type, "Operating", StringComparison.OrdinalIgnoreCase)) ??
+                        account.Id == entry.distribution.TargetAccountId) ??
                     targetOrganisation.Settings.CashAccounts.FirstOrDefault(account =>
-                        account.IsDefault && string.Equals(account.Type, "Current", StringComparison.OrdinalIgnoreCase));
+                        account.Name.Equals(entry.distribution.AccountName, StringComparison.OrdinalIgnoreCase));
                 if (targetAccount is null || targetAccount.IsActive == false)
                 {
                     continue;
@@ -111,7 +114,10 @@ public sealed partial class ForecastWorkspaceStore
                 {
                     var sourceAccountName = ComponentAccountName(entry.component);
                     var sourceEvents = sourceResult.Events
-                        .Where(sourceEvent => ScenarioResultExtensions.EventMatches(sourceEvent, entry.component.Id, sourceAccountName))
+                        .Where(sourceEvent => sourceEvent.ComponentId == entry.component.Id &&
+                                              sourceEvent.IsCashEvent &&
+                                              sourceEvent.Type != ForecastEventType.Transfer &&
+                                              sourceEvent.AccountName.Equals(sourceAccountName, StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     // A distribution with no matching events in the source result adds nothing and
                     // leaves the scenario's changed flag as it was.
@@ -122,9 +128,8 @@ public sealed partial class ForecastWorkspaceStore
 
                     // Replace any stale clone so the recipient saves see current data.
                     if (destination.Components.RemoveAll(component =>
-                            ((component.Tags.Contains("cross-profile-transfer") &&
-                              component.Tags.Contains(CrossProfileSourceComponentTag(entry.component.Id)) &&
-                              component.Tags.Contains(CrossProfileSourceDistributionTag(entry.distribution.Id))))) > 0)
+                            IsGeneratedCrossProfileTransfer(component) &&
+                            HasCrossProfileSourcePair(component, entry.component.Id, entry.distribution.Id)) > 0)
                     {
                         changedScenarioIds.Add(destination.Id);
                     }
@@ -133,13 +138,15 @@ public sealed partial class ForecastWorkspaceStore
                     {
                         // An event already present in the destination is not added twice, which
                         // matters when cascaded scenarios overlap.
-                        if (destination.Components.Any(component => ComponentMatchesEvent(component, sourceEvent)))
+                        if (destination.Components.Any(component => component is OneOffEventComponent oneOff &&
+                                                                   oneOff.EventDate == sourceEvent.Date &&
+                                                                   HasCrossProfileSourcePair(component, entry.component.Id, entry.distribution.Id)))
                         {
                             continue;
                         }
 
-                        // Payments that come to zero or less are dropped, so only positive
-                        // outflows are copied.
+                        // Payments that come to zero or less are dropped; money paid into the source
+                        // arrives in the target, and a payment out of the source is paid by the target.
                         var distributedAmount = DistributionAmount(entry.distribution, sourceEvent.Amount);
                         if (distributedAmount <= decimal.Zero)
                         {
@@ -157,7 +164,7 @@ public sealed partial class ForecastWorkspaceStore
                             StartDate = sourceEvent.Date,
                             EventDate = sourceEvent.Date,
                             Amount = distributedAmount,
-                            CashDirection = CashDirection.Out,
+                            CashDirection = sourceEvent.Amount > 0 ? CashDirection.In : CashDirection.Out,
                             AccountName = targetAccount.Name,
                             Bucket = PaymentBucket.Personal,
                             Tags =
@@ -176,10 +183,10 @@ public sealed partial class ForecastWorkspaceStore
                             targetOrganisation.ProfileType == ProfileType.Business &&
                             targetOrganisation.Settings.AlwaysRouteCrossProfileTransfersViaDirectorLoanAccount)
                         {
-                            // The first account of type "Director Loan" is used whatever its
-                            // default or active state; without one, only the outflow is recorded.
+                            // The first director loan account is used whatever its active state;
+                            // without one, only the transfer is recorded.
                             var directorLoanAccount = targetOrganisation.Settings.CashAccounts
-                                .FirstOrDefault(account => string.Equals(account.Type, "Director Loan", StringComparison.OrdinalIgnoreCase));
+                                .FirstOrDefault(account => account.AccountType == CashAccountType.DirectorLoanAccount);
                             if (directorLoanAccount is not null)
                             {
                                 // Matching inflow of the same amount, so the money put in shows as
@@ -222,10 +229,10 @@ public sealed partial class ForecastWorkspaceStore
                 // The plan is set up for the target profile before calculation so the result
                 // reflects that profile's settings.
                 ConfigurePlanForOrganisation(targetPlan, targetOrganisation);
-                // The opening balance is reset from the profile's default account each time,
-                // falling back to zero when no default account exists.
+                // The opening balance is reset from the profile's main bank account each time,
+                // falling back to zero when no bank account exists.
                 targetScenario.OpeningBankBalance = targetOrganisation.Settings.CashAccounts
-                    .FirstOrDefault(account => account.IsDefault)?.OpeningBalance ?? decimal.Zero;
+                    .FirstOrDefault(account => account.AccountType == CashAccountType.BankAccount)?.OpeningBalance ?? decimal.Zero;
 
                 var targetResult = await _engine.CalculateAsync(targetPlan, targetScenario);
                 targetScenario.RecalculationStatus = RecalculationStatus.Clean;

@@ -319,7 +319,7 @@ public sealed partial class ForecastWorkspaceStore
         await RecalculateScenarioAsync(scenario);
     }
 
-    public async Task DeleteLedgerEntryAsync(Guid scenarioId, Guid entryId) => await DeleteComponentAsync(scenarioId, entryId, updateChildren: false);
+    public async Task DeleteLedgerEntryAsync(Guid scenarioId, Guid entryId) => await DeleteComponentAsync(scenarioId, entryId, updateClonedScenarios: false);
 
     public async Task AddComponentAsync(Guid scenarioId, ForecastComponentType type, string name, decimal amount, DateOnly startDate, DateOnly? endDate, Frequency frequency, string category, CashDirection oneOffDirection, int paymentTermsDays, string accountName = "", decimal startingBalance = 0, PaymentBucket bucket = PaymentBucket.Business, bool reserveVatToPot = false, bool reserveTaxToPot = false, string repaymentAccountName = "", bool stopWhenRepaymentAccountCleared = false, List<PaymentDistribution>? distributions = null, bool updateClonedScenarios = false)
     {
