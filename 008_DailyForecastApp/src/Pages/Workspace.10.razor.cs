@@ -1,4 +1,3 @@
-using DailyForecast.Application.Services;
 using DailyForecast.Domain;
 using Microsoft.AspNetCore.Components;
 using Radzen;

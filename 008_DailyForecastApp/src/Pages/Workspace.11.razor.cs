@@ -1,13 +1,4 @@
 using System.Text.Json;
-using DailyForecast.App.Components;
-using DailyForecast.Domain.Calculations.Debt;
-using DailyForecast.Domain.Calculations.DirectorLoans;
-using DailyForecast.Domain.Forecasting;
-using DailyForecast.Domain.Importing;
-using DailyForecast.Domain.Imports;
-using DailyForecast.Domain.Models;
-using DailyForecast.Domain.Statements;
-using DailyForecast.Domain.Validation;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;

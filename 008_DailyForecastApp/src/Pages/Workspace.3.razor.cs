@@ -5,8 +5,6 @@ using DailyForecast.Engine;
 using DailyForecast.Domain;
 using Microsoft.AspNetCore.Components;
 using Radzen;
-using DailyForecast.App.Models;
-using DailyForecast.App.Services;
 using DailyForecast.Infrastructure;
 
 namespace DailyForecast.App.Pages;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using DailyForecast.App.Configuration;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -9,10 +8,8 @@ using DailyForecast.Engine;
 using DailyForecast.Application;
 using DailyForecast.Domain;
 using DailyForecast.Infrastructure;
-using DailyForecast.App.Services;
 using DailyForecast.App.Shared;
 using Radzen;
-using DailyForecast.App.Security;
 using SolvoVik.Licensing.Application;
 
 namespace DailyForecast.App.Pages;

@@ -1,7 +1,6 @@
 using DailyForecast.Domain;
 using DailyForecast.Engine;
 using DailyForecast.Infrastructure;
-using DailyForecast.Infrastructure.ActualsInterpretation;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Radzen;
