@@ -26,7 +26,7 @@ namespace DailyForecast.Domain
         public bool AutomaticallyDeductVatPayments { get; set; }
         /// <summary>
         /// With a January quarter start, a quarter ending 31 March with 2 months and day 7 gives a
-        /// payment due on 7 June.
+        /// payment due on 7 May.
         /// </summary>
         public int VatPaymentMonthsAfterQuarterEnd { get; set; } = 2;
         public int VatPaymentDayOfMonth { get; set; } = 7;
