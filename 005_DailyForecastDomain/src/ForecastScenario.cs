@@ -48,5 +48,6 @@ namespace DailyForecast.Domain
         public bool Enabled { get; set; } = true;
         public VatTreatment VatTreatment { get; set; } = new();
         public string Notes { get; set; } = string.Empty;
+        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     }
 }

@@ -475,6 +475,6 @@ public partial class Workspace : ComponentBase, IDisposable
             .Where(e => e.IsCashEvent)
             .Where(e => e.Date >= CashFlowStartDate && e.Date <= CashFlowEndDate)
             .OrderBy(e => e.Date).ThenBy(e => e.Description)
-            .Select(e => new EventLedgerRow(e.Description, Organisation.ResolveCategoryName(Preferences.ChartOfAccounts, e.Category), e.Date, e.Amount, e.Direction is CashDelta.Positive or CashDelta.None ? e.Amount : -e.Amount, e.CashAccountName, e.Note))
+            .Select(EventToLedgerRow)
             .ToList();
 }

@@ -405,8 +405,8 @@ public partial class Workspace : ComponentBase, IDisposable
             notes.Add("Cross-profile deposit edited independently");
 
         var crossProfileNames = component.Distributions
-            .Where(d => !string.IsNullOrWhiteSpace(d.CrossProfileTargetName))
-            .Select(d => d.CrossProfileTargetName!)
+            .Where(d => d.TargetOrganisationId.HasValue)
+            .Select(DistributionTargetText)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         if (crossProfileNames.Count > 0)

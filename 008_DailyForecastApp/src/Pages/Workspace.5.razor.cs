@@ -579,6 +579,7 @@ public partial class Workspace : ComponentBase, IDisposable
     {
         return displayDensity switch
         {
+            "comfortable" => "comfortable",
             _ => DefaultDisplayDensity
         };
     }

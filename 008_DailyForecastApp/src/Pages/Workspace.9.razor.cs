@@ -316,17 +316,6 @@ public partial class Workspace : IDisposable
         public decimal Amount { get; set; }
     }
 
-    private sealed record EventLedgerRow(
-        Guid ComponentId,
-        ForecastEventType EventType,
-        DateOnly Date,
-        string Description,
-        string AccountName,
-        string Category,
-        PaymentBucket Bucket,
-        decimal Amount,
-        decimal ClosingBalance);
-
     private EventLedgerRow EventToLedgerRow(DailyForecast.Domain.ForecastEvent e)
     {
         // Takes the closing balance of the last daily position on or before the event date, so

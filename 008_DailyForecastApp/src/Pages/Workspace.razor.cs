@@ -12,16 +12,6 @@ using Radzen.Blazor;
 
 namespace DailyForecast.App.Pages;
 
-[Route("/scenario")]
-[Route("/components")]
-[Route("/regular-payments")]
-[Route("/timeline")]
-[Route("/cash-flow")]
-[Route("/reports")]
-[Route("/audit-log")]
-[Route("/actuals")]
-[Route("/settings")]
-[Route("/accounts")]
 public partial class Workspace : ComponentBase, IDisposable
 {
     private bool loaded;
@@ -81,16 +71,22 @@ public partial class Workspace : ComponentBase, IDisposable
     /// </summary>
     private static readonly List<string> RegularPaymentXlsHeaders =
     [
-        "Natural Key",
+        "Type",
         "Name",
-        "Kind",
-        "Direction",
         "Amount",
+        "StartingBalance",
+        "Category",
+        "AccountOrPot",
+        "PaymentSourceAccount",
+        "Bucket",
+        "StartDate",
+        "EndDate",
         "Frequency",
-        "Start Date",
-        "End Date",
-        "Fine Print",
-        "Description",
-        "Created By"
+        "PaymentTermsDays",
+        "OneOffDirection",
+        "ReserveVatToPot",
+        "ReserveTaxToPot",
+        "StopWhenRepaid",
+        "Distributions"
     ];
 }
