@@ -97,6 +97,31 @@ public partial class Plans : ComponentBase
         showCreatePlan = false;
     }
 
+    private async Task CreatePlan()
+    {
+        validationErrors = Validate(draft, IsBusinessProfile, TaxName);
+        successMessage = null;
+
+        if (validationErrors.Count > 0)
+        {
+            return;
+        }
+
+        if (editingPlanId is { } planId)
+        {
+            await Store.UpdatePlanAsync(planId, draft.Name, draft.Description, draft.StartDate, draft.EndDate, draft.OpeningBankBalance, draft.DefaultVatRate, draft.CorporationTaxRate);
+            successMessage = $"Updated plan \"{draft.Name.Trim()}\".";
+        }
+        else
+        {
+            var plan = await Store.CreatePlanAsync(draft.Name, draft.Description, draft.StartDate, draft.EndDate, draft.OpeningBankBalance, draft.DefaultVatRate, draft.CorporationTaxRate);
+            successMessage = $"Created plan \"{plan.Name}\".";
+        }
+
+        editingPlanId = null;
+        showCreatePlan = false;
+    }
+
     private void EditPlan(ForecastPlan plan)
     {
         validationErrors.Clear();
