@@ -5,7 +5,7 @@ namespace DailyForecast.WpfHybrid
     /// <summary>
     /// Interaction logic for App.xaml
     /// </summary>
-    public partial class App : Application
+    public partial class App : System.Windows.Application
     {
         private void OnStartup(object sender, StartupEventArgs e)
         {

@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             : shellOptions.HelpUrl;
 
         var aboutWindow = new AboutWindow(licenceState, helpUrl,
-                onChangeLicence: () => Dispatcher.Invoke(() => LicenseKeyMenuItem_Click(this, new RoutedEventArgs())))
+                openLicenceDialog: () => Dispatcher.Invoke(() => LicenseKeyMenuItem_Click(this, new RoutedEventArgs())))
             { Owner = this };
         aboutWindow.ShowDialog();
     }
