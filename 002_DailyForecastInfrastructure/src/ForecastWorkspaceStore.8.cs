@@ -20,7 +20,6 @@ public sealed partial class ForecastWorkspaceStore
         // Only distributions that point at a different, allowed profile qualify; a transfer linked
         // back to this profile is dropped here.
         var sourceEntries = sourceScenario.Components
-            .Where(component => component.Enabled)
             .SelectMany(component => component.Distributions.Select(distribution => (component, distribution)))
             .Where(entry =>
                 entry.distribution.TargetOrganisationId.HasValue &&
@@ -116,7 +115,7 @@ public sealed partial class ForecastWorkspaceStore
                     var sourceEvents = sourceResult.Events
                         .Where(sourceEvent => sourceEvent.ComponentId == entry.component.Id &&
                                               sourceEvent.IsCashEvent &&
-                                              sourceEvent.Type != ForecastEventType.Transfer &&
+                                              sourceEvent.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance &&
                                               sourceEvent.AccountName.Equals(sourceAccountName, StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     // A distribution with no matching events in the source result adds nothing and
@@ -145,8 +144,8 @@ public sealed partial class ForecastWorkspaceStore
                             continue;
                         }
 
-                        // Payments that come to zero or less are dropped; money paid into the source
-                        // arrives in the target, and a payment out of the source is paid by the target.
+                        // Payments that come to zero or less are dropped; what is copied always
+                        // arrives in the target as a deposit, whether the source received or paid it.
                         var distributedAmount = DistributionAmount(entry.distribution, sourceEvent.Amount);
                         if (distributedAmount <= decimal.Zero)
                         {
@@ -164,7 +163,7 @@ public sealed partial class ForecastWorkspaceStore
                             StartDate = sourceEvent.Date,
                             EventDate = sourceEvent.Date,
                             Amount = distributedAmount,
-                            CashDirection = sourceEvent.Amount > 0 ? CashDirection.In : CashDirection.Out,
+                            CashDirection = CashDirection.In,
                             AccountName = targetAccount.Name,
                             Bucket = PaymentBucket.Personal,
                             Tags =
