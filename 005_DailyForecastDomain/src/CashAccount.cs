@@ -4,22 +4,26 @@ using System.Collections.Generic;
 namespace DailyForecast.Domain
 {
     /// <summary>
-    /// Per-organisation defaults; ForecastPlan repeats most of these fields, so a plan holds its
-    /// own copy of the settings.
+    /// Per-organisation defaults; ForecastPlan repeats most of these fields (with the same initial
+    /// values), so a plan holds its own copy of the settings.
     /// </summary>
     public sealed class OrganisationSettings
     {
         public bool VatRegistered { get; set; }
         public VatScheme VatScheme { get; set; }
-        public decimal DefaultVatRate { get; set; }
-        public decimal CorporationTaxRate { get; set; }
-        public int VatQuarterStartMonth { get; set; }
+        public decimal DefaultVatRate { get; set; } = 20;
+        public decimal CorporationTaxRate { get; set; } = 25;
+        public int VatQuarterStartMonth { get; set; } = 1;
         public bool AutomaticallyDeductVatPayments { get; set; }
-        public int VatPaymentMonthsAfterQuarterEnd { get; set; }
-        public int VatPaymentDayOfMonth { get; set; }
-        public int FinancialYearStartMonth { get; set; }
-        public int FinancialYearStartDay { get; set; }
-        public List<string> Categories { get; set; } = new();
+        public int VatPaymentMonthsAfterQuarterEnd { get; set; } = 2;
+        public int VatPaymentDayOfMonth { get; set; } = 7;
+        public int FinancialYearStartMonth { get; set; } = 4;
+        public int FinancialYearStartDay { get; set; } = 1;
+        /// <summary>
+        /// Starts with the business defaults; the store uses a fresh instance's list as those
+        /// defaults.
+        /// </summary>
+        public List<string> Categories { get; set; } = new() { "Sales", "Other Income", "Expenses", "Payroll", "Rent", "Utilities", "Insurance", "Subscriptions", "Bank Fees", "VAT", "Corporation Tax", "Debt Repayment", "Director Drawings", "Dividend Declaration", "Transfer" };
         public List<string> Tags { get; set; } = new();
         public Guid? LastActiveScenarioId { get; set; }
         /// <summary>

@@ -24,9 +24,9 @@ public partial class Workspace : IDisposable
                     new XElement(SpreadsheetNs + "Table",
                         Row(headers),
                         SelectedScenario.Components.Select(component => Row(RegularPaymentXlsValues(component)))))));
-        using var writer = new StringWriter(CultureInfo.InvariantCulture);
-        document.Save(writer);
-        return writer.ToString();
+        // A StringWriter would declare utf-16 while the file is sent as utf-8, so the declaration
+        // is written as built.
+        return document.Declaration + Environment.NewLine + document.ToString();
     }
 
     private async Task ImportRegularPaymentsXls(InputFileChangeEventArgs args)
