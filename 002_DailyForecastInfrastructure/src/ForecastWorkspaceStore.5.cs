@@ -63,8 +63,9 @@ public sealed partial class ForecastWorkspaceStore
         bool stopWhenRepaymentAccountCleared,
         List<PaymentDistribution> distributions)
     {
-        // Any type other than revenue or expense is built as a one-off event. Amounts are stored
-        // as absolute values; a one-off carries its sign in CashDirection instead.
+        // Each type gets its own component, with the amount in the field that ComponentRawAmount
+        // reads back (a staff cost takes the monthly figure). Amounts are stored as absolute
+        // values; a one-off carries its sign in CashDirection instead.
         ForecastComponent component = type switch
         {
             ForecastComponentType.RevenueStream => new RevenueStreamComponent
@@ -86,6 +87,40 @@ public sealed partial class ForecastWorkspaceStore
                 Frequency = frequency,
                 PaymentDayOfMonth = startDate.Day,
                 SupplierPaymentTermsDays = Math.Max(0, paymentTermsDays)
+            },
+            ForecastComponentType.StaffCost => new StaffCostComponent
+            {
+                AccountName = CleanAccountName(accountName),
+                GrossSalary = Math.Abs(amount) * 12m,
+                PaymentFrequency = frequency,
+                PaymentDayOfMonth = startDate.Day
+            },
+            ForecastComponentType.Loan => new LoanComponent
+            {
+                AccountName = CleanAccountName(accountName),
+                RepaymentAmount = Math.Abs(amount),
+                RepaymentFrequency = frequency,
+                RepaymentStartDate = startDate,
+                TermMonths = endDate is { } loanEnd ? Math.Max(0, (loanEnd.Year - startDate.Year) * 12 + loanEnd.Month - startDate.Month + 1) : 0
+            },
+            ForecastComponentType.AssetPurchase => new AssetPurchaseComponent
+            {
+                AccountName = CleanAccountName(accountName),
+                PurchaseAmount = Math.Abs(amount),
+                PurchaseDate = startDate,
+                PaymentTermsDays = Math.Max(0, paymentTermsDays)
+            },
+            ForecastComponentType.Funding => new FundingComponent
+            {
+                AccountName = CleanAccountName(accountName),
+                Amount = Math.Abs(amount),
+                ReceivedDate = startDate
+            },
+            ForecastComponentType.TaxLiability => new TaxLiabilityComponent
+            {
+                AccountName = CleanAccountName(accountName),
+                Amount = Math.Abs(amount),
+                DueDate = startDate
             },
             _ => new OneOffEventComponent
             {
