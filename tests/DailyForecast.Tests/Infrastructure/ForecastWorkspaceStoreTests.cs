@@ -155,7 +155,7 @@ public sealed class ForecastWorkspaceStoreTests
     [InlineData(ForecastComponentType.AssetPurchase, typeof(AssetPurchaseComponent), ForecastEventType.AssetPurchase, -250)]
     [InlineData(ForecastComponentType.Funding, typeof(FundingComponent), ForecastEventType.Funding, 250)]
     [InlineData(ForecastComponentType.TaxLiability, typeof(TaxLiabilityComponent), ForecastEventType.Tax, -250)]
-    public async Task AddComponent_BuildsEachKindAsItselfWithItsEventOnTheStartDate(ForecastComponentType type, Type componentClass, ForecastEventType eventType, decimal amount)
+    public async Task AddAndUpdateComponent_BuildEachKindAsItselfWithItsEventOnTheStartDate(ForecastComponentType type, Type componentClass, ForecastEventType eventType, decimal amount)
     {
         using var db = new TempSqliteWorkspace();
         var store = await db.StartStoreAsync();
@@ -165,6 +165,9 @@ public sealed class ForecastWorkspaceStoreTests
         Assert.IsType(componentClass, component);
         var first = (await db.StoredResultAsync(store.ActiveScenarioId)).Events.Where(e => e.ComponentId == component.Id).OrderBy(e => e.Date).First();
         Assert.Equal((day, eventType, amount), (first.Date, first.Type, first.Amount));
+        await store.UpdateComponentAsync(store.ActiveScenarioId, component.Id, type, "Kind", 300m, day.AddMonths(1), day.AddMonths(2), Frequency.Monthly, "Other", CashDirection.Out, 0);
+        var moved = (await db.StoredResultAsync(store.ActiveScenarioId)).Events.Where(e => e.ComponentId == component.Id).OrderBy(e => e.Date).First();
+        Assert.Equal((day.AddMonths(1), amount / 250m * 300m), (moved.Date, moved.Amount));
     }
 
     /// <summary>A business profile allowed to transfer to a personal profile, with the business active.</summary>
