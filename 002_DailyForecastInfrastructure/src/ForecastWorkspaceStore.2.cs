@@ -108,35 +108,9 @@ public sealed partial class ForecastWorkspaceStore
                 oneOff.RepaymentAccountName = oneOffDirection == CashDirection.Out ? CleanRepaymentAccountName(repaymentAccountName, accountName) : string.Empty;
                 oneOff.StopWhenRepaymentAccountCleared = !string.IsNullOrWhiteSpace(oneOff.RepaymentAccountName) && stopWhenRepaymentAccountCleared;
                 break;
-            // The other kinds take the same fields CreateComponent gives them.
-            case StaffCostComponent staff:
-                staff.AccountName = CleanAccountName(accountName);
-                staff.GrossSalary = Math.Abs(amount) * 12m;
-                staff.PaymentFrequency = frequency;
-                staff.PaymentDayOfMonth = startDate.Day;
-                break;
-            case LoanComponent loan:
-                loan.AccountName = CleanAccountName(accountName);
-                loan.RepaymentAmount = Math.Abs(amount);
-                loan.RepaymentFrequency = frequency;
-                loan.RepaymentStartDate = startDate;
-                loan.TermMonths = endDate is { } loanEnd ? Math.Max(0, (loanEnd.Year - startDate.Year) * 12 + loanEnd.Month - startDate.Month + 1) : 0;
-                break;
-            case AssetPurchaseComponent asset:
-                asset.AccountName = CleanAccountName(accountName);
-                asset.PurchaseAmount = Math.Abs(amount);
-                asset.PurchaseDate = startDate;
-                asset.PaymentTermsDays = Math.Max(0, paymentTermsDays);
-                break;
-            case FundingComponent funding:
-                funding.AccountName = CleanAccountName(accountName);
-                funding.Amount = Math.Abs(amount);
-                funding.ReceivedDate = startDate;
-                break;
-            case TaxLiabilityComponent tax:
-                tax.AccountName = CleanAccountName(accountName);
-                tax.Amount = Math.Abs(amount);
-                tax.DueDate = startDate;
+            default:
+                // The other kinds take the same fields CreateComponent gives them.
+                SetKindFields(component, amount, startDate, endDate, frequency, paymentTermsDays, accountName);
                 break;
         }
         await AppendAuditEntryAsync(scenario, component, "Updated", "Updated regular payment");

@@ -63,9 +63,9 @@ public sealed partial class ForecastWorkspaceStore
         bool stopWhenRepaymentAccountCleared,
         List<PaymentDistribution> distributions)
     {
-        // Each type gets its own component, with the amount in the field that ComponentRawAmount
-        // reads back (a staff cost takes the monthly figure). Amounts are stored as absolute
-        // values; a one-off carries its sign in CashDirection instead.
+        // Each type gets its own component; SetKindFields fills the kinds other than revenue,
+        // expense and one-off. Amounts are stored as absolute values; a one-off carries its sign
+        // in CashDirection instead.
         ForecastComponent component = type switch
         {
             ForecastComponentType.RevenueStream => new RevenueStreamComponent
@@ -88,40 +88,11 @@ public sealed partial class ForecastWorkspaceStore
                 PaymentDayOfMonth = startDate.Day,
                 SupplierPaymentTermsDays = Math.Max(0, paymentTermsDays)
             },
-            ForecastComponentType.StaffCost => new StaffCostComponent
-            {
-                AccountName = CleanAccountName(accountName),
-                GrossSalary = Math.Abs(amount) * 12m,
-                PaymentFrequency = frequency,
-                PaymentDayOfMonth = startDate.Day
-            },
-            ForecastComponentType.Loan => new LoanComponent
-            {
-                AccountName = CleanAccountName(accountName),
-                RepaymentAmount = Math.Abs(amount),
-                RepaymentFrequency = frequency,
-                RepaymentStartDate = startDate,
-                TermMonths = endDate is { } loanEnd ? Math.Max(0, (loanEnd.Year - startDate.Year) * 12 + loanEnd.Month - startDate.Month + 1) : 0
-            },
-            ForecastComponentType.AssetPurchase => new AssetPurchaseComponent
-            {
-                AccountName = CleanAccountName(accountName),
-                PurchaseAmount = Math.Abs(amount),
-                PurchaseDate = startDate,
-                PaymentTermsDays = Math.Max(0, paymentTermsDays)
-            },
-            ForecastComponentType.Funding => new FundingComponent
-            {
-                AccountName = CleanAccountName(accountName),
-                Amount = Math.Abs(amount),
-                ReceivedDate = startDate
-            },
-            ForecastComponentType.TaxLiability => new TaxLiabilityComponent
-            {
-                AccountName = CleanAccountName(accountName),
-                Amount = Math.Abs(amount),
-                DueDate = startDate
-            },
+            ForecastComponentType.StaffCost => new StaffCostComponent(),
+            ForecastComponentType.Loan => new LoanComponent(),
+            ForecastComponentType.AssetPurchase => new AssetPurchaseComponent(),
+            ForecastComponentType.Funding => new FundingComponent(),
+            ForecastComponentType.TaxLiability => new TaxLiabilityComponent(),
             _ => new OneOffEventComponent
             {
                 EventDate = startDate,
@@ -135,6 +106,8 @@ public sealed partial class ForecastWorkspaceStore
                 VatRate = 0m
             }
         };
+
+        SetKindFields(component, amount, startDate, endDate, frequency, paymentTermsDays, accountName);
 
         // A new component keeps the Id its constructor gives it; an existing one keeps its Id so
         // it can be updated in place.
@@ -156,6 +129,47 @@ public sealed partial class ForecastWorkspaceStore
         component.Distributions = SanitiseDistributions(distributions);
         component.Tags = ComponentTags(type);
         return component;
+    }
+
+    /// <summary>
+    /// Sets the fields of a staff cost, loan, asset purchase, funding or tax liability from the
+    /// form's values: the amount goes where ComponentRawAmount reads it back (a staff cost takes
+    /// the monthly figure), the start date is the kind's own date. Other kinds are left alone.
+    /// </summary>
+    private void SetKindFields(ForecastComponent component, decimal amount, DateOnly startDate, DateOnly? endDate, Frequency frequency, int paymentTermsDays, string accountName)
+    {
+        switch (component)
+        {
+            case StaffCostComponent staff:
+                staff.AccountName = CleanAccountName(accountName);
+                staff.GrossSalary = Math.Abs(amount) * 12m;
+                staff.PaymentFrequency = frequency;
+                staff.PaymentDayOfMonth = startDate.Day;
+                break;
+            case LoanComponent loan:
+                loan.AccountName = CleanAccountName(accountName);
+                loan.RepaymentAmount = Math.Abs(amount);
+                loan.RepaymentFrequency = frequency;
+                loan.RepaymentStartDate = startDate;
+                loan.TermMonths = endDate is { } loanEnd ? Math.Max(0, (loanEnd.Year - startDate.Year) * 12 + loanEnd.Month - startDate.Month + 1) : 0;
+                break;
+            case AssetPurchaseComponent asset:
+                asset.AccountName = CleanAccountName(accountName);
+                asset.PurchaseAmount = Math.Abs(amount);
+                asset.PurchaseDate = startDate;
+                asset.PaymentTermsDays = Math.Max(0, paymentTermsDays);
+                break;
+            case FundingComponent funding:
+                funding.AccountName = CleanAccountName(accountName);
+                funding.Amount = Math.Abs(amount);
+                funding.ReceivedDate = startDate;
+                break;
+            case TaxLiabilityComponent tax:
+                tax.AccountName = CleanAccountName(accountName);
+                tax.Amount = Math.Abs(amount);
+                tax.DueDate = startDate;
+                break;
+        }
     }
 
     private ForecastComponent CloneComponentForPropagation(ForecastComponent source)
