@@ -1,15 +1,12 @@
 using System.Net;
-using System.Text.Json;
 using Bunit;
 using DailyForecast.App.Licensing;
 using DailyForecast.App.Pages;
 using DailyForecast.App.Shared;
 using DailyForecast.Domain;
-using DailyForecast.Engine;
 using DailyForecast.Infrastructure;
 using DailyForecast.Tests.Infrastructure;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Radzen;
 using Radzen.Blazor;
@@ -17,44 +14,16 @@ using Radzen.Blazor;
 namespace DailyForecast.Tests.Pages;
 
 /// <summary>Dashboard, Profiles, Plans, the navigation menu and the account movement dialog, rendered by bUnit over the real store on a temp SQLite file.</summary>
-public sealed class PagesTests : IDisposable
+public sealed class PagesTests : BunitStoreContext
 {
-    private readonly TempSqliteWorkspace db = new();
-    private readonly BunitContext ctx = new();
-    private readonly ForecastWorkspaceStore store;
     private readonly List<HttpRequestMessage> requests = [];
 
-    public PagesTests()
-    {
-        store = new ForecastWorkspaceStore(new ForecastCalculationEngine(), db.Repository<Organisation>(), db.Repository<ForecastPlan>(),
-            db.Repository<ForecastScenario>(), db.Repository<ForecastResult>(), db.Repository<AuditEntry>());
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.JSInterop.Setup<Radzen.Blazor.Rendering.Rect>("Radzen.createChart", _ => true).SetResult(new Radzen.Blazor.Rendering.Rect { Width = 600, Height = 300 });
-        ctx.Services.AddRadzenComponents();
-        ctx.Services.AddSingleton(store);
-        ctx.Services.AddSingleton(new ApplicationPreferencesStore(db.Repository<ApplicationPreferences>()));
-        Licence();
-    }
-
-    public void Dispose()
-    {
-        ctx.Dispose();
-        db.Dispose();
-    }
+    public PagesTests() => Licence();
 
     /// <summary>The real licence and promotion services: an entitlement with these features (none: no entitlement), and an optional licensing API address whose requests are recorded.</summary>
     private void Licence(string? model = null, string? apiBaseUrl = null, params (string Key, object Value)[] features)
     {
-        var entitlement = model is null ? null : JsonSerializer.Serialize(new
-        {
-            productCode = "DAILYFORECAST", planName = "Starter", licenceModel = model, status = 0,
-            offlineGraceExpiresAtUtc = DateTime.UtcNow.AddDays(1), features = features.ToDictionary(f => f.Key, f => f.Value)
-        });
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Licensing:Desktop:EntitlementJson"] = entitlement,
-            ["Licensing:ApiBaseUrl"] = apiBaseUrl,
-        }).Build();
+        var configuration = LicenceConfiguration(model, apiBaseUrl, features);
         ctx.Services.AddSingleton<ILicenceFeatureService>(new LicenceFeatureService(configuration));
         ctx.Services.AddSingleton(new PromotionClient(new HttpClient(new RecordingHandler(requests)), configuration));
     }

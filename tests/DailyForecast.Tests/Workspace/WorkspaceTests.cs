@@ -1,13 +1,10 @@
-using System.Text.Json;
 using Bunit;
 using DailyForecast.App.Licensing;
 using DailyForecast.App.Pages;
 using DailyForecast.Domain;
-using DailyForecast.Engine;
 using DailyForecast.Infrastructure;
 using DailyForecast.Tests.Infrastructure;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Radzen;
 using Radzen.Blazor;
@@ -16,43 +13,18 @@ namespace DailyForecast.Tests.Workspace;
 
 /// <summary>Jobs of the Workspace page: the real page rendered by bUnit over the real store on a temp SQLite file.</summary>
 [Collection(nameof(LocalApplicationDataCollection))]
-public sealed class WorkspaceTests : IDisposable
+public sealed class WorkspaceTests : BunitStoreContext
 {
-    private readonly TempSqliteWorkspace db = new();
-    private readonly BunitContext ctx = new();
-    private readonly ForecastWorkspaceStore store;
-
     public WorkspaceTests()
     {
-        store = new ForecastWorkspaceStore(new ForecastCalculationEngine(), db.Repository<Organisation>(), db.Repository<ForecastPlan>(),
-            db.Repository<ForecastScenario>(), db.Repository<ForecastResult>(), db.Repository<AuditEntry>());
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.JSInterop.Setup<Radzen.Blazor.Rendering.Rect>("Radzen.createChart", _ => true).SetResult(new Radzen.Blazor.Rendering.Rect { Width = 600, Height = 300 });
-        ctx.Services.AddRadzenComponents();
-        ctx.Services.AddSingleton(store);
-        ctx.Services.AddSingleton(new ApplicationPreferencesStore(db.Repository<ApplicationPreferences>()));
         ctx.Services.AddSingleton(new DatabaseSettingsStore(new DatabaseProviderOptions { ConnectionString = $"Data Source={db.FilePath}" }));
         ctx.Services.AddSingleton(new AuthenticationSettingsStore(new AuthenticationSettingsOptions()));
         Licence();
     }
 
-    public void Dispose()
-    {
-        ctx.Dispose();
-        db.Dispose();
-    }
-
     /// <summary>The real licence service, given an entitlement with these features (none: no entitlement).</summary>
     private void Licence(params (string Key, object Value)[] features)
-    {
-        var entitlement = features.Length == 0 ? null : JsonSerializer.Serialize(new
-        {
-            productCode = "DAILYFORECAST", planName = "Starter", licenceModel = "Subscription", status = 0,
-            offlineGraceExpiresAtUtc = DateTime.UtcNow.AddDays(1), features = features.ToDictionary(f => f.Key, f => f.Value)
-        });
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Licensing:Desktop:EntitlementJson"] = entitlement }).Build();
-        ctx.Services.AddSingleton<ILicenceFeatureService>(new LicenceFeatureService(configuration));
-    }
+        => ctx.Services.AddSingleton<ILicenceFeatureService>(new LicenceFeatureService(LicenceConfiguration(features.Length == 0 ? null : "Subscription", null, features)));
 
     private IRenderedComponent<App.Pages.Workspace> Open(string route)
     {
