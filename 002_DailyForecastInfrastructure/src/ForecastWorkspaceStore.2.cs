@@ -108,10 +108,6 @@ public sealed partial class ForecastWorkspaceStore
                 oneOff.RepaymentAccountName = oneOffDirection == CashDirection.Out ? CleanRepaymentAccountName(repaymentAccountName, accountName) : string.Empty;
                 oneOff.StopWhenRepaymentAccountCleared = !string.IsNullOrWhiteSpace(oneOff.RepaymentAccountName) && stopWhenRepaymentAccountCleared;
                 break;
-            default:
-                // The other kinds take the same fields CreateComponent gives them.
-                SetKindFields(component, amount, startDate, endDate, frequency, paymentTermsDays, accountName);
-                break;
         }
         await AppendAuditEntryAsync(scenario, component, "Updated", "Updated regular payment");
         await RecalculateScenarioAsync(scenario);

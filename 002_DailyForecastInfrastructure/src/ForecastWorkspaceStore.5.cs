@@ -5,7 +5,7 @@ namespace DailyForecast.Infrastructure;
 public sealed partial class ForecastWorkspaceStore
 {
     /// <summary>
-    /// The main account is chosen in this order: the first account typed MainOperating, then the
+    /// The main account is chosen in this order: the first account typed BankAccount, then the
     /// first account named "Main Current Account" in any case, then the first account of any kind.
     /// It returns null only when the list is empty.
     /// </summary>
@@ -36,8 +36,8 @@ public sealed partial class ForecastWorkspaceStore
             return;
         }
 
-        // An existing account found by name or position is promoted to MainOperating and
-        // reactivated. This keeps the MainOperating lookup hitting the same account next time.
+        // An existing account found by name or position is promoted to BankAccount and
+        // reactivated. This keeps the BankAccount lookup hitting the same account next time.
         mainBank.OpeningBalance = openingBankBalance;
         mainBank.AccountType = CashAccountType.BankAccount;
         mainBank.IsActive = true;
@@ -63,9 +63,8 @@ public sealed partial class ForecastWorkspaceStore
         bool stopWhenRepaymentAccountCleared,
         List<PaymentDistribution> distributions)
     {
-        // Each type gets its own component; SetKindFields fills the kinds other than revenue,
-        // expense and one-off. Amounts are stored as absolute values; a one-off carries its sign
-        // in CashDirection instead.
+        // Any type other than revenue or expense is built as a one-off event. Amounts are stored
+        // as absolute values; a one-off carries its sign in CashDirection instead.
         ForecastComponent component = type switch
         {
             ForecastComponentType.RevenueStream => new RevenueStreamComponent
@@ -88,11 +87,6 @@ public sealed partial class ForecastWorkspaceStore
                 PaymentDayOfMonth = startDate.Day,
                 SupplierPaymentTermsDays = Math.Max(0, paymentTermsDays)
             },
-            ForecastComponentType.StaffCost => new StaffCostComponent(),
-            ForecastComponentType.Loan => new LoanComponent(),
-            ForecastComponentType.AssetPurchase => new AssetPurchaseComponent(),
-            ForecastComponentType.Funding => new FundingComponent(),
-            ForecastComponentType.TaxLiability => new TaxLiabilityComponent(),
             _ => new OneOffEventComponent
             {
                 EventDate = startDate,
@@ -106,8 +100,6 @@ public sealed partial class ForecastWorkspaceStore
                 VatRate = 0m
             }
         };
-
-        SetKindFields(component, amount, startDate, endDate, frequency, paymentTermsDays, accountName);
 
         // A new component keeps the Id its constructor gives it; an existing one keeps its Id so
         // it can be updated in place.
@@ -129,47 +121,6 @@ public sealed partial class ForecastWorkspaceStore
         component.Distributions = SanitiseDistributions(distributions);
         component.Tags = ComponentTags(type);
         return component;
-    }
-
-    /// <summary>
-    /// Sets the fields of a staff cost, loan, asset purchase, funding or tax liability from the
-    /// form's values: the amount goes where ComponentRawAmount reads it back (a staff cost takes
-    /// the monthly figure), the start date is the kind's own date. Other kinds are left alone.
-    /// </summary>
-    private void SetKindFields(ForecastComponent component, decimal amount, DateOnly startDate, DateOnly? endDate, Frequency frequency, int paymentTermsDays, string accountName)
-    {
-        switch (component)
-        {
-            case StaffCostComponent staff:
-                staff.AccountName = CleanAccountName(accountName);
-                staff.GrossSalary = Math.Abs(amount) * 12m;
-                staff.PaymentFrequency = frequency;
-                staff.PaymentDayOfMonth = startDate.Day;
-                break;
-            case LoanComponent loan:
-                loan.AccountName = CleanAccountName(accountName);
-                loan.RepaymentAmount = Math.Abs(amount);
-                loan.RepaymentFrequency = frequency;
-                loan.RepaymentStartDate = startDate;
-                loan.TermMonths = endDate is { } loanEnd ? Math.Max(0, (loanEnd.Year - startDate.Year) * 12 + loanEnd.Month - startDate.Month + 1) : 0;
-                break;
-            case AssetPurchaseComponent asset:
-                asset.AccountName = CleanAccountName(accountName);
-                asset.PurchaseAmount = Math.Abs(amount);
-                asset.PurchaseDate = startDate;
-                asset.PaymentTermsDays = Math.Max(0, paymentTermsDays);
-                break;
-            case FundingComponent funding:
-                funding.AccountName = CleanAccountName(accountName);
-                funding.Amount = Math.Abs(amount);
-                funding.ReceivedDate = startDate;
-                break;
-            case TaxLiabilityComponent tax:
-                tax.AccountName = CleanAccountName(accountName);
-                tax.Amount = Math.Abs(amount);
-                tax.DueDate = startDate;
-                break;
-        }
     }
 
     private ForecastComponent CloneComponentForPropagation(ForecastComponent source)

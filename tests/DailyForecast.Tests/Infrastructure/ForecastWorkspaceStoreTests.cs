@@ -149,27 +149,6 @@ public sealed class ForecastWorkspaceStoreTests
         Assert.Empty(await StoredEvents(e => e.ComponentId == entry.Id || e.ComponentId == rent.Id));
     }
 
-    [Theory]
-    [InlineData(ForecastComponentType.StaffCost, typeof(StaffCostComponent), ForecastEventType.Expense, -250)]
-    [InlineData(ForecastComponentType.Loan, typeof(LoanComponent), ForecastEventType.LoanRepayment, -250)]
-    [InlineData(ForecastComponentType.AssetPurchase, typeof(AssetPurchaseComponent), ForecastEventType.AssetPurchase, -250)]
-    [InlineData(ForecastComponentType.Funding, typeof(FundingComponent), ForecastEventType.Funding, 250)]
-    [InlineData(ForecastComponentType.TaxLiability, typeof(TaxLiabilityComponent), ForecastEventType.Tax, -250)]
-    public async Task AddAndUpdateComponent_BuildEachKindAsItselfWithItsEventOnTheStartDate(ForecastComponentType type, Type componentClass, ForecastEventType eventType, decimal amount)
-    {
-        using var db = new TempSqliteWorkspace();
-        var store = await db.StartStoreAsync();
-        var day = FirstOfNextMonth(store);
-        await store.AddComponentAsync(store.ActiveScenarioId, type, "Kind", 250m, day, day.AddMonths(2), Frequency.Monthly, "Other", CashDirection.Out, 0);
-        var component = Assert.Single((await db.StoredScenarioAsync(store.ActiveScenarioId)).Components);
-        Assert.IsType(componentClass, component);
-        var first = (await db.StoredResultAsync(store.ActiveScenarioId)).Events.Where(e => e.ComponentId == component.Id).OrderBy(e => e.Date).First();
-        Assert.Equal((day, eventType, amount), (first.Date, first.Type, first.Amount));
-        await store.UpdateComponentAsync(store.ActiveScenarioId, component.Id, type, "Kind", 300m, day.AddMonths(1), day.AddMonths(2), Frequency.Monthly, "Other", CashDirection.Out, 0);
-        var moved = (await db.StoredResultAsync(store.ActiveScenarioId)).Events.Where(e => e.ComponentId == component.Id).OrderBy(e => e.Date).First();
-        Assert.Equal((day.AddMonths(1), amount / 250m * 300m), (moved.Date, moved.Amount));
-    }
-
     /// <summary>A business profile allowed to transfer to a personal profile, with the business active.</summary>
     private static async Task<(ForecastWorkspaceStore Store, Organisation Personal)> BusinessWithAllowedPersonalAsync(TempSqliteWorkspace db)
     {
