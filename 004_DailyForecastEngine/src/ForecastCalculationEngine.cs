@@ -415,8 +415,8 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
     }
 
     /// <summary>
-    /// One estimate per accounting period (the plan's financial year) of business-bucket events, due
-    /// nine months and one day after the period ends. Loss periods produce nothing.
+    /// One estimate per calendar year of business-bucket events, due on 1 October of the next year.
+    /// Loss years produce nothing.
     /// </summary>
     private static IEnumerable<ForecastEvent> GenerateCorporationTaxEvents(
         ForecastPlan plan,
@@ -431,7 +431,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         }
 
         var generated = new List<ForecastEvent>();
-        foreach (var group in events.GroupBy(e => AccountingPeriodEnd(e.Date, plan)))
+        foreach (var group in events.GroupBy(e => e.Date.Year))
         {
             var revenue = group
                 .Where(e => e.Bucket == PaymentBucket.Business && e.Type == ForecastEventType.Income)
@@ -449,7 +449,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             }
 
             var tax = Math.Round(profit * plan.CorporationTaxRate / 100m, 2);
-            var dueDate = group.Key.AddMonths(9).AddDays(1);
+            var dueDate = new DateOnly(group.Key + 1, 10, 1);
             if (dueDate >= rangeStart && dueDate <= rangeEnd)
             {
                 generated.Add(Event(
@@ -467,17 +467,6 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         }
 
         return generated;
-    }
-
-    /// <summary>
-    /// Last day of the financial year holding the date. Example: a 1 April start puts 1 January 2025
-    /// in the year ending 31 March 2025.
-    /// </summary>
-    private static DateOnly AccountingPeriodEnd(DateOnly date, ForecastPlan plan)
-    {
-        var month = Math.Clamp(plan.FinancialYearStartMonth, 1, 12);
-        var start = new DateOnly(date.Year, month, Math.Clamp(plan.FinancialYearStartDay, 1, DateTime.DaysInMonth(date.Year, month)));
-        return (date < start ? start : start.AddYears(1)).AddDays(-1);
     }
 
     private static DateOnly VatPaymentDueDate(DateOnly quarterEnd, ForecastPlan plan)

@@ -113,17 +113,18 @@ public sealed class ForecastCalculationEngineTests
     }
 
     [Fact]
-    public async Task Corporation_tax_is_estimated_per_financial_year_and_due_nine_months_and_a_day_after_it()
+    public async Task Corporation_tax_is_estimated_per_calendar_year_due_on_1_October_of_the_next_and_not_for_a_loss_year()
     {
-        var plan = Forecast.Plan(corporationTax: 25); // financial year from 1 April
+        var plan = Forecast.Plan(corporationTax: 25);
         var scenario = Forecast.Scenario("2025-01-01", "2027-12-31", 0,
             Forecast.OneOff("2025-03-15", 10000, CashDirection.In),
-            Forecast.OneOff("2025-06-01", 2000), Forecast.OneOff("2025-07-01", 4000, CashDirection.In));
+            Forecast.OneOff("2025-06-01", 2000), Forecast.OneOff("2025-12-31", 4000, CashDirection.In),
+            Forecast.OneOff("2026-01-01", 500));
 
         var result = await Forecast.Run(plan, scenario);
 
         var tax = result.Events.Where(e => e.Description == "Corporation tax estimate").Select(e => (e.Date, e.Amount));
-        Assert.Equal(new[] { (D("2026-01-01"), -2500m), (D("2027-01-01"), -500m) }, tax);
+        Assert.Equal(new[] { (D("2026-10-01"), -3000m) }, tax);
     }
 
     [Fact]
