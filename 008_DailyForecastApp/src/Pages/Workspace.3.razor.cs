@@ -164,7 +164,7 @@ public partial class Workspace : IDisposable
             .Where(e => e.IsCashEvent)
             .Where(e => IsDebtRepaymentCategory(e.Category))
             .Where(e => e.Amount < 0)
-            .Where(e => e.Type is ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
+            .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.LoanRepayment or ForecastEventType.Transfer)
             .Where(e => DebtRepaymentMatchesPaymentTypeFilter(e.ComponentId))
             .OrderBy(e => e.Date)
             .ThenBy(e => e.Description)

@@ -68,7 +68,7 @@ public sealed class WorkspaceTests : BunitStoreContext
         Assert.Contains("Actuals Import", Open("actuals").Markup);
         var settings = Open("settings");
         Tab(settings, "Database Connection");
-        Assert.Equal(["SQLite"], Field(settings, "Database provider").QuerySelectorAll("option").Select(o => o.TextContent));
+        settings.WaitForAssertion(() => Assert.Equal(["SQLite"], Field(settings, "Database provider").QuerySelectorAll("option").Select(o => o.TextContent)));
         Assert.DoesNotContain(settings.FindAll("button[role=tab]"), b => b.TextContent.Trim() == "Authentication");
     }
 
@@ -173,6 +173,7 @@ public sealed class WorkspaceTests : BunitStoreContext
         await store.InitialiseAsync();
         var today = DateOnly.FromDateTime(DateTime.Today);
         await store.AddComponentAsync(store.ActiveScenarioId, ForecastComponentType.OneOffEvent, "Deposit", 300m, today, null, Frequency.OneOff, "Rent", CashDirection.Out, 0);
+        await store.AddComponentAsync(store.ActiveScenarioId, ForecastComponentType.ExpenseStream, "Card paydown", 200m, today.AddDays(1), today.AddDays(1), Frequency.Monthly, "Debt Repayment", CashDirection.Out, 0);
         var dialogs = ctx.Render<RadzenDialog>();
         var cut = Open("reports");
         var main = cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Main Current Account"));
@@ -189,7 +190,9 @@ public sealed class WorkspaceTests : BunitStoreContext
         rent.QuerySelector("a")!.Click();
         dialogs.WaitForAssertion(() => Assert.Contains("Rent - " + today.ToString("MMM yyyy"), dialogs.Markup));
         Tab(cut, "Debt Repayment Report");
-        Assert.Contains("Payments categorised as Debt Repayment", cut.Markup);
+        Assert.Contains("Card paydown", Assert.Single(cut.FindAll("tbody tr")).TextContent);
+        cut.Find("select.compact-select").Change("OneOffEvent");
+        Assert.Empty(cut.FindAll("tbody tr"));
         Tab(cut, "Directors loan account");
         Assert.Contains("Director Loan Account£0", cut.Find("table tbody").TextContent.Replace("\n", ""));
 
@@ -259,11 +262,11 @@ public sealed class WorkspaceTests : BunitStoreContext
             Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "dailyForecastPreferences.setVisualTheme" && (string)i.Arguments[0]! == "dark");
 
             Tab(cut, "Database Connection");
-            Assert.Equal(["SQLite", "SQL Server 2019+"], Field(cut, "Database provider").QuerySelectorAll("option").Select(o => o.TextContent));
+            cut.WaitForAssertion(() => Assert.Equal(["SQLite", "SQL Server 2019+"], Field(cut, "Database provider").QuerySelectorAll("option").Select(o => o.TextContent)));
             Tab(cut, "Authentication");
-            Assert.NotNull(Field(cut, "Tenant ID"));
+            cut.WaitForAssertion(() => Assert.NotNull(Field(cut, "Tenant ID")));
             Tab(cut, "Licensing");
-            Assert.Contains("Your current plan is Starter.", cut.Find(".licence-details").ParentElement!.TextContent);
+            cut.WaitForAssertion(() => Assert.Contains("Your current plan is Starter.", cut.Find(".licence-details").ParentElement!.TextContent));
             Assert.EndsWith("p=Starter", cut.FindAll("a").Single(a => a.TextContent == "Upgrade").GetAttribute("href"));
         }
         finally
