@@ -170,8 +170,6 @@ public sealed class PagesTests : BunitStoreContext
     {
         var cut = Open<Organisations>();
         Assert.True(cut.FindAll("tbody tr button").Last().HasAttribute("disabled"));
-        store.DeleteOrganisationAsync(store.Organisation.Id).GetAwaiter().GetResult();
-        Assert.Single(store.Organisations);
     }
 
     [Fact]

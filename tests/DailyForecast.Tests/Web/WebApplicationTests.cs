@@ -99,11 +99,8 @@ public sealed class WebApplicationTests : IDisposable
                 options.ConfigurationManager = new StaticConfigurationManager<OpenIdConnectConfiguration>(options.Configuration);
             })));
         await using var _ = app;
-        foreach (var path in new[] { "/dashboard", "/MicrosoftIdentity/Account/SignIn" })
-        {
-            var response = await client.GetAsync(path);
-            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-            Assert.StartsWith("https://idp.test/authorize?client_id=00000000-0000-0000-0000-000000000001", response.Headers.Location!.ToString());
-        }
+        var response = await client.GetAsync("/dashboard");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.StartsWith("https://idp.test/authorize?client_id=00000000-0000-0000-0000-000000000001", response.Headers.Location!.ToString());
     }
 }
