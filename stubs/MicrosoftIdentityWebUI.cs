@@ -1,9 +1,8 @@
 // Stand-in for Microsoft.Identity.Web.UI, which no package registry here serves. It holds only what
-// DailyForecast uses: AddMicrosoftIdentityUI() and the MicrosoftIdentity/Account SignIn and SignOut
-// endpoints, which challenge and sign out through the schemes Microsoft.Identity.Web registers.
+// DailyForecast uses: AddMicrosoftIdentityUI() and the MicrosoftIdentity/Account SignIn endpoint,
+// which challenges through the scheme Microsoft.Identity.Web registers.
 // Compiled into the web app (see DailyForecast.App.csproj), so MVC finds the controller there.
 using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -29,10 +28,5 @@ namespace Microsoft.Identity.Web.UI.Areas.MicrosoftIdentity.Controllers
             var redirect = !string.IsNullOrEmpty(redirectUri) && Url.IsLocalUrl(redirectUri) ? redirectUri : Url.Content("~/");
             return Challenge(new AuthenticationProperties { RedirectUri = redirect }, scheme ?? OpenIdConnectDefaults.AuthenticationScheme);
         }
-
-        [HttpGet("SignOut/{scheme?}")]
-        public IActionResult SignOut([FromRoute] string? scheme) =>
-            SignOut(new AuthenticationProperties { RedirectUri = Url.Content("~/") },
-                CookieAuthenticationDefaults.AuthenticationScheme, scheme ?? OpenIdConnectDefaults.AuthenticationScheme);
     }
 }
