@@ -266,7 +266,7 @@ public sealed partial class ForecastWorkspaceStore
 		// Duplicates are removed before calculating, so a repeated one-off entry is not counted
 		// twice in the result.
 		RemoveDuplicateOneOffComponents(scenario);
-		// Status stays Pending if CalculateAsync throws, which marks the scenario as not
+		// Status stays Dirty if CalculateAsync throws, which marks the scenario as not
 		// calculated.
 		scenario.RecalculationStatus = RecalculationStatus.Dirty;
 		Dictionary<Guid, ForecastResult> results = Results;

@@ -212,7 +212,7 @@ public sealed partial class ForecastWorkspaceStore
             Scenarios.Add(scenario);
             ScenarioCounts[Plan.Id] = Scenarios.Count;
         }
-        // Marked Completed before the calculation runs; the result's CalculatedAt then becomes
+        // Marked Clean before the calculation runs; the result's CalculatedAt then becomes
         // LastCalculatedAt.
         scenario.RecalculationStatus = RecalculationStatus.Clean;
         Results[scenario.Id] = await CalculateAsync(Plan, scenario);
