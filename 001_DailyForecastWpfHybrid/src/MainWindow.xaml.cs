@@ -120,7 +120,18 @@ public partial class MainWindow : Window
         {
             licenceState = activationWindow.LicenceState;
             blazorHost.LicenceState = licenceState;
-            await RestartHostedAppAsync("Applying your licence...");
+            try
+            {
+                await RestartHostedAppAsync("Applying your licence...");
+            }
+            catch (Exception exception)
+            {
+                StatusText.Text = "DailyForecast could not restart.";
+                DetailText.Text = devMode
+                    ? exception.Message
+                    : "Restart DailyForecast to load your licence, or restart it with --dev for technical details.";
+                WriteStartupError(exception);
+            }
         }
     }
 
@@ -161,7 +172,8 @@ public partial class MainWindow : Window
             await RefreshLicenceAndReloadAsync();
     }
 
-    // target="_blank" links open in the system browser rather than spawning a WebView2 popup.
+    // target="_blank" web links open in the system browser rather than spawning a WebView2 popup;
+    // other schemes (file:, program handlers) are not launched.
     private void Browser_NewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
     {
         e.Handled = true;
@@ -200,6 +212,8 @@ public partial class MainWindow : Window
     private static void OpenExternal(string? uri)
     {
         if (string.IsNullOrWhiteSpace(uri)) return;
+        if (!Uri.TryCreate(uri, UriKind.Absolute, out var target) ||
+            (target.Scheme != Uri.UriSchemeHttp && target.Scheme != Uri.UriSchemeHttps)) return;
         Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
     }
 
