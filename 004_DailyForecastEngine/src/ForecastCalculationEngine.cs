@@ -18,7 +18,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             throw new ArgumentException("Plan end date must be after start date.", nameof(plan));
         }
 
-        if (scenario.EndDate < scenario.StartDate)
+        if (scenario.EndDate != default && scenario.EndDate < scenario.StartDate)
         {
             throw new ArgumentException("Scenario end date must be after start date.", nameof(scenario));
         }
@@ -219,9 +219,20 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         DateOnly rangeStart,
         DateOnly rangeEnd)
     {
-        // Annual cost spread evenly per payment. The division by 12 assumes monthly payments, so
-        // other frequencies still pay a twelfth each time.
-        var monthlyCost = (component.GrossSalary + component.EmployerNi + component.PensionContribution) / 12m;
+        // Annual cost spread evenly over the payments a year of the payment frequency holds.
+        var costPerPayment = (component.GrossSalary + component.EmployerNi + component.PensionContribution) / component.PaymentFrequency switch
+        {
+            Frequency.Daily => 365m,
+            Frequency.Weekly => 52m,
+            Frequency.Quarterly => 4m,
+            Frequency.Annually => 1m,
+            Frequency.BiAnnually => 0.5m,
+            Frequency.EveryThreeYears => 1m / 3m,
+            Frequency.EveryFourYears => 0.25m,
+            Frequency.EveryFiveYears => 0.2m,
+            Frequency.EveryTenYears => 0.1m,
+            _ => 12m
+        };
 
         foreach (var paymentDate in Occurrences(
                      component.StartDate,
@@ -233,7 +244,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             // December gets its first rise the following January.
             var annualIncreaseYears = Math.Max(0, paymentDate.Year - component.StartDate.Year);
             var amount = Math.Round(
-                monthlyCost * (decimal)Math.Pow((double)(1 + component.AnnualIncreasePercentage / 100m), annualIncreaseYears),
+                costPerPayment * (decimal)Math.Pow((double)(1 + component.AnnualIncreasePercentage / 100m), annualIncreaseYears),
                 2);
 
             if (paymentDate >= rangeStart && paymentDate <= rangeEnd)
@@ -378,13 +389,17 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
                      .GroupBy(e => VatQuarterKey(e.Date, plan.VatQuarterStartMonth)))
         {
             // An explicit VAT amount on an event is used when present. Otherwise VAT is estimated
-            // by adding the rate on top of the event amount, treating the amount as net.
+            // as the rate's share of the event amount, treating the cash amount as gross. Payroll,
+            // director drawings and personal-bucket payments carry no reclaimable input VAT.
             var vatCollected = quarter
                 .Where(e => e.Amount > 0)
-                .Sum(e => e.VatAmount != 0 ? e.VatAmount : e.Amount * plan.DefaultVatRate / 100m);
+                .Sum(e => e.VatAmount != 0 ? e.VatAmount : e.Amount * plan.DefaultVatRate / (100m + plan.DefaultVatRate));
             var inputTax = quarter
                 .Where(e => e.Amount < 0)
-                .Sum(e => e.VatAmount != 0 ? e.VatAmount : Math.Abs(e.Amount) * plan.DefaultVatRate / 100m);
+                .Where(e => e.Bucket == PaymentBucket.Business
+                            && !e.Category.Equals("Payroll", StringComparison.OrdinalIgnoreCase)
+                            && !IsDirectorDrawingsCategory(e.Category))
+                .Sum(e => e.VatAmount != 0 ? e.VatAmount : Math.Abs(e.Amount) * plan.DefaultVatRate / (100m + plan.DefaultVatRate));
 
             var vatDue = Math.Round(vatCollected - inputTax, 2);
             // A net reclaim quarter produces no event; refunds are not modelled.
@@ -436,10 +451,10 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             var revenue = group
                 .Where(e => e.Bucket == PaymentBucket.Business && e.Type == ForecastEventType.Income)
                 .Sum(e => e.Amount);
-            // Loan repayments count as deductible here, and drawings and dividends are excluded.
+            // Loan principal repayments are not deductible, and drawings and dividends are excluded.
             var deductible = group
                 .Where(e => e.Bucket == PaymentBucket.Business)
-                .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.AssetPurchase or ForecastEventType.LoanRepayment)
+                .Where(e => e.Type is ForecastEventType.Expense or ForecastEventType.AssetPurchase)
                 .Where(e => !IsNonCorporationTaxDeductibleCategory(e.Category))
                 .Sum(e => Math.Abs(e.Amount));
             var profit = revenue - deductible;
@@ -588,7 +603,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             ClosingBalance = daily.Last().ClosingBalance,
             LowestBalance = lowest?.ClosingBalance ?? scenario.OpeningBankBalance,
             FirstOverdraftDate = firstOverdraft?.Date,
-            CashRunwayDays = firstOverdraft is null ? null : firstOverdraft.Date.DayNumber - scenario.StartDate.DayNumber,
+            CashRunwayDays = firstOverdraft is null ? null : firstOverdraft.Date.DayNumber - daily[0].Date.DayNumber,
             TotalRevenue = events.Where(e => e.Amount > 0 && e.Type == ForecastEventType.Income).Sum(e => e.Amount),
             TotalExpenses = Math.Abs(events.Where(e => e.Amount < 0 && !e.IsTaxEvent && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance).Sum(e => e.Amount)),
             TotalTaxPayments = Math.Abs(events.Where(e => e.IsTaxEvent).Sum(e => e.Amount)),

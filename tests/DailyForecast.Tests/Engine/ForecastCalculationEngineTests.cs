@@ -103,13 +103,18 @@ public sealed class ForecastCalculationEngineTests
         plan.VatPaymentDayOfMonth = 31;
         var scenario = Forecast.Scenario("2024-12-01", "2025-12-31", 50000,
             Forecast.OneOff("2024-12-20", 250), Forecast.OneOff("2025-01-15", 1000, CashDirection.In),
-            Forecast.OneOff("2025-03-10", 500, CashDirection.In), Forecast.OneOff("2025-06-01", 1000));
+            Forecast.OneOff("2025-03-10", 500, CashDirection.In), Forecast.OneOff("2025-06-01", 1000),
+            new StaffCostComponent { Name = "Payroll", GrossSalary = 12000, StartDate = D("2025-03-01") },
+            new OneOffEventComponent { Name = "Drawings", Category = "Director Drawings", EventDate = D("2025-03-20"), Amount = 600 },
+            new OneOffEventComponent { Name = "Home", Bucket = PaymentBucket.Personal, EventDate = D("2025-03-25"), Amount = 600 });
 
         var result = await Forecast.Run(plan, scenario);
 
         var vat = result.Events.Where(e => e.Description == "VAT quarterly payment").Select(e => (e.Date, e.Amount));
-        // Quarter to 31 Jan: 200 - 50 due 28 Feb (day clamped); to 30 Apr: 100 due 31 May; May-Jul is a reclaim.
-        Assert.Equal(new[] { (D("2025-02-28"), -150m), (D("2025-05-31"), -100m) }, vat);
+        // Amounts are gross, so VAT is a sixth of each. Quarter to 31 Jan: 166.67 - 41.67 due 28 Feb
+        // (day clamped); to 30 Apr: 83.33 due 31 May, with no input VAT on payroll, drawings or
+        // personal payments; May-Jul is a reclaim.
+        Assert.Equal(new[] { (D("2025-02-28"), -125m), (D("2025-05-31"), -83.33m) }, vat);
     }
 
     [Fact]
@@ -119,12 +124,39 @@ public sealed class ForecastCalculationEngineTests
         var scenario = Forecast.Scenario("2025-01-01", "2027-12-31", 0,
             Forecast.OneOff("2025-03-15", 10000, CashDirection.In),
             Forecast.OneOff("2025-06-01", 2000), Forecast.OneOff("2025-12-31", 4000, CashDirection.In),
-            Forecast.OneOff("2026-01-01", 500));
+            Forecast.OneOff("2026-01-01", 500),
+            new LoanComponent { Name = "Loan", Principal = 1000, DrawdownDate = D("2025-02-01"), RepaymentStartDate = D("2025-04-01"), RepaymentAmount = 1000, TermMonths = 1 });
 
         var result = await Forecast.Run(plan, scenario);
 
+        // The loan's principal repayment does not reduce the profit.
         var tax = result.Events.Where(e => e.Description == "Corporation tax estimate").Select(e => (e.Date, e.Amount));
         Assert.Equal(new[] { (D("2026-10-01"), -3000m) }, tax);
+    }
+
+    [Fact]
+    public async Task Staff_cost_spreads_the_annual_cost_over_the_payments_of_its_frequency()
+    {
+        var staff = new StaffCostComponent { Name = "Weekly staff", GrossSalary = 5000, EmployerNi = 200, StartDate = D("2025-01-28"), PaymentFrequency = Frequency.Weekly };
+
+        var result = await Forecast.Run(Forecast.Plan(), Forecast.Scenario("2025-01-01", "2025-12-31", 0, staff));
+
+        Assert.Equal(49, result.Events.Count); // weekly from 28 Jan
+        Assert.All(result.Events, e => Assert.Equal(-100m, e.Amount));
+    }
+
+    [Fact]
+    public async Task Unset_scenario_dates_fall_back_to_the_plan_dates()
+    {
+        var plan = Forecast.Plan();
+        (plan.StartDate, plan.EndDate) = (D("2025-01-01"), D("2025-01-31"));
+        var noEnd = Forecast.Scenario("2025-01-10", "2025-01-31", 0);
+        noEnd.EndDate = default;
+        var noStart = Forecast.Scenario("2025-01-01", "2025-01-31", 3000, Forecast.OneOff("2025-01-10", 4000));
+        noStart.StartDate = default;
+
+        Assert.Equal(D("2025-01-31"), (await Forecast.Run(plan, noEnd)).DailyCashPositions[^1].Date);
+        Assert.Equal(9, (await Forecast.Run(plan, noStart)).Kpis.CashRunwayDays);
     }
 
     [Fact]
