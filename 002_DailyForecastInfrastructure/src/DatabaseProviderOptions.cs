@@ -19,8 +19,8 @@ public sealed class DatabaseProviderOptions
     public bool ConnectionStringProtected { get; set; }
 
     [System.Text.Json.Serialization.JsonIgnore]
-    public string EffectiveConnectionString => ConnectionStringProtector.UnprotectIfNeeded(
-        ExpandEnvironmentVariables(ConnectionString));
+    public string EffectiveConnectionString => ExpandEnvironmentVariables(
+        ConnectionStringProtector.UnprotectIfNeeded(ConnectionString));
 
     private static string ExpandEnvironmentVariables(string value) => Environment.ExpandEnvironmentVariables(value);
 }
@@ -74,7 +74,7 @@ public sealed class DatabaseSettingsStore(DatabaseProviderOptions options)
     /// Decrypts for editing, which throws off Windows when the stored value is protected.
     /// </summary>
     public string EffectiveConnectionStringForEditing => ConnectionStringProtector.IsProtected(Current.ConnectionString)
-        ? Current.EffectiveConnectionString
+        ? ConnectionStringProtector.UnprotectIfNeeded(Current.ConnectionString)
         : Current.ConnectionString;
 
     private static DatabaseProviderOptions Clone(DatabaseProviderOptions source) => new()

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using DailyForecast.Domain;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -200,10 +201,10 @@ public sealed partial class ForecastWorkspaceStore
     private static bool IsCloneOf(ForecastScenario scenario, ForecastScenario sourceScenario)
     {
         // The link comes only from the description text. Renaming a scenario or editing a
-        // description breaks or creates links. The Contains check also matches longer
-        // descriptions, and other names that begin with the source name.
+        // description breaks or creates links. The pattern also matches longer descriptions, but
+        // not other names that begin with the source name (the name may not run on into a word).
         return scenario.Description.Equals("Clone of " + sourceScenario.Name, StringComparison.OrdinalIgnoreCase)
-            || scenario.Description.Contains("Clone of " + sourceScenario.Name, StringComparison.OrdinalIgnoreCase);
+            || Regex.IsMatch(scenario.Description, Regex.Escape("Clone of " + sourceScenario.Name) + @"(?!\w| \w)", RegexOptions.IgnoreCase);
     }
 
     /// <summary>

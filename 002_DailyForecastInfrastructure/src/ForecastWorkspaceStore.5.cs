@@ -1,3 +1,4 @@
+using System.Text.Json;
 using DailyForecast.Domain;
 
 namespace DailyForecast.Infrastructure;
@@ -130,8 +131,8 @@ public sealed partial class ForecastWorkspaceStore
         // back to its source component.
         Guid? componentId = source.Id;
         string name = source.Name;
-        // Staff costs are turned into a monthly figure. For example, 30000 gross + 3000 employer
-        // NI + 3000 pension gives 36000 / 12 = 3000.
+        // Amount, frequency and direction rebuild revenue, expense and one-off kinds below; other
+        // kinds are copied whole.
         decimal amount = ComponentRawAmount(source);
         DateOnly startDate = source is OneOffEventComponent oneOffComponent ? oneOffComponent.EventDate : source.StartDate;
         DateOnly? endDate = source.EndDate;
@@ -147,25 +148,29 @@ public sealed partial class ForecastWorkspaceStore
         string repaymentAccountName = source.RepaymentAccountName;
         bool stopWhenRepaymentAccountCleared = source.StopWhenRepaymentAccountCleared;
         List<PaymentDistribution> distributions = source.Distributions;
-        ForecastComponent clone = CreateComponent(
-            type,
-            componentId,
-            name,
-            amount,
-            startDate,
-            endDate,
-            frequency,
-            category,
-            oneOffDirection,
-            paymentTermsDays,
-            accountName,
-            startingBalance,
-            bucket,
-            reserveVatToPot,
-            reserveTaxToPot,
-            repaymentAccountName,
-            stopWhenRepaymentAccountCleared,
-            distributions);
+        // CreateComponent builds any other kind as a single one-off, so a staff cost, loan, asset,
+        // funding or tax liability is copied whole instead, keeping its schedule and cash direction.
+        ForecastComponent clone = type is not (ForecastComponentType.RevenueStream or ForecastComponentType.ExpenseStream or ForecastComponentType.OneOffEvent)
+            ? CopyComponent(source, distributions)
+            : CreateComponent(
+                type,
+                componentId,
+                name,
+                amount,
+                startDate,
+                endDate,
+                frequency,
+                category,
+                oneOffDirection,
+                paymentTermsDays,
+                accountName,
+                startingBalance,
+                bucket,
+                reserveVatToPot,
+                reserveTaxToPot,
+                repaymentAccountName,
+                stopWhenRepaymentAccountCleared,
+                distributions);
         clone.Description = source.Description;
         // This overwrites the default tags that CreateComponent sets from the type, so custom tags
         // survive propagation.
@@ -188,6 +193,14 @@ public sealed partial class ForecastWorkspaceStore
         };
         clone.Notes = source.Notes;
         return clone;
+    }
+
+    private ForecastComponent CopyComponent(ForecastComponent source, List<PaymentDistribution> distributions)
+    {
+        ForecastComponent copy = JsonSerializer.Deserialize<ForecastComponent>(
+            JsonSerializer.Serialize(source, ForecastJsonSerializer.Options), ForecastJsonSerializer.Options)!;
+        copy.Distributions = SanitiseDistributions(distributions);
+        return copy;
     }
 
     private static List<string> ComponentTags(ForecastComponentType type) => type switch

@@ -29,16 +29,18 @@ public sealed partial class ForecastWorkspaceStore
         decimal amount,
         bool applyToFuture)
     {
-        // A future-wide change splits the series only when splitting is possible. Otherwise it
-        // falls back to a single-occurrence override.
+        // A future-wide change splits the series only when splitting is possible. Otherwise
+        // TrySplitRecurringComponent either rewrites the series from its first occurrence or falls
+        // back to a single-occurrence override itself.
         if (applyToFuture)
         {
             var split = TrySplitRecurringComponent(component, originalDate, adjustedDate, amount);
             if (split is not null)
             {
                 scenario.Components.Add(split);
-                return;
             }
+
+            return;
         }
 
         // Overrides are keyed by original date, so this updates any entry already written for that

@@ -69,12 +69,12 @@ public sealed partial class ForecastWorkspaceStore
 
             foreach (var targetScenario in targetScenarios)
             {
-                // Clears every generated component tagged as coming from this profile, from any source
-                // scenario, before copying again, so each target scenario ends up holding only the
-                // transfers produced by this run.
+                // Clears every generated component tagged as coming from this source scenario before
+                // copying again, so each target scenario ends up holding only this run's transfers
+                // from it, beside those other scenarios of this profile copied.
                 if (targetScenario.Components.RemoveAll(component =>
                         IsGeneratedCrossProfileTransfer(component) &&
-                        component.Tags.Any(tag => tag.StartsWith($"cross-profile:{Organisation.Id:N}:", StringComparison.OrdinalIgnoreCase))) > 0)
+                        component.Tags.Any(tag => tag.StartsWith(sourceTagPrefix, StringComparison.OrdinalIgnoreCase))) > 0)
                 {
                     changedScenarioIds.Add(targetScenario.Id);
                 }

@@ -195,6 +195,7 @@ public sealed partial class ForecastWorkspaceStore
             var source = Scenarios.First(s => s.Id == sourceId);
             scenario = await CloneScenarioAsync(source, name);
             scenario.Description = description.Trim();
+            scenario.OpeningBankBalance = openingBankBalance ?? scenario.OpeningBankBalance;
         }
         else
         {
@@ -206,7 +207,7 @@ public sealed partial class ForecastWorkspaceStore
                 Description = description.Trim(),
                 StartDate = Plan.StartDate,
                 EndDate = Plan.EndDate,
-                OpeningBankBalance = Plan.OpeningBankBalance,
+                OpeningBankBalance = openingBankBalance ?? Plan.OpeningBankBalance,
                 RecalculationStatus = RecalculationStatus.Dirty
             };
             Scenarios.Add(scenario);

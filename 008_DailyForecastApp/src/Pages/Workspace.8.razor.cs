@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 using DailyForecast.App.Licensing;
 using DailyForecast.Domain;
 using DailyForecast.Engine;
@@ -231,9 +232,10 @@ public partial class Workspace : IDisposable
     {
         var sourceName = sourceScenario.Name;
         // Matching ignores case and looks for the phrase anywhere in the description, so extra
-        // text around "Clone of <name>" still counts.
+        // text around "Clone of <name>" still counts, unless the name runs on into a word, as a
+        // longer name that begins with it does.
         return scenario.Description.Equals($"Clone of {sourceName}", StringComparison.OrdinalIgnoreCase) ||
-               scenario.Description.Contains($"Clone of {sourceName}", StringComparison.OrdinalIgnoreCase);
+               Regex.IsMatch(scenario.Description, Regex.Escape($"Clone of {sourceName}") + @"(?!\w| \w)", RegexOptions.IgnoreCase);
     }
 
     private bool HasCloneDescendants(ForecastScenario sourceScenario)

@@ -68,9 +68,15 @@ public sealed class ForecastWorkspaceStoreTests
         Assert.Equal(plan.Id, store.Plan.Id);
         Assert.Equal(5000m, Assert.Single(store.Scenarios).OpeningBankBalance);
 
+        store.ActiveScenario.Components.AddRange([
+            new StaffCostComponent { Name = "Staff", GrossSalary = 5200m, StartDate = start, PaymentFrequency = Frequency.Weekly },
+            new FundingComponent { Name = "Grant", Amount = 900m, ReceivedDate = start.AddDays(10) }]);
         var clone = await store.ClonePlanAsync(plan.Id);
         Assert.Equal("Expansion copy", clone.Name);
-        Assert.Single(await db.Repository<ForecastScenario>().GetAsync(scenario => scenario.ForecastPlanId == clone.Id));
+        var clonedScenario = Assert.Single(await db.Repository<ForecastScenario>().GetAsync(scenario => scenario.ForecastPlanId == clone.Id));
+        Assert.Equal([ForecastComponentType.StaffCost, ForecastComponentType.Funding], clonedScenario.Components.Select(c => c.ComponentType));
+        Assert.Contains((await db.StoredResultAsync(clonedScenario.Id)).Events, e => e.Type == ForecastEventType.Funding && e.Amount == 900m);
+        store.ActiveScenario.Components.Clear();
         Assert.Single(await db.Repository<ForecastResult>().GetAsync(result => result.ForecastPlanId == clone.Id));
 
         await store.UpdatePlanAsync(plan.Id, "Expansion 2", "", start, start.AddMonths(3), 7000m, 20m, 25m);
@@ -94,8 +100,9 @@ public sealed class ForecastWorkspaceStoreTests
         var store = await db.StartStoreAsync();
         var baseline = store.ActiveScenario;
         await store.AddComponentAsync(baseline.Id, ForecastComponentType.RevenueStream, "Sales", 100m, FirstOfNextMonth(store), null, Frequency.Monthly, "Sales", CashDirection.In, 0);
-        var created = await store.CreateScenarioAsync(" Downturn ", " Lower sales ", null);
+        var created = await store.CreateScenarioAsync(" Downturn ", " Lower sales ", null, 900m);
         Assert.Equal((created.Id, "Downturn"), (store.ActiveScenarioId, created.Name));
+        Assert.Equal(900m, (await db.StoredScenarioAsync(created.Id)).OpeningBankBalance);
         var cloned = await store.CreateScenarioAsync("Copy", "Copied", baseline.Id);
         Assert.Equal("Sales", Assert.Single((await db.StoredScenarioAsync(cloned.Id)).Components).Name);
         Assert.Equal(3, store.ScenarioCountForPlan(store.Plan.Id));
@@ -130,6 +137,9 @@ public sealed class ForecastWorkspaceStoreTests
 
         await store.UpdateOccurrenceAsync(id, rent.Id, day.AddMonths(1), day.AddMonths(1).AddDays(3), 50m, applyToFuture: false, updateClonedScenarios: false);
         Assert.Equal(-50m, (await StoredEvents(e => e.ComponentId == rent.Id && e.Date == day.AddMonths(1).AddDays(3))).Single().Amount);
+        Assert.Single(Assert.Single((await db.StoredScenarioAsync(id)).Components).OccurrenceOverrides);
+        await store.UpdateOccurrenceAsync(id, rent.Id, day, day.AddDays(2), 1300m, applyToFuture: true, updateClonedScenarios: false);
+        Assert.Equal(-1300m, (await StoredEvents(e => e.ComponentId == rent.Id && e.Date == day.AddDays(2))).Single().Amount);
         Assert.Single(Assert.Single((await db.StoredScenarioAsync(id)).Components).OccurrenceOverrides);
 
         await store.AddTransferAsync(id, "Top up", day, 300m, "Main Current Account", "VAT Pot", "");
@@ -191,6 +201,10 @@ public sealed class ForecastWorkspaceStoreTests
         Assert.Equal((800m, CashDirection.In, day, "Main Current Account"), (generated.Amount, generated.CashDirection, generated.EventDate, generated.AccountName));
         var personalScenario = (await db.Repository<ForecastScenario>().GetAsync(scenario => scenario.OrganisationId == personal.Id)).Single();
         Assert.Contains((await db.StoredResultAsync(personalScenario.Id)).Events, e => e.ComponentId == generated.Id && e.Amount == 800m);
+
+        await store.CreateScenarioAsync("Second", "", null);
+        await AddDrawingsToPersonalAsync(store, personal, day.AddDays(1));
+        Assert.Equal(2, (await GeneratedTransfersAsync(db, personal.Id)).Count);
     }
 
     [Fact]
@@ -227,11 +241,14 @@ public sealed class ForecastWorkspaceStoreTests
         var day = FirstOfNextMonth(store);
         await store.AddComponentAsync(source.Id, ForecastComponentType.RevenueStream, "Sales", 100m, day, null, Frequency.Monthly, "Sales", CashDirection.In, 0);
         var clone = await store.CloneScenarioAsync(source, "Copy");
+        var other = await store.CreateScenarioAsync(source.Name + " 2", "Separate", source.Id);
+        var otherClone = await store.CloneScenarioAsync(other, "Other copy");
         var sales = source.Components.Single().Id;
         async Task<decimal> CloneAmount() => Assert.IsType<RevenueStreamComponent>(Assert.Single((await db.StoredScenarioAsync(clone.Id)).Components)).Amount;
 
         await store.UpdateComponentAsync(source.Id, sales, ForecastComponentType.RevenueStream, "Sales", 150m, day, null, Frequency.Monthly, "Sales", CashDirection.In, 0, updateClonedScenarios: true);
         Assert.Equal(150m, await CloneAmount());
+        Assert.Equal(100m, Assert.IsType<RevenueStreamComponent>(Assert.Single((await db.StoredScenarioAsync(otherClone.Id)).Components)).Amount);
         Assert.Contains((await db.StoredResultAsync(clone.Id)).Events, e => e.Date == day && e.Amount == 150m);
 
         await store.UpdateComponentAsync(source.Id, sales, ForecastComponentType.RevenueStream, "Sales", 200m, day, null, Frequency.Monthly, "Sales", CashDirection.In, 0);
