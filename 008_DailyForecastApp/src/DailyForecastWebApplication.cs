@@ -327,7 +327,9 @@ public static class DailyForecastWebApplication
         if (!string.IsNullOrWhiteSpace(configuration["MongoDb:ConnectionString"]) ||
             !string.IsNullOrWhiteSpace(configuration["MongoDb:DatabaseName"]))
         {
-            var connectionString = configuration["MongoDb:ConnectionString"] ?? "mongodb://localhost:27017";
+            var connectionString = string.IsNullOrWhiteSpace(configuration["MongoDb:ConnectionString"])
+                ? "mongodb://localhost:27017"
+                : configuration["MongoDb:ConnectionString"]!;
             return new DatabaseProviderOptions
             {
                 Provider = DatabaseProvider.MongoDb,

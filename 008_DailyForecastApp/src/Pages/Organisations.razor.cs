@@ -120,7 +120,7 @@ public partial class Organisations : ComponentBase
         await Store.SetActiveOrganisationAsync(organisationId);
         // Forcing a reload of the current URL makes the whole page, including the settings draft,
         // re-read the newly active profile.
-        Navigation.NavigateTo(Navigation.Uri, forceLoad: true);
+        Navigation.NavigateTo(Navigation.GetUriWithQueryParameter("new", (string?)null), forceLoad: true);
     }
 
     private async Task Manage(Guid organisationId)
@@ -130,7 +130,7 @@ public partial class Organisations : ComponentBase
         if (organisationId != Store.Organisation.Id)
         {
             await Store.SetActiveOrganisationAsync(organisationId);
-            Navigation.NavigateTo(Navigation.Uri, forceLoad: true);
+            Navigation.NavigateTo(Navigation.GetUriWithQueryParameter("new", (string?)null), forceLoad: true);
             return;
         }
 
@@ -146,7 +146,7 @@ public partial class Organisations : ComponentBase
         // The Delete button is disabled when one profile remains, but this method does not check
         // the count itself.
         await Store.DeleteOrganisationAsync(organisationId);
-        Navigation.NavigateTo(Navigation.Uri, forceLoad: true);
+        Navigation.NavigateTo(Navigation.GetUriWithQueryParameter("new", (string?)null), forceLoad: true);
     }
 
     private async Task SaveOrganisationSettings()

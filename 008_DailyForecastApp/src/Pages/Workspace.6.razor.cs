@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Radzen;
 using Radzen.Blazor;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -295,8 +296,11 @@ public partial class Workspace : ComponentBase, IDisposable
 
         // Falls back to matching the display name in any of the formats this page or older saved
         // data may hold, so distributions without IDs can still resolve. The bare account-name
-        // form matches the first target with that name, which may be in any profile.
-        if (target is null)
+        // form matches the first target with that name, which may be in any profile, so a
+        // distribution with no profile that names one of this profile's own accounts stays local.
+        var namesLocalAccount = distribution.TargetOrganisationId is null && ActiveAccounts.Any(account =>
+            account.Id == distribution.TargetAccountId || account.Name.Equals(distribution.AccountName, StringComparison.OrdinalIgnoreCase));
+        if (target is null && !namesLocalAccount)
         {
             target = CrossProfileTransferTargets.FirstOrDefault(item =>
                 distribution.AccountName.Equals($"{item.AccountName} / {item.OrganisationName} / {item.ScenarioName}", StringComparison.OrdinalIgnoreCase) ||
@@ -413,8 +417,9 @@ public partial class Workspace : ComponentBase, IDisposable
         var lines = new List<string> { "Date,Name / Description,Account / Pot,Category,Bucket,Cash In,Cash Out,Closing Balance" };
         // Splits the signed amount into separate in and out columns, both non-negative; for
         // example -250 writes 0 in Cash In and 250 in Cash Out. Only text fields are quoted;
-        // numbers use the current culture's formatting.
-        lines.AddRange(CashFlowRows.Select(row => string.Join(',', row.Date.ToString("yyyy-MM-dd"), Csv(row.Description), Csv(row.AccountName), Csv(row.Category), row.Bucket, row.Amount > 0 ? row.Amount : 0, row.Amount < 0 ? Math.Abs(row.Amount) : 0, row.ClosingBalance)));
+        // numbers are written in the invariant culture, so a decimal comma never adds a column.
+        lines.AddRange(CashFlowRows.Select(row => string.Join(',', row.Date.ToString("yyyy-MM-dd"), Csv(row.Description), Csv(row.AccountName), Csv(row.Category), row.Bucket,
+            (row.Amount > 0 ? row.Amount : 0).ToString(CultureInfo.InvariantCulture), (row.Amount < 0 ? Math.Abs(row.Amount) : 0).ToString(CultureInfo.InvariantCulture), row.ClosingBalance.ToString(CultureInfo.InvariantCulture))));
         return string.Join(Environment.NewLine, lines);
     }
 

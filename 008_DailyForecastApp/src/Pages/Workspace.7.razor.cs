@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DailyForecast.Application;
 using DailyForecast.Domain;
@@ -43,14 +44,11 @@ public partial class Workspace : IDisposable
             var content = await reader.ReadToEndAsync();
             var rows = ReadRegularPaymentRows(content);
             var imported = 0;
-            // Starts at 1 for the header row, so the first data row is reported as row 2. Blank
-            // rows were already dropped by ReadRegularPaymentRows, so they do not advance this
-            // count.
-            var rowNumber = 1;
+            // Each row carries its sheet row number (the header is row 1), so rows after a dropped
+            // blank row are still reported by their place in the sheet.
             foreach (var row in rows)
             {
-                rowNumber++;
-                var rowErrors = ValidateImportedRegularPayment(row, rowNumber);
+                var rowErrors = ValidateImportedRegularPayment(row, row.RowNumber);
                 if (rowErrors.Count > 0)
                 {
                     validationErrors.AddRange(rowErrors);
@@ -61,10 +59,11 @@ public partial class Workspace : IDisposable
                 var hasDistribution = row.Distributions.Any(distribution => !string.IsNullOrWhiteSpace(distribution.AccountName) && distribution.Value > 0);
                 // A debt repayment with no valid split treats AccountOrPot as the debt account.
                 // The money is then paid from PaymentSourceAccount, or from the default payment
-                // account for that debt if that cell is blank. This mirrors the export, which
-                // writes the repayment account into AccountOrPot and the paying account into
+                // account for that debt if that cell is blank. With splits, a PaymentSourceAccount
+                // still names the paying account. This mirrors the export, which writes the
+                // repayment account into AccountOrPot and the paying account into
                 // PaymentSourceAccount.
-                var sourceAccountName = debtRepayment && !hasDistribution
+                var sourceAccountName = debtRepayment && (!hasDistribution || !string.IsNullOrWhiteSpace(row.PaymentSourceAccount))
                     ? !string.IsNullOrWhiteSpace(row.PaymentSourceAccount) ? row.PaymentSourceAccount : DefaultPaymentAccountNameFor(row.AccountOrPot)
                     : row.AccountOrPot;
                 // When a debt repayment has splits, the debt account is the first split with an
@@ -124,9 +123,10 @@ public partial class Workspace : IDisposable
         // Columns are matched by normalised header name rather than position. Columns can be
         // reordered, and a missing column reads as empty.
         var headers = Cells(rows[0]).Select(NormaliseHeader).ToList();
-        // Rows whose cells are all blank are skipped entirely.
-        return rows.Skip(1).Select(Cells).Where(values => values.Any(value => !string.IsNullOrWhiteSpace(value)))
-            .Select(values => ImportRowFromCells(headers, values)).ToList();
+        // Rows whose cells are all blank are skipped entirely; the others keep their sheet row
+        // number, counting the header as row 1.
+        return rows.Skip(1).Select((row, index) => (Values: Cells(row), Number: index + 2)).Where(item => item.Values.Any(value => !string.IsNullOrWhiteSpace(value)))
+            .Select(item => { var row = ImportRowFromCells(headers, item.Values); row.RowNumber = item.Number; return row; }).ToList();
     }
 
     private static RegularPaymentImportRow ImportRowFromCells(List<string> headers, List<string> values)
@@ -241,7 +241,7 @@ public partial class Workspace : IDisposable
     /// example, "A|B;C" becomes "A\pB\sC".
     /// </summary>
     private static string EscapeDistributionPart(string value) => value.Replace("\\", "\\\\").Replace("|", "\\p").Replace(";", "\\s");
-    private static string UnescapeDistributionPart(string value) => value.Replace("\\s", ";").Replace("\\p", "|").Replace("\\\\", "\\");
+    private static string UnescapeDistributionPart(string value) => Regex.Replace(value, @"\\(.)", match => match.Groups[1].Value switch { "s" => ";", "p" => "|", "\\" => "\\", var other => "\\" + other });
     /// <summary>
     /// "Account / Pot", "account_or_pot" and "AccountOrPot" all normalise to ACCOUNTORPOT.
     /// </summary>

@@ -128,7 +128,7 @@ public partial class Workspace : IDisposable
         {
             RevenueStreamComponent c => $"+{Money(c.Amount)}",
             ExpenseStreamComponent c => $"-{Money(c.Amount)}",
-            StaffCostComponent c => $"-{Money((c.GrossSalary + c.EmployerNi + c.PensionContribution) / RegularPaymentPageSize)} monthly",
+            StaffCostComponent c => $"-{Money((c.GrossSalary + c.EmployerNi + c.PensionContribution) / 12m)} monthly",
             OneOffEventComponent c => $"{(c.CashDirection == CashDirection.In ? "+" : "-")}{Money(c.Amount)}",
             AssetPurchaseComponent c => $"-{Money(c.PurchaseAmount)}",
             FundingComponent c => $"+{Money(c.Amount)}",
@@ -146,7 +146,7 @@ public partial class Workspace : IDisposable
         {
             RevenueStreamComponent c => c.Amount,
             ExpenseStreamComponent c => c.Amount,
-            StaffCostComponent c => (c.GrossSalary + c.EmployerNi + c.PensionContribution) / RegularPaymentPageSize,
+            StaffCostComponent c => (c.GrossSalary + c.EmployerNi + c.PensionContribution) / 12m,
             OneOffEventComponent c => c.Amount,
             AssetPurchaseComponent c => c.PurchaseAmount,
             FundingComponent c => c.Amount,

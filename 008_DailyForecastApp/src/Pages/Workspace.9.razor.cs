@@ -224,6 +224,7 @@ public partial class Workspace : IDisposable
 
     private sealed class RegularPaymentImportRow
     {
+        public int RowNumber { get; set; }
         public ForecastComponentType Type { get; set; }
         public string Name { get; set; } = string.Empty;
         public decimal Amount { get; set; }

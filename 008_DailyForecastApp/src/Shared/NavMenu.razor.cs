@@ -145,6 +145,11 @@ public class NavMenu : ComponentBase, IDisposable
         // The first fetch is awaited so a promotion can appear on first render without waiting for
         // a timer tick.
         await RefreshPromotionAsync(promotionCancellation.Token);
+        // Dispose may have run while the first fetch was awaited; then no timer is started.
+        if (promotionCancellation.IsCancellationRequested)
+        {
+            return;
+        }
         // The timer ticks every 30 minutes but only refreshes once nextPromotionCheckUtc has
         // passed, so real fetches happen at most every 4 hours, or every 24 hours after an empty
         // or failed result.

@@ -171,7 +171,7 @@ public sealed class ForecastWorkspaceStoreTests
         return (store, personal);
     }
 
-    private static Task SetAllowedTargetsAsync(ForecastWorkspaceStore store, List<Guid> targets)
+    internal static Task SetAllowedTargetsAsync(ForecastWorkspaceStore store, List<Guid> targets)
     {
         var s = store.Organisation.Settings;
         return store.UpdateSettingsAsync(store.Organisation.Name, "GBP", "GB", ProfileType.Business, s.VatRegistered, s.DefaultVatRate, s.CorporationTaxRate, s.VatQuarterStartMonth, s.AutomaticallyDeductVatPayments,

@@ -85,6 +85,13 @@ public sealed class WebApplicationTests : IDisposable
     }
 
     [Fact]
+    public void BlankMongoDbConnectionStringWithADatabaseNameTakesTheLocalServerThatProductionRefuses()
+    {
+        var error = Assert.Throws<InvalidOperationException>(() => DailyForecastWebApplication.Create(["--MongoDb:ConnectionString=", "--MongoDb:DatabaseName=forecast"]));
+        Assert.Contains("Refusing to start with localhost", error.Message);
+    }
+
+    [Fact]
     public async Task SignInOnSendsAnonymousVisitorsToSignInAndTenantWithoutClientStopsStartUp()
     {
         var error = Assert.Throws<InvalidOperationException>(() => DailyForecastWebApplication.Create(Args("--AzureAd:TenantId=contoso-tenant")));

@@ -136,6 +136,28 @@ public sealed class WorkspaceTests : BunitStoreContext
     }
 
     [Fact]
+    public async Task RegularPayments_EditKeepsALocalPotSplitLocalBesideAProfileWithAnAccountOfThatName()
+    {
+        await store.InitialiseAsync();
+        var business = store.Organisation;
+        await store.CreateOrganisationAsync("Home", "GBP", "GB", ProfileType.Personal);
+        var personal = store.Organisation;
+        await store.SetActiveOrganisationAsync(business.Id);
+        store.Organisation.Settings.CashAccounts.Add(new CashAccount { Name = "Savings Pot", AccountType = CashAccountType.SavingsPot, IsActive = true });
+        await ForecastWorkspaceStoreTests.SetAllowedTargetsAsync(store, [personal.Id]);
+        var pot = store.Organisation.Settings.CashAccounts.Single(a => a.Name == "Savings Pot");
+        await store.AddComponentAsync(store.ActiveScenarioId, ForecastComponentType.RevenueStream, "Sales", 1000m, store.Plan.StartDate, null, Frequency.Monthly, "Sales", CashDirection.In, 0,
+            distributions: [new PaymentDistribution { Name = "Pot split", AccountName = pot.Name, TargetAccountId = pot.Id, DistributionType = DistributionType.Percentage, Value = 10m }]);
+
+        var cut = Open("regular-payments");
+        cut.FindAll(".component-card").First(c => c.TextContent.Contains("Sales")).QuerySelectorAll("button").First(b => b.TextContent == "Edit").Click();
+        cut.Find("form").Submit();
+        cut.WaitForState(() => cut.FindAll(".form-panel").Count == 0);
+        var split = Assert.Single(store.ActiveScenario.Components.Single().Distributions);
+        Assert.Equal((null, pot.Id), (split.TargetOrganisationId, split.TargetAccountId));
+    }
+
+    [Fact]
     public async Task Timeline_ListsTheActiveScenariosPaymentsTenAPage()
     {
         await store.InitialiseAsync();
@@ -304,6 +326,8 @@ public sealed class WorkspaceTests : BunitStoreContext
         var start = store.Plan.StartDate;
         await store.AddComponentAsync(store.ActiveScenarioId, ForecastComponentType.ExpenseStream, "Rent", 800m, start, start.AddMonths(6), Frequency.Quarterly, "Rent", CashDirection.Out, 7);
         await store.AddComponentAsync(store.ActiveScenarioId, ForecastComponentType.OneOffEvent, "Grant", 2000m, start.AddDays(5), null, Frequency.OneOff, "Other Income", CashDirection.In, 0);
+        await store.AddComponentAsync(store.ActiveScenarioId, ForecastComponentType.ExpenseStream, "Card", 150m, start, null, Frequency.Monthly, "Debt Repayment", CashDirection.Out, 0, "Main Current Account",
+            repaymentAccountName: "Credit Card", distributions: [new PaymentDistribution { Name = "Card", AccountName = "Credit Card", DistributionType = DistributionType.Percentage, Value = 100m }]);
         var cut = Open("regular-payments");
         string Export() => Uri.UnescapeDataString(cut.FindAll("a").Single(a => a.TextContent == "Export XLS").GetAttribute("href")!.Split(',', 2)[1]);
         var exported = Export();
@@ -312,14 +336,14 @@ public sealed class WorkspaceTests : BunitStoreContext
         var blank = await store.CreateScenarioAsync("Imported", "", null, 0m);
         await cut.InvokeAsync(() => store.SetActiveScenarioAsync(blank.Id));
         cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromText(exported, "payments.xls"));
-        cut.WaitForAssertion(() => Assert.Equal(2, store.ActiveScenario.Components.Count));
-        Assert.Contains("Imported 2 regular payments", cut.Find(".success-box").TextContent);
+        cut.WaitForAssertion(() => Assert.Equal(3, store.ActiveScenario.Components.Count));
+        Assert.Contains("Imported 3 regular payments", cut.Find(".success-box").TextContent);
         Assert.Equal(exported, Export());
 
         var malformed = exported.Replace(">Grant<", "><").Replace(">800<", ">eight hundred<");
         cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromText(malformed, "payments.xls"));
         cut.WaitForAssertion(() => Assert.Equal(["Row 2: Amount must be greater than zero.", "Row 3: Name is required."],
             cut.FindAll(".panel:not(.form-panel) .validation-box li").Select(li => li.TextContent)));
-        Assert.Equal(2, store.ActiveScenario.Components.Count);
+        Assert.Equal(4, store.ActiveScenario.Components.Count); // the valid Card row imports again
     }
 }
