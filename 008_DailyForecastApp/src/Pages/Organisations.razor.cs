@@ -118,8 +118,9 @@ public partial class Organisations : ComponentBase
     private async Task Activate(Guid organisationId)
     {
         await Store.SetActiveOrganisationAsync(organisationId);
-        // Forcing a reload of the current URL makes the whole page, including the settings draft,
-        // re-read the newly active profile.
+        // Forcing a reload of the current URL, less its new-profile query, makes the whole page,
+        // including the settings draft, re-read the newly active profile without reopening the
+        // creation form.
         Navigation.NavigateTo(Navigation.GetUriWithQueryParameter("new", (string?)null), forceLoad: true);
     }
 
