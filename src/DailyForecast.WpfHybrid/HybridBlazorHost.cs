@@ -126,7 +126,7 @@ internal sealed class HybridBlazorHost : IAsyncDisposable
         // the project folder; installed copies fall back to the base directory.
         for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
         {
-            var candidate = Path.Combine(directory.FullName, "008_DailyForecastApp", "src");
+            var candidate = Path.Combine(directory.FullName, "src", "DailyForecast.App");
             if (File.Exists(Path.Combine(candidate, "DailyForecast.App.csproj")))
             {
                 return candidate;
