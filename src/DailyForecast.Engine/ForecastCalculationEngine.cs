@@ -597,7 +597,7 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         var firstOverdraft = daily.FirstOrDefault(d => d.IsOverdrawn);
         var lowest = daily.MinBy(d => d.ClosingBalance);
 
-        var kpis = new ForecastKpis
+        return new ForecastKpis
         {
             OpeningBalance = scenario.OpeningBankBalance,
             ClosingBalance = daily.Last().ClosingBalance,
@@ -614,8 +614,6 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
             PersonalMovement = events.Where(e => e.Bucket == PaymentBucket.Personal && e.Type is not ForecastEventType.Transfer and not ForecastEventType.StartingBalance).Sum(e => e.Amount),
             Confidence = "Medium"
         };
-
-        return kpis;
     }
 
     private static List<ForecastAlert> BuildAlerts(
@@ -731,11 +729,11 @@ public sealed class ForecastCalculationEngine : IForecastCalculationEngine
         var vat = CalculateVatAmount(gross, component.VatRate, component.VatApplies, component.VatInclusive);
         // With VAT added on top, the cash movement is the gross amount plus VAT. Example: £100 at
         // 20% moves £120.
-        var net = component.VatApplies && !component.VatInclusive ? gross + vat : gross;
-        var movement = Signed(net, component.CashDirection);
+        var cashAmount = component.VatApplies && !component.VatInclusive ? gross + vat : gross;
+        var movement = Signed(cashAmount, component.CashDirection);
         // The bucket's net excludes VAT. Example: a VAT-inclusive £120 at 20% gives VAT of £20 and
         // a net of £100.
-        var bucketMovement = component.CashDirection == CashDirection.In ? net - vat : -(net - vat);
+        var bucketMovement = component.CashDirection == CashDirection.In ? cashAmount - vat : -(cashAmount - vat);
 
         yield return Event(
             scenario.Id,
