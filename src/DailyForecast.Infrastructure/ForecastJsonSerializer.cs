@@ -33,9 +33,9 @@ internal sealed class ForecastComponentJsonConverter : JsonConverter<ForecastCom
         // A name such as "loan" is matched case-insensitively, and a number is cast directly. An
         // unknown name throws from Enum.Parse, and an unlisted number reaches the default branch
         // below.
-        var type = (ForecastComponentType)(typeElement.ValueKind == JsonValueKind.String
-            ? (int)Enum.Parse<ForecastComponentType>(typeElement.GetString() ?? string.Empty, ignoreCase: true)
-            : typeElement.GetInt32());
+        var type = typeElement.ValueKind == JsonValueKind.String
+            ? Enum.Parse<ForecastComponentType>(typeElement.GetString() ?? string.Empty, ignoreCase: true)
+            : (ForecastComponentType)typeElement.GetInt32();
 
         Type concreteType = type switch
         {

@@ -53,14 +53,14 @@ public sealed partial class ForecastWorkspaceStore
 		await _plans.DeleteAsync(planId);
 		ScenarioCounts.Remove(planId);
 		List<ForecastScenario> scenarios = await _scenarios.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == planId);
-		foreach (ForecastScenario scenario2 in scenarios)
+		foreach (ForecastScenario scenario in scenarios)
 		{
-			await _scenarios.DeleteAsync(scenario2.Id);
+			await _scenarios.DeleteAsync(scenario.Id);
 		}
 		List<ForecastResult> results = await _results.GetAsync((ForecastResult result) => result.ForecastPlanId == planId);
-		foreach (ForecastResult result2 in results)
+		foreach (ForecastResult result in results)
 		{
-			await _results.DeleteAsync(result2.Id);
+			await _results.DeleteAsync(result.Id);
 		}
 		if (Plan.Id == planId)
 		{
@@ -103,9 +103,7 @@ public sealed partial class ForecastWorkspaceStore
 			// does not depend on those calls succeeding.
 			SetActiveScenario(baseline.Id);
 			await _scenarios.UpsertAsync(baseline);
-			Dictionary<Guid, ForecastResult> results2 = Results;
-			Guid id = baseline.Id;
-			results2[id] = await CalculateAsync(Plan, baseline);
+			Results[baseline.Id] = await CalculateAsync(Plan, baseline);
 			await _results.UpsertAsync(Results[baseline.Id]);
 		}
 	}
@@ -202,22 +200,18 @@ public sealed partial class ForecastWorkspaceStore
 		// Plans are looked up in storage, not in memory, so archived plans of the organisation are
 		// removed too.
 		List<ForecastPlan> plans = await _plans.GetAsync((ForecastPlan plan) => plan.OrganisationId == organisationId);
-		using (List<ForecastPlan>.Enumerator enumerator = plans.GetEnumerator())
+		foreach (ForecastPlan plan in plans)
 		{
-			while (enumerator.MoveNext())
+			await _plans.DeleteAsync(plan.Id);
+			List<ForecastScenario> scenarios = await _scenarios.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == plan.Id);
+			foreach (ForecastScenario scenario in scenarios)
 			{
-				ForecastPlan plan2 = enumerator.Current;
-				await _plans.DeleteAsync(plan2.Id);
-				List<ForecastScenario> scenarios = await _scenarios.GetAsync((ForecastScenario scenario) => scenario.ForecastPlanId == plan2.Id);
-				foreach (ForecastScenario scenario2 in scenarios)
-				{
-					await _scenarios.DeleteAsync(scenario2.Id);
-				}
-				List<ForecastResult> results = await _results.GetAsync((ForecastResult result) => result.ForecastPlanId == plan2.Id);
-				foreach (ForecastResult result2 in results)
-				{
-					await _results.DeleteAsync(result2.Id);
-				}
+				await _scenarios.DeleteAsync(scenario.Id);
+			}
+			List<ForecastResult> results = await _results.GetAsync((ForecastResult result) => result.ForecastPlanId == plan.Id);
+			foreach (ForecastResult result in results)
+			{
+				await _results.DeleteAsync(result.Id);
 			}
 		}
 		if (Organisation.Id == organisationId)
@@ -229,8 +223,7 @@ public sealed partial class ForecastWorkspaceStore
 
 	public async Task SetActiveOrganisationAsync(Guid organisationId)
 	{
-		Organisation organisation = Organisations.First((Organisation item) => item.Id == organisationId);
-		Organisation = organisation;
+		Organisation = Organisations.First((Organisation item) => item.Id == organisationId);
 		// Defaults are applied before anything reads Organisation.Settings below.
 		EnsureOrganisationDefaults();
 		await RefreshAuditEntriesAsync();
@@ -269,9 +262,7 @@ public sealed partial class ForecastWorkspaceStore
 		// Status stays Dirty if CalculateAsync throws, which marks the scenario as not
 		// calculated.
 		scenario.RecalculationStatus = RecalculationStatus.Dirty;
-		Dictionary<Guid, ForecastResult> results = Results;
-		Guid id = scenario.Id;
-		results[id] = await CalculateAsync(Plan, scenario);
+		Results[scenario.Id] = await CalculateAsync(Plan, scenario);
 		scenario.RecalculationStatus = RecalculationStatus.Clean;
 		scenario.LastCalculatedAt = Results[scenario.Id].CalculatedAt;
 		await _scenarios.UpsertAsync(scenario);
@@ -431,9 +422,7 @@ public sealed partial class ForecastWorkspaceStore
 
 	private static bool IsCrossProfileComponent(ForecastComponent component)
 	{
-		IEnumerable<string> tags = component.Tags;
-		StringComparer ordinalIgnoreCase = StringComparer.OrdinalIgnoreCase;
-		return tags.Contains("cross-profile-transfer", ordinalIgnoreCase) || tags.Contains("cross-profile-user-managed", ordinalIgnoreCase);
+		return component.Tags.Contains("cross-profile-transfer", StringComparer.OrdinalIgnoreCase) || component.Tags.Contains("cross-profile-user-managed", StringComparer.OrdinalIgnoreCase);
 	}
 
 	private static bool HasExternalDistribution(ForecastComponent component)

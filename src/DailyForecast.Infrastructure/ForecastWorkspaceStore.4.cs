@@ -17,16 +17,16 @@ public sealed partial class ForecastWorkspaceStore
     {
         // Percentage splits are taken of the absolute source amount, and both kinds are rounded to
         // 2 places. For example, 10% of -250 gives 25, and a fixed value of 80.456 gives 80.46.
-        decimal num = ((distribution.DistributionType == DistributionType.Percentage) ? Math.Round(Math.Abs(sourceAmount) * distribution.Value / 100m, 2) : Math.Round(distribution.Value, 2));
+        decimal splitAmount = ((distribution.DistributionType == DistributionType.Percentage) ? Math.Round(Math.Abs(sourceAmount) * distribution.Value / 100m, 2) : Math.Round(distribution.Value, 2));
         // A non-negative source returns the split amount as it is, even if it is larger than the
         // source.
         if (!(sourceAmount < 0m))
         {
-            return num;
+            return splitAmount;
         }
         // For a negative source, the split is capped at the source's size. A fixed 80 against -50
         // gives 50.
-        return Math.Min(num, Math.Abs(sourceAmount));
+        return Math.Min(splitAmount, Math.Abs(sourceAmount));
     }
 
     private static string CrossProfileTagPrefix(Guid sourceOrganisationId, Guid sourceScenarioId)
@@ -209,7 +209,7 @@ public sealed partial class ForecastWorkspaceStore
 
     /// <summary>
     /// The clone takes its dates and opening balance from the target plan, not the source. It
-    /// starts unlocked and marked NeedsRecalculation.
+    /// starts unlocked and marked Dirty.
     /// </summary>
     private ForecastScenario CloneScenarioForPlan(ForecastScenario source, ForecastPlan targetPlan)
     {
@@ -434,11 +434,9 @@ public sealed partial class ForecastWorkspaceStore
         // reset tax settings.
         ApplyProfileTaxDefaults();
 
-        // Older persisted documents can carry a null transfer-target list.
-        OrganisationSettings settings = Organisation.Settings;
         // Older persisted documents can have a null list here, so it is set to empty before it is
         // sanitised.
-        settings.AllowedTransferTargetProfileIds ??= new List<Guid>();
+        Organisation.Settings.AllowedTransferTargetProfileIds ??= new List<Guid>();
         Organisation.Settings.AllowedTransferTargetProfileIds = SanitiseTransferTargetProfileIds(Organisation.Settings.AllowedTransferTargetProfileIds);
         Organisation.Settings.CashAccounts = SanitiseCashAccounts(Organisation.Settings.CashAccounts, Organisation.ProfileType);
         Organisation.Settings.Categories = SanitiseCategories(Organisation.Settings.Categories, Organisation.ProfileType);

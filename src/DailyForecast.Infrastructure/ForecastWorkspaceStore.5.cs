@@ -253,7 +253,7 @@ public sealed partial class ForecastWorkspaceStore
         AssetPurchaseComponent asset => asset.AccountName,
         FundingComponent funding => funding.AccountName,
         TaxLiabilityComponent tax => tax.AccountName,
-        OneOffEventComponent one => one.AccountName,
+        OneOffEventComponent oneOff => oneOff.AccountName,
         _ => "Main Current Account"
     };
 
@@ -312,7 +312,7 @@ public sealed partial class ForecastWorkspaceStore
         {
             sanitised.Add(new CashAccount { Name = "Corporation Tax Pot", AccountType = CashAccountType.CorporationTaxPot, IsActive = true, ShowOnDashboard = true, ChartColor = DefaultChartColor(CashAccountType.CorporationTaxPot, "Corporation Tax Pot") });
         }
-        // Any account already typed DirectorLoan counts, so a differently named director loan
+        // Any account already typed DirectorLoanAccount counts, so a differently named director loan
         // account stops the default one from being added.
         if (!sanitised.Any(account => account.AccountType == CashAccountType.DirectorLoanAccount || account.Name.Equals("Director Loan Account", StringComparison.OrdinalIgnoreCase)))
         {
@@ -355,7 +355,7 @@ public sealed partial class ForecastWorkspaceStore
 
     private static CashAccountType NormaliseCashAccountType(CashAccount account, ProfileType profileType)
     {
-        // A personal profile never keeps a business-only type; such accounts become Custom.
+        // A personal profile never keeps a business-only type; such accounts become OtherPot.
         if (profileType == ProfileType.Personal && IsBusinessOnlyAccountType(account.AccountType))
         {
             return CashAccountType.OtherPot;
@@ -366,8 +366,8 @@ public sealed partial class ForecastWorkspaceStore
             return account.AccountType;
         }
 
-        // The DirectorLoan type is kept only when the name also looks like a director loan.
-        // Otherwise it is downgraded to Custom.
+        // The DirectorLoanAccount type is kept only when the name also looks like a director loan.
+        // Otherwise it is downgraded to OtherPot.
         return IsDirectorLoanAccountName(account.Name) ? CashAccountType.DirectorLoanAccount : CashAccountType.OtherPot;
     }
 

@@ -37,7 +37,7 @@ public sealed partial class ForecastWorkspaceStore
                 // Baseline scenarios come first, then oldest.
                 foreach (var targetScenario in (await _scenarios.GetAsync(scenario => scenario.ForecastPlanId == targetPlan.Id && scenario.ArchivedAt == null)).OrderByDescending(scenario => scenario.IsBaseline).ThenBy(scenario => scenario.CreatedAt).ThenBy(scenario => scenario.Name).ToList())
                 {
-                    // Accounts of type Account come before other types, each group ordered by
+                    // Accounts of type BankAccount come before other types, each group ordered by
                     // name.
                     targets.AddRange(target.Settings.CashAccounts.Where(account => account.IsActive).OrderByDescending(account => account.AccountType == CashAccountType.BankAccount).ThenBy(account => account.Name).Select(account => new CrossProfileTransferTarget(target.Id, target.Name, targetPlan.Id, targetPlan.Name, targetScenario.Id, targetScenario.Name, account.Id, account.Name, targetScenario.IsBaseline)));
                 }

@@ -105,11 +105,11 @@ public sealed partial class ForecastWorkspaceStore
 
                 // With cascading on, clones of the chosen scenario get the same events as the
                 // chosen scenario itself.
-                var targetScenarios2 = entry.distribution.CascadeToTargetScenarioClones
+                var destinationScenarios = entry.distribution.CascadeToTargetScenarioClones
                     ? new[] { targetScenario }.Concat(CloneDescendantsOf(targetScenario, targetScenarios)).ToList()
                     : new List<ForecastScenario> { targetScenario };
 
-                foreach (var destination in targetScenarios2)
+                foreach (var destination in destinationScenarios)
                 {
                     var sourceAccountName = ComponentAccountName(entry.component);
                     var sourceEvents = sourceResult.Events
