@@ -81,15 +81,15 @@ public static class DailyForecastWebApplication
         var requiredRoleAdmin = authenticationOptions.EffectiveRequiredRoleAdmin;
         if (authEnabled)
         {
-            var microsoftIdentityOptions = builder.Configuration.GetSection("AzureAd");
+            var azureAdSection = builder.Configuration.GetSection("AzureAd");
             // Both ClientId and TenantId must be present once sign-in is enabled; startup fails
             // rather than running with a half-configured identity provider.
-            if (string.IsNullOrWhiteSpace(microsoftIdentityOptions["ClientId"]) || string.IsNullOrWhiteSpace(microsoftIdentityOptions["TenantId"]))
+            if (string.IsNullOrWhiteSpace(azureAdSection["ClientId"]) || string.IsNullOrWhiteSpace(azureAdSection["TenantId"]))
                 throw new InvalidOperationException(
                     "Microsoft Entra authentication is enabled because AzureAd:TenantId has a value. Configure AzureAd:ClientId, or clear AzureAd:TenantId for local development.");
 
             builder.Services.AddAuthentication(OpenIdConnectDefaults.AuthenticationScheme)
-                .AddMicrosoftIdentityWebApp(microsoftIdentityOptions);
+                .AddMicrosoftIdentityWebApp(azureAdSection);
             builder.Services.Configure<OpenIdConnectOptions>(OpenIdConnectDefaults.AuthenticationScheme, options =>
             {
                 // Roles are read from the standard role claim type so that RequireRole in the
@@ -315,7 +315,7 @@ public static class DailyForecastWebApplication
             {
                 Provider = provider,
                 ConnectionString = configuration["Database:ConnectionString"]
-                    ?? @"Data Source=%LOCALAPPDATA%\DailyForecast\dailyForecast.db",
+                    ?? DatabaseProviderOptions.DefaultSqliteConnectionString,
                 DatabaseName = configuration["Database:DatabaseName"] ?? "dailyForecast",
                 ConnectionStringProtected = configuration.GetValue("Database:ConnectionStringProtected", false)
                     || ConnectionStringProtector.IsProtected(configuration["Database:ConnectionString"] ?? string.Empty)

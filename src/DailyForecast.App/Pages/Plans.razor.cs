@@ -97,7 +97,7 @@ public partial class Plans : ComponentBase
         showCreatePlan = false;
     }
 
-    private async Task CreatePlan()
+    private async Task SavePlan()
     {
         validationErrors = Validate(draft, IsBusinessProfile, TaxName);
         successMessage = null;

@@ -60,7 +60,7 @@ public partial class Workspace : ComponentBase, IDisposable
     /// </summary>
     private ForecastResult Result => Store.Results[SelectedScenario.Id];
 
-    private IReadOnlyList<DatePresetOption> DatePresetOptions => [new(DatePresetThisMonth, "This month"), new(DatePresetLastMonth, "Last month"), new(DatePresetLastThreeMonths, "Last three months"), new(DatePresetNextMonth, "Next month"), new(DatePresetNextThreeMonths, "Next three months"), new(DatePresetFullForecast, "Full forecast"), new(DatePresetCustom, DatePresetCustom)];
+    private IReadOnlyList<DatePresetOption> DatePresetOptions => [new(DatePresetThisMonth, "This month"), new(DatePresetLastMonth, "Last month"), new(DatePresetLastThreeMonths, "Last three months"), new(DatePresetNextMonth, "Next month"), new(DatePresetNextThreeMonths, "Next three months"), new(DatePresetFullForecast, "Full forecast"), new(DatePresetCustom, "Custom")];
 
     private string ReportDatePreset
     {
@@ -92,7 +92,7 @@ public partial class Workspace : ComponentBase, IDisposable
         {
             // The start is clamped first, and then the end is pulled forward to meet it, so the
             // range never ends before it begins.
-            reportStartDate = ClampReportDate(value);
+            reportStartDate = ClampDateToScenario(value);
             if (ReportEndDate < reportStartDate)
             {
                 reportEndDate = reportStartDate;
@@ -126,7 +126,7 @@ public partial class Workspace : ComponentBase, IDisposable
         get => cashFlowStartDate == default ? SelectedScenario.StartDate : cashFlowStartDate;
         set
         {
-            cashFlowStartDate = ClampReportDate(value);
+            cashFlowStartDate = ClampDateToScenario(value);
             if (CashFlowEndDate < cashFlowStartDate)
             {
                 cashFlowEndDate = cashFlowStartDate;
@@ -141,7 +141,7 @@ public partial class Workspace : ComponentBase, IDisposable
         get => cashFlowEndDate == default ? SelectedScenario.EndDate : cashFlowEndDate;
         set
         {
-            cashFlowEndDate = ClampReportDate(value);
+            cashFlowEndDate = ClampDateToScenario(value);
             if (cashFlowEndDate < CashFlowStartDate)
             {
                 cashFlowStartDate = cashFlowEndDate;
@@ -158,7 +158,7 @@ public partial class Workspace : ComponentBase, IDisposable
         {
             // Moving the end before the start drags the start back to match, the mirror of the
             // start setter, so either edit keeps start <= end.
-            reportEndDate = ClampReportDate(value);
+            reportEndDate = ClampDateToScenario(value);
             if (reportEndDate < ReportStartDate)
             {
                 reportStartDate = reportEndDate;
@@ -190,7 +190,7 @@ public partial class Workspace : ComponentBase, IDisposable
         get => auditStartDate == default ? SelectedScenario.StartDate : auditStartDate;
         set
         {
-            auditStartDate = ClampReportDate(value);
+            auditStartDate = ClampDateToScenario(value);
             if (AuditEndDate < auditStartDate)
             {
                 auditEndDate = auditStartDate;
@@ -205,7 +205,7 @@ public partial class Workspace : ComponentBase, IDisposable
         get => auditEndDate == default ? SelectedScenario.EndDate : auditEndDate;
         set
         {
-            auditEndDate = ClampReportDate(value);
+            auditEndDate = ClampDateToScenario(value);
             if (auditEndDate < AuditStartDate)
             {
                 auditStartDate = auditEndDate;
@@ -343,19 +343,16 @@ public partial class Workspace : ComponentBase, IDisposable
             .ThenBy(component => component.Name)
             .ToList();
 
-    /// <summary>
-    /// The timeline uses a fixed page size of 10 rather than a named constant.
-    /// </summary>
     private IEnumerable<ForecastComponent> PagedTimelineRows =>
         TimelineRows
-            .Skip(timelinePage * 10)
-            .Take(10);
+            .Skip(timelinePage * TimelinePageSize)
+            .Take(TimelinePageSize);
 
-    private int TimelinePageCount => Math.Max(1, (int)Math.Ceiling(TimelineRows.Count / 10.0));
+    private int TimelinePageCount => Math.Max(1, (int)Math.Ceiling(TimelineRows.Count / (double)TimelinePageSize));
     private bool CanPageTimelineBack => timelinePage > 0;
     private bool CanPageTimelineForward => timelinePage < TimelinePageCount - 1;
-    private int TimelinePageStart => TimelineRows.Count == 0 ? 0 : timelinePage * 10 + 1;
-    private int TimelinePageEnd => Math.Min(TimelineRows.Count, (timelinePage + 1) * 10);
+    private int TimelinePageStart => TimelineRows.Count == 0 ? 0 : timelinePage * TimelinePageSize + 1;
+    private int TimelinePageEnd => Math.Min(TimelineRows.Count, (timelinePage + 1) * TimelinePageSize);
 
     private string AuditScenarioFilter
     {

@@ -57,10 +57,10 @@ public partial class Workspace : IDisposable
     {
         get
         {
-            // An account typed as DirectorLoan wins. The name match is used only when no account
+            // An account typed as DirectorLoanAccount wins. The name match is used only when no account
             // has that type.
-            var account = ActiveAccounts.FirstOrDefault(s => s.AccountType == CashAccountType.DirectorLoanAccount)
-                          ?? ActiveAccounts.FirstOrDefault(@as => @as.Name.Equals("Director Loan Account", StringComparison.OrdinalIgnoreCase));
+            var account = ActiveAccounts.FirstOrDefault(candidate => candidate.AccountType == CashAccountType.DirectorLoanAccount)
+                          ?? ActiveAccounts.FirstOrDefault(candidate => candidate.Name.Equals("Director Loan Account", StringComparison.OrdinalIgnoreCase));
 
             if (account is null)
             {

@@ -43,23 +43,23 @@ public partial class Workspace : ComponentBase, IDisposable
         .OrderByDescending(scenario => scenario.IsBaseline)
         .ThenBy(scenario => scenario.Name)
         .ToList();
-    private IEnumerable<ForecastScenario> PagedScenarioRows => ScenarioRows.Skip(scenarioPage * 10).Take(10);
+    private IEnumerable<ForecastScenario> PagedScenarioRows => ScenarioRows.Skip(scenarioPage * ScenarioPageSize).Take(ScenarioPageSize);
     /// <summary>
     /// At least one page even when empty, so "page 1 of 1" shows and the forward button stays
     /// disabled; 21 scenarios give 3 pages.
     /// </summary>
-    private int ScenarioPageCount => Math.Max(1, (int)Math.Ceiling(ScenarioRows.Count / 10d));
+    private int ScenarioPageCount => Math.Max(1, (int)Math.Ceiling(ScenarioRows.Count / (double)ScenarioPageSize));
     private bool CanPageScenariosBack => scenarioPage > 0;
     private bool CanPageScenariosForward => scenarioPage < ScenarioPageCount - 1;
     /// <summary>
     /// Shown as one-based row numbers: page 1 of 21 rows reads 11 to 20, and an empty list reads 0
     /// to 0 rather than 1 to 0.
     /// </summary>
-    private int ScenarioPageStart => ScenarioRows.Count == 0 ? 0 : scenarioPage * 10 + 1;
-    private int ScenarioPageEnd => Math.Min(ScenarioRows.Count, (scenarioPage + 1) * 10);
+    private int ScenarioPageStart => ScenarioRows.Count == 0 ? 0 : scenarioPage * ScenarioPageSize + 1;
+    private int ScenarioPageEnd => Math.Min(ScenarioRows.Count, (scenarioPage + 1) * ScenarioPageSize);
     private int CashFlowPageCount => Math.Max(1, (int)Math.Ceiling(CashFlowRows.Count / (double)CashFlowPageSize));
-    private bool CanPageBack => cashFlowPage > 0;
-    private bool CanPageForward => cashFlowPage < CashFlowPageCount - 1;
+    private bool CanPageCashFlowBack => cashFlowPage > 0;
+    private bool CanPageCashFlowForward => cashFlowPage < CashFlowPageCount - 1;
     private int CashFlowPageStart => CashFlowRows.Count == 0 ? 0 : cashFlowPage * CashFlowPageSize + 1;
     private int CashFlowPageEnd => Math.Min(CashFlowRows.Count, (cashFlowPage + 1) * CashFlowPageSize);
     private string CsvFileName => SelectedScenario.Name.Replace(' ', '-') + "-daily-cash-flow.csv";
@@ -165,7 +165,7 @@ public partial class Workspace : ComponentBase, IDisposable
     /// <summary>
     /// Keeps a chosen date inside the active scenario's forecast window, inclusive at both ends.
     /// </summary>
-    private DateOnly ClampReportDate(DateOnly value)
+    private DateOnly ClampDateToScenario(DateOnly value)
     {
         if (value < SelectedScenario.StartDate)
             return SelectedScenario.StartDate;
@@ -318,13 +318,13 @@ public partial class Workspace : ComponentBase, IDisposable
 
     private void PreviousCashFlowPage()
     {
-        if (CanPageBack)
+        if (CanPageCashFlowBack)
             cashFlowPage--;
     }
 
     private void NextCashFlowPage()
     {
-        if (CanPageForward)
+        if (CanPageCashFlowForward)
             cashFlowPage++;
     }
 

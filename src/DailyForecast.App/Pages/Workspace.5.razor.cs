@@ -617,10 +617,10 @@ public partial class Workspace : ComponentBase, IDisposable
         // unknown provider gets the SQLite default.
         return provider switch
         {
-            DatabaseProvider.SQLite => "Data Source=%LOCALAPPDATA%\\DailyForecast\\dailyForecast.db",
+            DatabaseProvider.SQLite => DatabaseProviderOptions.DefaultSqliteConnectionString,
             DatabaseProvider.SqlServer => "Server=localhost;Database=dailyForecast;Trusted_Connection=True;TrustServerCertificate=True;",
             DatabaseProvider.MongoDb => "mongodb://localhost:27017",
-            _ => "Data Source=%LOCALAPPDATA%\\DailyForecast\\dailyForecast.db"
+            _ => DatabaseProviderOptions.DefaultSqliteConnectionString
         };
     }
 

@@ -14,7 +14,6 @@ public partial class Workspace : IDisposable
 {
     private string BuildRegularPaymentsXls()
     {
-        var headers = RegularPaymentXlsHeaders;
         var document = new XDocument(
             new XDeclaration("1.0", "utf-8", null),
             new XProcessingInstruction("mso-application", "progid=\"Excel.Sheet\""),
@@ -23,7 +22,7 @@ public partial class Workspace : IDisposable
                 new XElement(SpreadsheetNs + "Worksheet",
                     new XAttribute(SpreadsheetNs + "Name", "Regular Payments"),
                     new XElement(SpreadsheetNs + "Table",
-                        Row(headers),
+                        Row(RegularPaymentXlsHeaders),
                         SelectedScenario.Components.Select(component => Row(RegularPaymentXlsValues(component)))))));
         // A StringWriter would declare utf-16 while the file is sent as utf-8, so the declaration
         // is written as built.

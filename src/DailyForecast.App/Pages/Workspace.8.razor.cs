@@ -33,9 +33,9 @@ public partial class Workspace : IDisposable
     private string auditScenarioFilter = string.Empty;
     private string auditSearch = string.Empty;
     private string debtRepaymentPaymentTypeFilter = "All";
-    private string reportDatePreset = "ThisMonth";
-    private string cashFlowDatePreset = "FullForecast";
-    private string auditDatePreset = "ThisMonth";
+    private string reportDatePreset = DatePresetThisMonth;
+    private string cashFlowDatePreset = DatePresetFullForecast;
+    private string auditDatePreset = DatePresetThisMonth;
     /// <summary>
     /// Taken from the server's local date when the component is created, not the browser's date.
     /// </summary>
@@ -120,7 +120,7 @@ public partial class Workspace : IDisposable
             AssetPurchaseComponent => "One-off",
             FundingComponent => "One-off",
             TaxLiabilityComponent => "One-off",
-            _ => DatePresetCustom
+            _ => "Custom"
         };
 
     private string ComponentAmount(ForecastComponent component)

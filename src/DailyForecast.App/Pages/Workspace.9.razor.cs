@@ -45,7 +45,7 @@ public partial class Workspace : IDisposable
                 chart.OpenComponent<RadzenColumnSeries<DirectorLoanChartRow>>(1146);
                 // The chart binds to DirectorLoanChartRows, while the visibility check above tests
                 // DirectorLoanReport. Both are expected to be set together.
-                chart.AddComponentParameter(1147, "Data", (IEnumerable<DirectorLoanChartRow>)DirectorLoanChartRows);
+                chart.AddComponentParameter(1147, "Data", DirectorLoanChartRows);
                 // Property names are passed as strings, so renaming Name or Amount on
                 // DirectorLoanChartRow would break the chart without a compile error.
                 chart.AddComponentParameter(1148, "CategoryProperty", "Name");
@@ -156,9 +156,9 @@ public partial class Workspace : IDisposable
         public ForecastComponentType Type
         {
             get => type;
-            // Switching to Transaction always clears Frequency to None, since a one-off has no
-            // repeat. Switching away from Transaction restores Monthly only when Frequency is
-            // still None, so a frequency the user already picked is kept.
+            // Switching to OneOffEvent always clears Frequency to OneOff, since a one-off has no
+            // repeat. Switching away from OneOffEvent restores Monthly only when Frequency is
+            // still OneOff, so a frequency the user already picked is kept.
             set
             {
                 var previousType = type;
@@ -264,8 +264,8 @@ public partial class Workspace : IDisposable
         public int FinancialYearStartDay { get; set; } = 1;
         public DateOnly ForecastStartDate { get; set; }
         public DateOnly ForecastEndDate { get; set; }
-        public string DisplayDensity { get; set; } = "small";
-        public string VisualTheme { get; set; } = "light";
+        public string DisplayDensity { get; set; } = DefaultDisplayDensity;
+        public string VisualTheme { get; set; } = DefaultVisualTheme;
         public string CurrencySymbol { get; set; } = "£";
         public string IndirectTaxName { get; set; } = "VAT";
         public List<CashAccountDraft> CashAccounts { get; set; } = [];
@@ -274,14 +274,14 @@ public partial class Workspace : IDisposable
         /// The default path holds the literal %LOCALAPPDATA% token. It is not expanded here, so
         /// whatever reads this setting must expand it.
         /// </summary>
-        public string DatabaseConnectionString { get; set; } = "Data Source=%LOCALAPPDATA%\\DailyForecast\\dailyForecast.db";
+        public string DatabaseConnectionString { get; set; } = DatabaseProviderOptions.DefaultSqliteConnectionString;
         public string DatabaseName { get; set; } = "dailyForecast";
         public bool ProtectDatabaseConnectionString { get; set; } = true;
         public string AzureAdDomain { get; set; } = string.Empty;
         public string AzureAdTenantId { get; set; } = string.Empty;
         public string AzureAdClientId { get; set; } = string.Empty;
-        public string RequiredRoleUser { get; set; } = "ForecastUser";
-        public string RequiredRoleAdmin { get; set; } = "ForecastAdmin";
+        public string RequiredRoleUser { get; set; } = AuthenticationSettingsOptions.DefaultUserRole;
+        public string RequiredRoleAdmin { get; set; } = AuthenticationSettingsOptions.DefaultAdminRole;
         public bool LogTokenValidatedEvents { get; set; }
     }
 
